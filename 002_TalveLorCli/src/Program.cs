@@ -8,7 +8,7 @@ using TalveLor.Core.Report;
 
 namespace TalveLor.Cli;
 
-class Program
+partial class Program
 {
     // 양수로 읽히는 환경변수만 값으로 인정합니다.
     internal static float? EnvPositiveFloat(string name)

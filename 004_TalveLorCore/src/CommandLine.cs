@@ -52,6 +52,6 @@ public static class CommandLine
         "--load-compare", "--seconds", "--rounds", "--raw", "--send-report",
         "--no-pdf",
         "--finish-uninstall", "--finish-reboot", "--finish-shutdown",
-        "--help", "--no-pause", "--elevated",
+        "--help", "--version", "--no-pause", "--elevated",
     };
 }

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 
-using TalveLor.Core.Diagnostics;
 
 namespace TalveLor.Core.Bench;
 

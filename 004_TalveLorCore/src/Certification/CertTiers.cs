@@ -58,7 +58,7 @@ public static class CertTiers
 
     /// <summary>카탈로그 전체 — enum 순.</summary>
     public static System.Collections.Generic.IReadOnlyList<CertTierProfile> All { get; } =
-        Enum.GetValues<CertTier>().Select(For).ToArray();
+        Enum.GetValues<CertTier>().Distinct().Select(For).ToArray();
 
     /// <summary>긴 번들.</summary>
     public static System.Collections.Generic.IReadOnlyList<CertTierProfile> LongRuns { get; } =

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TalveLor.Core.Report;
-using TalveLor.Core.Services;
 
 namespace TalveLor.Core.Field;
 

@@ -2,7 +2,6 @@ using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Security;
 using System.Text.Json;
-using TalveLor.Core.Common;
 using TalveLor.Core.Persistence;
 using Microsoft.Win32;
 

@@ -1,5 +1,3 @@
-using TalveLor.Core.Common;
-using TalveLor.Core.Processes;
 using Microsoft.Win32;
 
 namespace TalveLor.Core.Power;

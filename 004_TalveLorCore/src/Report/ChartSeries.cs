@@ -1,5 +1,4 @@
 using System;
-using TalveLor.Core.Telemetry;
 
 namespace TalveLor.Core.Report;
 

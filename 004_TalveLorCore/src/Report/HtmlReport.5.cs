@@ -15,8 +15,6 @@ namespace TalveLor.Core.Report;
 /// </summary>
 public static partial class HtmlReport
 {
-    internal const string SectionEnd = "</div></section>";
-
     /// <summary>리포트 "지난 30일 기록" 섹션.
     ///
     /// 정전·멀티탭 끄기·콘센트 뽑기·전원 버튼 장기 누름도 같은 기록을 남기므로 합계 하나로 적지 않고

@@ -1,6 +1,4 @@
 using System.Text.Encodings.Web;
-using TalveLor.Core.Http;
-using TalveLor.Core.Tools;
 using System.Text.Json;
 using System.Web;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using TalveLor.Core.Persistence;
 using TalveLor.Core.Bench;
-using TalveLor.Core.Hardware;
 using TalveLor.Core.Storage;
 using TalveLor.Core.Engines;
 

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text;
 using TalveLor.Core.Account;
-using TalveLor.Core.Specs;
 
 namespace TalveLor.Core.Report;
 

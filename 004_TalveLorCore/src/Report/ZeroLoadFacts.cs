@@ -1,11 +1,7 @@
 using TalveLor.Core.Bench;
-using TalveLor.Core.Cpu;
 using TalveLor.Core.Storage;
-using TalveLor.Core.Platform;
-using TalveLor.Core.Memory;
 using System.Linq;
 using TalveLor.Core.Gpu;
-using TalveLor.Core.Os;
 
 namespace TalveLor.Core.Report;
 

@@ -15,7 +15,7 @@ public sealed record GuardBreach(string Name, float Value, float Limit, DateTime
     public float Over => Value - Limit;
 }
 
-public enum GuardState { Clear, Warning, Aborted }
+public enum GuardState { Clear, Normal = Clear, Warning, Reduced = Warning, Aborted }
 
 public sealed record GuardVerdict(GuardState State, IReadOnlyList<GuardBreach> Breaches, string? Reason)
 {

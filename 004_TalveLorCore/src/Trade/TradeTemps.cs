@@ -1,5 +1,4 @@
 using System.Text.Json;
-using TalveLor.Core.Hardware.Live;
 
 namespace TalveLor.Core.Trade;
 

@@ -3,7 +3,6 @@ using TalveLor.Core.Power;
 using TalveLor.Core.Report;
 using TalveLor.Core.Safety;
 using TalveLor.Core.Thermal;
-using TalveLor.Core.Util;
 
 namespace TalveLor.Core.Bench.GpuRay;
 

@@ -1,5 +1,4 @@
 using TalveLor.Core.Report;
-using TalveLor.Core.Util;
 
 namespace TalveLor.Core.Bench.GpuRay;
 

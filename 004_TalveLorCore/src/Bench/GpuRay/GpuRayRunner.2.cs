@@ -24,17 +24,17 @@ public sealed record GpuRayRunResult(
     /// Retention is reported only for a valid score in a mode that repeats rounds; otherwise it is
     /// null, and so is RetainShown.
     /// </summary>
-    public double? RetainPercent => Score.Invalid == InvalidReason.None && Mode.Repeats
+    public double? RetainPercent => Score.Invalid == GpuRayInvalid.None && Mode.Repeats
         ? RoundCurve.RetainPercent(Rounds) : null;
 
-    public double? RetainShown => Score.Invalid == InvalidReason.None && Mode.Repeats
+    public double? RetainShown => Score.Invalid == GpuRayInvalid.None && Mode.Repeats
         ? RoundCurve.RetainShown(Rounds) : null;
 
     public string Verdict {
         get {
             // An invalid score's reason wins over every other verdict, and a mode that cannot
             // repeat gives its own message next.
-            if (Score.Invalid != InvalidReason.None) return Score.Why;
+            if (Score.Invalid != GpuRayInvalid.None) return Score.Why;
             if (!Mode.Repeats) return Mode.Cannot;
 
             double? retain = RetainShown;

@@ -22,11 +22,11 @@ public sealed record RayRunResult(
 {
     /// <summary>온도가 멈춘 뒤 — 첫 판 대비 마지막 판의 비율, %. 읽을 수 없으면 <c>null</c>.</summary>
     public double? RetainPercent =>
-        Score.Invalid == Invalid.None && Mode.Repeats ? RoundCurve.RetainPercent(Rounds) : null;
+        Score.Invalid == RayInvalid.None && Mode.Repeats ? RoundCurve.RetainPercent(Rounds) : null;
 
     /// <summary>보이는 숫자 — 읽을 수 없으면 <c>null</c>.</summary>
     public double? RetainShown =>
-        Score.Invalid == Invalid.None && Mode.Repeats ? RoundCurve.RetainShown(Rounds) : null;
+        Score.Invalid == RayInvalid.None && Mode.Repeats ? RoundCurve.RetainShown(Rounds) : null;
 
     /// <summary><b>좋은가.</b> — 버티기 모드에서만. 채점 모드에는 판단이 없다.</summary>
     public string Verdict
@@ -35,7 +35,7 @@ public sealed record RayRunResult(
         {
             // An invalid score overrides everything else, so its own reason is shown instead of
             // any cooling or speed verdict.
-            if (Score.Invalid != Invalid.None) return Score.Why;
+            if (Score.Invalid != RayInvalid.None) return Score.Why;
             // Modes that do not repeat rounds have nothing to compare, so only the mode's
             // explanation is returned.
             if (!Mode.Repeats) return Mode.Cannot;

@@ -1,0 +1,57 @@
+using TalveLor.Core;
+using TalveLor.Core.Update;
+
+namespace TalveLor.Cli;
+
+partial class Program
+{
+    internal static int Main(string[] args)
+    {
+        ConsoleQuickEdit.Disable();
+
+        // 오탈자가 조용히 지나가면 그 옵션의 효과가 사라진다 — 하나라도 모르면 아무것도 하지 않는다.
+        var unknown = CommandLine.Unknown(args);
+        if (unknown.Count > 0)
+        {
+            foreach (var u in unknown)
+                Console.WriteLine($"  모르는 옵션입니다: {u}");
+            Console.WriteLine("  옵션 목록은 --help 로 봅니다.");
+            return 2;
+        }
+
+        if (Elevation.RelaunchIfNeeded(args) is int relaunched)
+            return relaunched;
+
+        int code = Dispatch(args);
+        ConsoleOwnership.PauseIfLaunchedByDoubleClick(suppress: Has(args, "--no-pause"));
+        return code;
+    }
+
+    /// <summary>옵션에 맞는 작업 하나를 돌리고 종료 코드를 돌려준다.</summary>
+    internal static int Dispatch(string[] args)
+    {
+        if (Has(args, "--version"))
+        {
+            Console.WriteLine(AppVersion.Current);
+            return 0;
+        }
+        // --help 와, 아직 작업이 붙지 않은 호출(옵션 없음 포함)은 사용법을 보여 준다.
+        Console.Write(Usage);
+        return 0;
+    }
+
+    internal static bool Has(string[] args, string name)
+        => args.Contains(name, StringComparer.OrdinalIgnoreCase);
+
+    internal static readonly string Usage = $"""
+        TalveLor {AppVersion.Current} — PC 점검·번인·벤치마크 (콘솔)
+
+        사용법: TalveLor.Cli [옵션]
+
+        [도움말]
+          --help, -h, /?         이 안내
+          --version              프로그램 버전
+          --no-pause             끝난 뒤 키를 기다리지 않음
+
+        """;
+}

@@ -1,0 +1,28 @@
+using TalveLor.Cli;
+
+namespace TalveLor.Tests;
+
+/// <summary>Tests that swap the process's console run one at a time.</summary>
+[CollectionDefinition("console", DisableParallelization = true)]
+public sealed class ConsoleCollection { }
+
+/// <summary>Runs the console program's own entry with the given arguments and captures what it prints.</summary>
+public static class ConsoleRun
+{
+    public static (int Code, string Output) Main(params string[] args)
+    {
+        Environment.SetEnvironmentVariable("TALVELOR_NO_ELEVATE", "1");
+        var before = Console.Out;
+        var sw = new StringWriter();
+        Console.SetOut(sw);
+        try
+        {
+            int code = Program.Main(args);
+            return (code, sw.ToString());
+        }
+        finally
+        {
+            Console.SetOut(before);
+        }
+    }
+}
