@@ -36,14 +36,16 @@ public static class DiskHealthProbe
         {
             // The with expression gives a copy, so the rows in the list that was read are never
             // changed in place.
-            var disk = d with { };
-            disk.PredictFailure = predict;
-            disk.TemperatureC = SensorFor(sensors, d.Model, SensorKind.Temperature, "temperature");
-            // A direct "used" reading is preferred. When there is none, a remaining-life reading
-            // is turned around: life 93 gives used 7.
-            disk.UsedPercent = SensorFor(sensors, d.Model, SensorKind.Level, "percentage used", "used")
-                            ?? LifeLeftToUsed(SensorFor(sensors, d.Model, SensorKind.Level, "life"));
-            disk.SpareRemainPercent = SensorFor(sensors, d.Model, SensorKind.Level, "available spare", "spare");
+            var disk = d with
+            {
+                PredictFailure = predict,
+                TemperatureC = SensorFor(sensors, d.Model, SensorKind.Temperature, "temperature"),
+                // A direct "used" reading is preferred. When there is none, a remaining-life reading
+                // is turned around: life 93 gives used 7.
+                UsedPercent = SensorFor(sensors, d.Model, SensorKind.Level, "percentage used", "used")
+                                ?? LifeLeftToUsed(SensorFor(sensors, d.Model, SensorKind.Level, "life")),
+                SpareRemainPercent = SensorFor(sensors, d.Model, SensorKind.Level, "available spare", "spare"),
+            };
             return disk;
         }).ToArray();
     }
@@ -80,7 +82,7 @@ public static class DiskHealthProbe
             // A failed connection or query is swallowed below, so a machine without the Storage
             // namespace, or without rights to it, gives an empty list and falls back to the model
             // names.
-            using var scope = new ManagementScope(@"\\.\ROOT\Microsoft\Windows\Storage");
+            var scope = new ManagementScope(@"\\.\ROOT\Microsoft\Windows\Storage");
             var query = new ObjectQuery("SELECT FriendlyName, HealthStatus, OperationalStatus FROM MSFT_PhysicalDisk");
             using var searcher = new ManagementObjectSearcher(scope, query);
             foreach (ManagementBaseObject o in searcher.Get())
@@ -90,13 +92,14 @@ public static class DiskHealthProbe
                     disks.Add(new DiskHealth(
                         Model: Str(o, "FriendlyName"),
                         Health: StateOf(Num<ushort>(o, "HealthStatus")),
-                        Operational: FirstOfArray(o, "OperationalStatus"),
+                        OperationalStatus: FirstOfArray(o, "OperationalStatus"),
                         PredictFailure: null, TemperatureC: null, UsedPercent: null,
                         SpareRemainPercent: null));
                 }
             }
         }
-        catch (Exception ex) when (ex is ManagementException or UnauthorizedAccessException or COMException)
+        catch (Exception ex) when (ex is ManagementException or UnauthorizedAccessException or COMException
+                                   or PlatformNotSupportedException)
         {
         }
         return disks;
@@ -126,7 +129,8 @@ public static class DiskHealthProbe
             // This is null when no rows came back.
             return predict;
         }
-        catch (Exception ex) when (ex is ManagementException or UnauthorizedAccessException or COMException)
+        catch (Exception ex) when (ex is ManagementException or UnauthorizedAccessException or COMException
+                                   or PlatformNotSupportedException)
         {
             return null;
         }

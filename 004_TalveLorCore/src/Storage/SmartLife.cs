@@ -77,6 +77,12 @@ public sealed partial record SmartLife(
 	}
 
 	/// <summary>
+	/// <see cref="LooksNew"/>의 네 숫자 중 하나라도 읽혔나.
+	/// </summary>
+	public bool HasAnyData => PowerOnHours is not null || PowerCycles is not null
+		|| WrittenGb is not null || PercentUsed is not null;
+
+	/// <summary>
 	/// 사용 이력이 새것으로 볼만한가.
 	/// </summary>
 	/// <remarks>
@@ -180,3 +186,10 @@ public sealed partial record SmartLife(
 		return minutes < 60 ? $"{minutes}분" : $"{minutes / 60.0:N1}시간";
 	}
 }
+
+/// <summary>
+/// 검사 전에 읽어 둔 저장장치 기록 — 검사 뒤의 기록과 <see cref="StorageDelta"/>로 견준다.
+/// </summary>
+public sealed record StorageBaseline(
+	IReadOnlyList<SmartLife> Disks,
+	IReadOnlyList<(string Model, AtaHealth Health)> AtaHealths);

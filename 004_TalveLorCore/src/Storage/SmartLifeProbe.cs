@@ -496,6 +496,7 @@ public static class SmartLifeProbe
         catch (ManagementException) { }
         catch (UnauthorizedAccessException) { }
         catch (COMException) { }
+        catch (PlatformNotSupportedException) { }
         // Any WMI failure leaves the map empty. Every later Match then returns null, and callers
         // report the disk as unmatched.
         return map;

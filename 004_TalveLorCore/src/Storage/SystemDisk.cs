@@ -7,6 +7,33 @@ public static class SystemDisk
 {
     internal const int ExtentSize = 24;
     internal const int ExtentsOffset = 8;
+    // IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS
+    const uint IoctlVolumeGetVolumeDiskExtents = 0x560000;
+
+    /// <summary>
+    /// 드라이브 루트(예: "C:\")의 볼륨이 걸친 물리 디스크 번호. 윈도우가 아니거나 읽지 못하면 null.
+    /// </summary>
+    public static IReadOnlyList<int>? NumbersFor(string root)
+    {
+        if (DriveLetters.LetterOf(root) is not { } letter) return null;
+        // The extents query needs no read access, so an unelevated process can ask it.
+        var h = DeviceIo.Open($@"\\.\{letter}", 0);
+        if (h == 0) return null;
+        try
+        {
+            var buf = new byte[ExtentsOffset + ExtentSize];
+            if (DeviceIo.DeviceIoControl(h, IoctlVolumeGetVolumeDiskExtents, null, 0, buf, buf.Length, out int got, 0))
+                return Parse(buf, got);
+            // A volume over several disks fails with ERROR_MORE_DATA after filling in the extent
+            // count, which sizes the second call; any other failure leaves the count 0.
+            int need = NeededSize(buf);
+            if (need <= buf.Length) return null;
+            buf = new byte[need];
+            return DeviceIo.DeviceIoControl(h, IoctlVolumeGetVolumeDiskExtents, null, 0, buf, buf.Length, out got, 0)
+                ? Parse(buf, got) : null;
+        }
+        finally { DeviceIo.Close(h); }
+    }
 
     /// <summary>
     /// 볼륨 익스텐트 버퍼에서 볼륨이 걸친 디스크 번호를 중복 없이 오름차순으로 읽습니다.

@@ -1,0 +1,43 @@
+using TalveLor.Core.Storage;
+
+namespace TalveLor.Tests;
+
+public class StorageProbeTests
+{
+    [Fact]
+    public void Ascii_keeps_printable_text_trimmed_and_is_empty_out_of_range()
+    {
+        byte[] d = [0x20, (byte)'S', (byte)'N', 0x00, (byte)'1', 0x20, 0x20];
+        Assert.Equal("SN1", DeviceIo.Ascii(d, 0, 7));
+        Assert.Equal("", DeviceIo.Ascii(d, 4, 8));
+    }
+
+    [Fact]
+    public void HexOrNull_gives_lower_hex_and_null_for_all_zero()
+    {
+        byte[] d = [0, 0, 0xAB, 0x01];
+        Assert.Equal("ab01", DeviceIo.HexOrNull(d, 2, 2));
+        Assert.Null(DeviceIo.HexOrNull(d, 0, 2));
+    }
+
+    [Theory]
+    [InlineData(@"c:\", "C:")]
+    [InlineData("D:/", "D:")]
+    [InlineData("E:", "E:")]
+    [InlineData("/", null)]
+    [InlineData(@"\\server\share", null)]
+    [InlineData(null, null)]
+    public void LetterOf_reads_the_drive_letter_of_a_root(string? root, string? letter)
+        => Assert.Equal(letter, DriveLetters.LetterOf(root));
+
+    [Fact]
+    public void Disk_extents_give_each_disk_once_in_order()
+    {
+        var buf = new byte[SystemDisk.ExtentsOffset + 3 * SystemDisk.ExtentSize];
+        BitConverter.GetBytes(3u).CopyTo(buf, 0);
+        foreach (var (i, disk) in new[] { (0, 2u), (1, 0u), (2, 2u) })
+            BitConverter.GetBytes(disk).CopyTo(buf, SystemDisk.ExtentsOffset + i * SystemDisk.ExtentSize);
+        Assert.Equal([0, 2], SystemDisk.Parse(buf, buf.Length));
+        Assert.Equal(buf.Length, SystemDisk.NeededSize(buf));
+    }
+}
