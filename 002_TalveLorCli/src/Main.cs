@@ -35,6 +35,9 @@ partial class Program
             Console.WriteLine(AppVersion.Current);
             return 0;
         }
+        if (Has(args, "--gpus")) return ListGpus();
+        if (Has(args, "--serials")) return ShowSerials();
+        if (Has(args, "--security")) return CheckSecurity();
         // --help 와, 아직 작업이 붙지 않은 호출(옵션 없음 포함)은 사용법을 보여 준다.
         Console.Write(Usage);
         return 0;
@@ -52,6 +55,11 @@ partial class Program
           --help, -h, /?         이 안내
           --version              프로그램 버전
           --no-pause             끝난 뒤 키를 기다리지 않음
+
+        [이 PC 확인]
+          --gpus                 그래픽 어댑터 목록
+          --serials              부품 시리얼 대장 (저장해 둔 판과 합쳐 남김)
+          --security             소프트웨어 상태 (백신·정품 인증·부팅 보호·자동 실행)
 
         """;
 }

@@ -45,6 +45,7 @@ public static class HardwareIdentity
         catch (ManagementException) { /* WMI가 없거나 막힌 경우 */ }
         catch (System.UnauthorizedAccessException) { }
         catch (System.Runtime.InteropServices.COMException) { }
+        catch (System.PlatformNotSupportedException) { }
         // Also reached when WMI answers but every row is empty, too short, all zeros, all F or a
         // known firmware default.
         return null;
@@ -195,7 +196,8 @@ public static class HardwareIdentity
                 }
         }
         catch (System.Exception ex) when (ex is ManagementException or System.UnauthorizedAccessException
-                                              or System.Runtime.InteropServices.COMException) { }
+                                              or System.Runtime.InteropServices.COMException
+                                              or System.PlatformNotSupportedException) { }
         return null;
     }
 
@@ -233,7 +235,8 @@ public static class HardwareIdentity
                 }
         }
         catch (System.Exception ex) when (ex is ManagementException or System.UnauthorizedAccessException
-                                              or System.Runtime.InteropServices.COMException) { }
+                                              or System.Runtime.InteropServices.COMException
+                                              or System.PlatformNotSupportedException) { }
         return null;
     }
 

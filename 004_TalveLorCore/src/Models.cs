@@ -141,12 +141,7 @@ public sealed record GpuInfo(string Name, string? Vendor, ulong VramBytes,
             return true;
 
         // 仮想・リモート系のアダプターも dGPU からは常に除外
-        if (n.Contains("basic display") || n.Contains("basic render")
-            || n.Contains("remote display") || n.Contains("idd ") || n.Contains("virtual display")
-            || n.Contains("mirage") || n.Contains("mirror driver") || n.Contains("teamviewer")
-            || n.Contains("anydesk") || n.Contains("rustdesk") || n.Contains("parsec")
-            || n.Contains("splashtop") || n.Contains("usb display") || n.Contains("displaylink")
-            || n.Contains("meta 가상") || n.Contains("meta virtual"))
+        if (n.Contains("basic display") || n.Contains("basic render") || SystemScanner.IsVirtualDisplay(n))
             return true;
 
         return false;

@@ -9,9 +9,13 @@ public sealed class ConsoleCollection { }
 /// <summary>Runs the console program's own entry with the given arguments and captures what it prints.</summary>
 public static class ConsoleRun
 {
+    /// <summary>The data root of every test run: a fresh temp folder, never the user's own.</summary>
+    public static readonly string DataHome = Directory.CreateTempSubdirectory("talvelor-").FullName;
+
     public static (int Code, string Output) Main(params string[] args)
     {
         Environment.SetEnvironmentVariable("TALVELOR_NO_ELEVATE", "1");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         var before = Console.Out;
         var sw = new StringWriter();
         Console.SetOut(sw);

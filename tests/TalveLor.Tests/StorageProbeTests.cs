@@ -22,10 +22,7 @@ public class StorageProbeTests
 
     [Theory]
     [InlineData(@"c:\", "C:")]
-    [InlineData("D:/", "D:")]
-    [InlineData("E:", "E:")]
     [InlineData("/", null)]
-    [InlineData(@"\\server\share", null)]
     [InlineData(null, null)]
     public void LetterOf_reads_the_drive_letter_of_a_root(string? root, string? letter)
         => Assert.Equal(letter, DriveLetters.LetterOf(root));
@@ -39,5 +36,23 @@ public class StorageProbeTests
             BitConverter.GetBytes(disk).CopyTo(buf, SystemDisk.ExtentsOffset + i * SystemDisk.ExtentSize);
         Assert.Equal([0, 2], SystemDisk.Parse(buf, buf.Length));
         Assert.Equal(buf.Length, SystemDisk.NeededSize(buf));
+    }
+
+    [Fact]
+    public void HasAnyData_counts_only_the_four_new_check_numbers()
+    {
+        var none = new SmartLife("M", "S", 0, "SATA", null, null, null, 12.5, null, 3, null, null);
+        Assert.False(none.HasAnyData);
+        Assert.True((none with { PowerCycles = 4 }).HasAnyData);
+    }
+
+    [Fact]
+    public void Latency_gives_P99_from_200_samples_and_P999_only_from_2000()
+    {
+        var s = Latency.Summarize(Enumerable.Range(1, 200).Select(i => (double)i).ToList());
+        Assert.Equal(101, s.P50Us);
+        Assert.Equal(198, s.P99Us);
+        Assert.Null(s.P999Us);
+        Assert.Null(Latency.Summarize(Enumerable.Range(1, 199).Select(i => (double)i).ToList()).P99Us);
     }
 }

@@ -141,7 +141,7 @@ void CSMain(uint3 tid : SV_DispatchThreadID)
                 {
                     var desc = adapter.Description1;
                     Adapter = new GpuInfoLite(
-                        Description: desc.Description.Trim(),
+                        Name: desc.Description.Trim(),
                         DedicatedVramBytes: desc.DedicatedVideoMemory,
                         VendorId: desc.VendorId);
 

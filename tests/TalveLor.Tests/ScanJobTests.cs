@@ -1,0 +1,50 @@
+using TalveLor.Core;
+
+namespace TalveLor.Tests;
+
+[Collection("console")]
+public class ScanJobTests
+{
+    [Fact]
+    public void Gpus_lists_the_adapters_or_says_none_were_found()
+    {
+        var (code, output) = ConsoleRun.Main("--gpus");
+        Assert.Equal(0, code);
+        Assert.Contains("[그래픽 어댑터]", output);
+    }
+
+    [Fact]
+    public void Serials_saves_the_sheet_and_names_what_is_pending()
+    {
+        var (code, output) = ConsoleRun.Main("--serials");
+        Assert.Equal(0, code);
+        Assert.Contains("남은 항목", output);
+        Assert.Contains("케이스", output);
+        var saved = Directory.GetFiles(Paths.Serials, "*.json");
+        Assert.Single(saved);
+        Assert.NotNull(SerialSheet.Load(saved[0]));
+    }
+
+    [Fact]
+    public void Security_reports_why_it_could_not_look_off_windows()
+    {
+        var (code, output) = ConsoleRun.Main("--security");
+        Assert.Equal(0, code);
+        Assert.Contains(OperatingSystem.IsWindows() ? "참고" : "윈도우가 아닙니다", output);
+    }
+
+    [Fact]
+    public void Scan_off_windows_reports_what_dotnet_knows_and_never_a_null_cpu()
+    {
+        var sys = SystemScanner.Scan();
+        Assert.NotNull(sys.Cpu);
+        Assert.Equal(Environment.ProcessorCount, sys.Cpu.LogicalCores);
+        Assert.True(sys.TotalMemoryGb > 0);
+    }
+
+    [Theory]
+    [InlineData("Parsec Virtual Display Adapter", true)]
+    [InlineData("Microsoft Basic Display Adapter", false)]
+    public void Virtual_displays_are_told_from_real_adapters(string name, bool expected)
+        => Assert.Equal(expected, SystemScanner.IsVirtualDisplay(name));
+}
