@@ -83,7 +83,7 @@ public static class AutoLogonSwitch
     {
         try
         {
-            using var k = Registry.LocalMachine.OpenSubKey(PolicyKey);
+            using var k = OperatingSystem.IsWindows() ? Registry.LocalMachine.OpenSubKey(PolicyKey) : null;
             var v = k?.GetValue("DisableAutomaticRestartSignOn");
             // Only a DWORD of exactly 1 counts as blocked. A missing key, a missing value, another
             // number or a string value all count as allowed.
@@ -153,7 +153,7 @@ public static class AutoLogonSwitch
 
         try
         {
-            using var key = Registry.LocalMachine.OpenSubKey(WinlogonKey, writable: true)
+            using var key = (OperatingSystem.IsWindows() ? Registry.LocalMachine.OpenSubKey(WinlogonKey, writable: true) : null)
                             ?? throw new IOException("Winlogon 키를 열 수 없습니다");
 
             // Previous values are captured before any SetValue, so the record always holds the
@@ -203,7 +203,7 @@ public static class AutoLogonSwitch
 
         try
         {
-            using var key = Registry.LocalMachine.OpenSubKey(WinlogonKey, writable: true)
+            using var key = (OperatingSystem.IsWindows() ? Registry.LocalMachine.OpenSubKey(WinlogonKey, writable: true) : null)
                             ?? throw new IOException("Winlogon 키를 열 수 없습니다");
 
             // A missing previous AutoAdminLogon is written as "0" rather than deleted, which

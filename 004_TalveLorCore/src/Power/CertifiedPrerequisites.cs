@@ -55,7 +55,7 @@ public static class CertifiedReadiness
         int? behavior = null;
         try
         {
-            using var sys = Registry.LocalMachine.OpenSubKey(
+            using var sys = !OperatingSystem.IsWindows() ? null : Registry.LocalMachine.OpenSubKey(
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System");
             behavior = sys?.GetValue("ConsentPromptBehaviorAdmin") as int?;
         }

@@ -20,22 +20,22 @@ public static class SignOnAfterReboot
         if (autoAdminLogon is null)
             return new("재부팅 뒤 로그인", false,
                 "자동 로그인 설정을 읽지 못했습니다 — 재부팅 뒤 잠금 화면에서 멈출 수 있습니다. 자리를 비우실 거라면 먼저 확인해 주세요",
-                condition: false);
+                Blocking: false);
 
         if (autoAdminLogon == 1 && hasStoredCredential)
             return new("재부팅 뒤 로그인", true,
                 "자동 로그인이 켜져 있어 부팅 후 사람 없이 이어집니다",
-                condition: false);
+                Blocking: false);
 
         if (autoAdminLogon == 1)
             return new("재부팅 뒤 로그인", false,
                 "자동 로그인이 켜져 있지만 로그인할 계정이 비어 있습니다 — 재부팅 뒤 잠금 화면에서 멈춥니다",
-                condition: false);
+                Blocking: false);
 
         return new("재부팅 뒤 로그인", false,
             "이 PC 는 자동 로그인이 꺼져 있습니다 — 재부팅한 뒤 사람이 로그인해야 검사가 이어집니다. " +
             "걸어 두고 자리를 비우면 90분이 아니라 로그인하실 때까지 멈춰 있습니다",
-            condition: false);
+            Blocking: false);
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ public static class SignOnAfterReboot
     {
         try
         {
-            using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon");
+            using var key = OperatingSystem.IsWindows() ? Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon") : null;
             if (key is null) return null;   // 읽지 못했음 — 꺼짐으로 꾸미지 않는다
 
             var v = key.GetValue("AutoAdminLogon");
@@ -82,7 +82,7 @@ public static class SignOnAfterReboot
         bool hasUser = false;
         try
         {
-            using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon");
+            using var key = OperatingSystem.IsWindows() ? Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon") : null;
             // The string form is trimmed first, so a value with surrounding spaces still parses.
             if (key?.GetValue("AutoAdminLogon") is string s && int.TryParse(s.Trim(), out var i)) value = i;
             else if (key?.GetValue("AutoAdminLogon") is int i2) value = i2;
@@ -100,11 +100,11 @@ public static class SignOnAfterReboot
         // 길이 있으면 그 길로 이어진다.
         var blank = AutoLogonSwitch.PasswordBlank(Environment.UserName, Environment.UserDomainName);
         var arso = AutoLogonSwitch.ArsoAllowed();
-        var mode = AutoLogonSwitch.Decide(suspended: false, blank, arso);
+        var mode = AutoLogonSwitch.Decide(autoLogonOn: false, blank, arso);
         // Any auto-logon route other than Impossible makes the check pass, with the route
         // described instead of the registry state.
         if (mode != AutoLogonMode.Impossible)
-            return new ReadinessCheck(judged.Item, true, AutoLogonSwitch.Describe(mode), condition: false);
+            return new ReadinessCheck(judged.Item, true, AutoLogonSwitch.Describe(mode), Blocking: false);
         // 가능한 길이 하나도 없으면 자동 로그온으로는 아무것도 못 한다 — 그 이유를
         // 「꺼져 있다」로 꾸미지 않는다.
         return judged with { Detail = AutoLogonSwitch.Describe(mode) };
