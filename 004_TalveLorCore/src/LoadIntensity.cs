@@ -1,3 +1,5 @@
+using TalveLor.Core.Power.Pmd;
+
 namespace TalveLor.Core;
 
 /// <summary>
@@ -41,8 +43,13 @@ public sealed record PartIntensity(
 /// <summary>
 /// 부하 강도 보고서 — "이 점수가 어느 정도의 부하에서 나온 것인가".
 /// </summary>
-public sealed record LoadIntensityReport(IReadOnlyList<PartIntensity> Parts)
+public sealed record LoadIntensityReport(IReadOnlyList<PartIntensity> Parts, PmdReading? Meter = null)
 {
+    /// <summary>전력을 어디서 읽었는지 한 줄.</summary>
+    public string MeterNote => Meter is { } m
+        ? $"전력계(PMD) 실측 포함 — 전체 {m.TotalWatts:0}W"
+        : "전력계(PMD)가 연결돼 있지 않습니다 — 전력은 센서 값입니다";
+
     /// <summary>전 부품이 규격까지 밀렸으면 <c>true</c> — 하나라도 판단 불가(null)면 null이다.</summary>
     public bool? IsAdequate => Parts.Count == 0 ? null
         : Parts.Any(p => p.IsAdequate == null) ? null : Parts.All(p => p.IsAdequate == true);
@@ -59,15 +66,16 @@ public sealed record LoadIntensityReport(IReadOnlyList<PartIntensity> Parts)
 
     /// <summary>
     /// 부하 구간에서 잡힌 표본으로 보고서를 만든다. 피크만 쓴다.
+    /// 전력계(<paramref name="meter"/>)를 읽었으면 CPU 는 EPS, 그래픽카드는 PCIe·12VHPWR 선의 실측과 견줘 큰 쪽을 쓴다.
     /// </summary>
     public static LoadIntensityReport From(IReadOnlyList<SensorReading> samples, SystemSnapshot sys,
-        float? cpuRatedW = null, float? gpuRatedW = null)
+        float? cpuRatedW = null, float? gpuRatedW = null, PmdReading? meter = null)
     {
         List<PartIntensity> parts = [];
 
         // A CPU maximum clock of zero or less is treated as unknown so ClockRatio stays null.
         parts.Add(new PartIntensity("CPU",
-            Peak(samples, HardwareKind.Cpu, SensorKind.Power),
+            Higher(Peak(samples, HardwareKind.Cpu, SensorKind.Power), (float?)meter?.EpsWatts),
             cpuRatedW,
             Peak(samples, HardwareKind.Cpu, SensorKind.Clock),
             sys.Cpu.MaxClockMhz > 0 ? sys.Cpu.MaxClockMhz : null,
@@ -75,14 +83,18 @@ public sealed record LoadIntensityReport(IReadOnlyList<PartIntensity> Parts)
 
         // GPU 클럭은 이름에 "core"가 든 센서를 먼저 본다.
         parts.Add(new PartIntensity("그래픽카드",
-            Peak(samples, HardwareKind.Gpu, SensorKind.Power),
+            Higher(Peak(samples, HardwareKind.Gpu, SensorKind.Power), (float?)(meter?.PcieWatts + meter?.HpwrWatts)),
             gpuRatedW,
             Peak(samples, HardwareKind.Gpu, SensorKind.Clock, "core"),
             null,
             Peak(samples, HardwareKind.Gpu, SensorKind.Temperature)));
 
-        return new LoadIntensityReport(parts);
+        return new LoadIntensityReport(parts, meter);
     }
+
+    /// <summary>A cable the meter does not carry reads 0 W, so only a positive meter value counts.</summary>
+    private static float? Higher(float? sensor, float? meter)
+        => meter is not > 0 ? sensor : sensor is null ? meter : Math.Max(sensor.Value, meter.Value);
 
     /// <summary>이름 힌트로 찾지 못하면 같은 종류의 센서 전체에서 최대값을 찾는다.</summary>
     private static float? Peak(IReadOnlyList<SensorReading> samples, HardwareKind hw, SensorKind kind,

@@ -102,6 +102,9 @@ public sealed class SensorHub : IDisposable
         // once per instance.
         if (!Opened)
         {
+            // The board's model picks the board sensor map; a caller that already knows it keeps
+            // its own.
+            Board ??= SystemScanner.ScanBoard()?.Product;
             _holders++;
             Opened = true;
         }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Runtime.Intrinsics;
@@ -12,6 +13,53 @@ public static class PowerVirusKernel
     private const int FmaPerStep = 2;
     private const int StepsPerBlock = 96;
     private const int TableWords = 512;
+
+    /// <summary>
+    /// <paramref name="threads"/> 개 스레드에서 Block 을 <paramref name="duration"/> 동안 돌린다(<see cref="Available"/> 일 때만).
+    /// <paramref name="scale"/> 은 블록마다 누산기 수를 고르고(<see cref="StepFor"/>), 결과는 스레드 합계다.
+    /// </summary>
+    public static Result Run(int threads, TimeSpan duration, CancellationToken ct, Func<double>? scale = null,
+        int ceiling = MaxAccumulators)
+    {
+        var parts = new Result[Math.Max(1, threads)];
+        var workers = Enumerable.Range(0, parts.Length)
+            .Select(i => new Thread(() => parts[i] = Loop(duration, ct, scale, ceiling)) { IsBackground = true })
+            .ToList();
+        workers.ForEach(t => t.Start());
+        workers.ForEach(t => t.Join());
+        return new Result(parts.Sum(p => p.Blocks), parts.Sum(p => p.Fma), parts.Sum(p => p.Mismatches),
+            parts.Max(p => p.Elapsed), ct.IsCancellationRequested);
+    }
+
+    private static unsafe Result Loop(TimeSpan duration, CancellationToken ct, Func<double>? scale, int ceiling)
+    {
+        var seed = new double[MaxAccumulators * 4];
+        var mul = new double[16];
+        var table = new ulong[TableWords];
+        Fill(seed, mul, table);
+        var acc = new double[MaxAccumulators * 4];
+        var ints = new ulong[4];
+        // Every block starts from the same seed, so one step count must give the same bits every
+        // time: the first block of each count is the reference, any later difference a mismatch.
+        var want = new Dictionary<int, (double[] Acc, ulong[] Int)>();
+        long blocks = 0, fma = 0;
+        int mismatches = 0;
+        var sw = Stopwatch.StartNew();
+        fixed (double* s = seed, m = mul, a = acc)
+        fixed (ulong* t = table, o = ints)
+        {
+            while (sw.Elapsed < duration && !ct.IsCancellationRequested)
+            {
+                int step = StepFor(scale?.Invoke() ?? 1.0, ceiling);
+                Block(s, m, t, a, o, step);
+                blocks++;
+                fma += (long)StepsPerBlock * FmaPerStep * step;
+                if (!want.TryGetValue(step, out var w)) want[step] = (acc.ToArray(), ints.ToArray());
+                else if (!Same(acc, w.Acc, step) || !Same(ints, w.Int)) mismatches++;
+            }
+        }
+        return new Result(blocks, fma, mismatches, sw.Elapsed, ct.IsCancellationRequested);
+    }
 
     internal static int StepFor(double scale, int ceiling)
     {

@@ -5,3 +5,6 @@ public enum IdleVerdict { Fine, Warn, Block }
 
 /// <summary>메인보드 전원 레일.</summary>
 public enum RailKind { V3P3, V5, V12 }
+
+/// <summary>이름 없는 전압 채널 중 값으로 고른 레일 — 그 값과 센서 이름.</summary>
+public sealed record RailGuess(float Value, string SensorName);

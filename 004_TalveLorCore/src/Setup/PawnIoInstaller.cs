@@ -8,7 +8,7 @@ public static class PawnIoInstaller {
   public const string PinnedVersion = "2.2.0";
   public const string PinnedSha256 = "1F519A22E47187F70A1379A48CA604981C4FCF694F4E65B734AAA74A9FBA3032";
   public const long PinnedSize = 3410960;
-  public enum Outcome { AlreadyInstalled, Installed, SetupMissing, SetupTampered, InstallFailed, CannotRun }
+  public enum Outcome { AlreadyInstalled, InstalledSilently, Installed = InstalledSilently, SetupMissing, SetupTampered, InstallFailed, CannotRun }
   public sealed record InstallReport(Outcome Outcome, string Message);
   public static string? BundledSetupPath() {
     try {
@@ -66,11 +66,11 @@ public static class PawnIoInstaller {
       return new InstallReport(Outcome.InstallFailed, "설치본을 실행하지 못했습니다 — " + ex.Message); }
     // The driver is checked before any waiting, so an install that registers quickly returns
     // without delay.
-    if (alreadyInstalled()) return new InstallReport(Outcome.Installed, "센서 드라이버를 설치했습니다.");
+    if (alreadyInstalled()) return new InstallReport(Outcome.InstalledSilently, "센서 드라이버를 설치했습니다.");
     // Polling happens only when run reported success; the waits of 1, 2 and 4 seconds give up to 7
     // extra seconds before InstallFailed.
     if (ran)
-      foreach (var w in RetryWaits) { wait(TimeSpan.FromSeconds(w)); if (alreadyInstalled()) return new InstallReport(Outcome.Installed, "센서 드라이버를 설치했습니다."); }
+      foreach (var w in RetryWaits) { wait(TimeSpan.FromSeconds(w)); if (alreadyInstalled()) return new InstallReport(Outcome.InstalledSilently, "센서 드라이버를 설치했습니다."); }
     return new InstallReport(Outcome.InstallFailed, ran
       ? "설치를 시도했지만 드라이버가 확인되지 않습니다 — 설치 창이 끝까지 진행됐는지 확인해 주십시오."
       : "설치가 취소됐습니다.");

@@ -25,10 +25,12 @@ public static class Prerequisites {
       // consulted only when the file is absent.
       if (File.Exists(Path.Combine(dir, "PawnIOLib.dll")))
         return new("센서 드라이버 (PawnIO)", true, "온도·전압을 읽는 데 필요합니다. 없으면 부하 검사를 시작할 수 없습니다.", "화면의 「센서 드라이버 설치」 단추를 먼저 눌러 주십시오.\n         안 되면 winget install namazso.PawnIO 를 실행하십시오.\n         그래도 안 되면 github.com/namazso/PawnIO.Setup/releases");
-      using var k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\PawnIO");
+      // Off Windows LocalMachine is null: no registry to ask, so undecided like an unreadable one.
+      using var k = (Registry.LocalMachine ?? throw new PlatformNotSupportedException()).OpenSubKey(@"SYSTEM\CurrentControlSet\Services\PawnIO");
       // The key merely existing counts as installed; none of its values are read.
       return new("센서 드라이버 (PawnIO)", k is not null, "온도·전압을 읽는 데 필요합니다. 없으면 부하 검사를 시작할 수 없습니다.", "화면의 「센서 드라이버 설치」 단추를 먼저 눌러 주십시오.\n         안 되면 winget install namazso.PawnIO 를 실행하십시오.\n         그래도 안 되면 github.com/namazso/PawnIO.Setup/releases");
-    } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException) {
+    } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException
+                                 or PlatformNotSupportedException) {
       // When files or registry cannot be read, Ok is null (undecided), and HasMissing does not
       // count that as missing.
       return new("센서 드라이버 (PawnIO)", null, "온도·전압을 읽는 데 필요합니다. 없으면 부하 검사를 시작할 수 없습니다.", "화면의 「센서 드라이버 설치」 단추를 먼저 눌러 주십시오.\n         안 되면 winget install namazso.PawnIO 를 실행하십시오.\n         그래도 안 되면 github.com/namazso/PawnIO.Setup/releases");

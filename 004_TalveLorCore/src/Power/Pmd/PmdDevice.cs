@@ -6,6 +6,17 @@ public sealed class PmdDevice : IDisposable
 
     public PmdDevice(IPmdLink link) =>_link = link;
 
+    /// <summary>꽂힌 전력계를 연다. 찾지 못하면 null — 전력계가 연결돼 있지 않다.</summary>
+    public static PmdDevice? Open()
+    {
+        if (SerialPmdLink.TryOpen() is not { } link) { return null; }
+        var device = new PmdDevice(link);
+        // VID_0483&PID_5740 is ST's generic virtual COM port, so the vendor byte decides.
+        if (device.ReadVendorData() is { IsPmd: true }) { return device; }
+        device.Dispose();
+        return null;
+    }
+
     /// <summary>
     /// 장치의 제조사·제품·펌웨어 정보를 읽는다.
     /// </summary>
