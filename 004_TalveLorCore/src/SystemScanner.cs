@@ -169,7 +169,7 @@ public static class SystemScanner
     static List<ManagementBaseObject> Rows(string query) => Rows(@"root\CIMV2", query);
 
     /// <summary>WMI 한 번 — 막히거나 없으면 빈 목록.</summary>
-    static List<ManagementBaseObject> Rows(string scope, string query)
+    internal static List<ManagementBaseObject> Rows(string scope, string query)
     {
         try
         {

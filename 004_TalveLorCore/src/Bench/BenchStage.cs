@@ -193,11 +193,11 @@ public static class BenchStage
                 var f = Take(["cpu.single", "cpu.throughput", "cpu.scalar",
                     "cpu.mt.vector", "cpu.single.avx", "cpu.single.basic", "cpu.cache"]);
                 if (f.Count > 0 && TalveLor.Core.Bench.Ranking.RankPipeline.Cpu(sys, tag, f,
-                        power: Blank(snap.Environment.PowerPlan),
-                        coolerModel: snap.Environment.CoolerModel,
+                        powerPlan: Blank(snap.Environment.PowerPlan),
+                        cooler: snap.Environment.CoolerModel,
                         ambientC: snap.Environment.AmbientC,
-                        peakPowerW: peakCpuPowerW,
-                        backgroundProcesses: snap.Environment.BackgroundProcesses > 0
+                        peakPackageW: peakCpuPowerW,
+                        processes: snap.Environment.BackgroundProcesses > 0
                             ? snap.Environment.BackgroundProcesses : null,
                         queueDir: queueDir) is not null) done++;
             }
@@ -207,7 +207,7 @@ public static class BenchStage
             {
                 var f = Take(["gpu.throughput", "gpu.render", "gpu.ray"]);
                 if (f.Count > 0 && sys.PrimaryGpu is { } g && TalveLor.Core.Bench.Ranking.RankPipeline.Gpu(g, tag, f,
-                        power: Blank(snap.Environment.PowerPlan),
+                        powerPlan: Blank(snap.Environment.PowerPlan),
                         peakPowerW: peakGpuPowerW,
                         queueDir: queueDir) is not null) done++;
             }

@@ -13,4 +13,10 @@ public readonly record struct SlotCoord(int? Controller, char? Channel, int? Ind
 
     /// <summary>컨트롤러를 모르면 0 으로 채운 좌표: Controller, Channel, Index.</summary>
     public (int Controller, char? Channel, int? Index) Cell => (Controller ?? 0, Channel, Index);
+
+    /// <summary>채널을 안다 — 어느 채널에 꽂혔는지는 진짜다.</summary>
+    public bool IsGrouped => Channel is not null;
+
+    /// <summary>채널과 칸 번호를 다 안다 — 기판 위 위치 그대로다.</summary>
+    public bool IsPositioned => Channel is not null && Index is not null;
 }

@@ -28,7 +28,7 @@ public static class CacheProbe
         onProgress?.Invoke(0.05, "빠른 구간이 어디서 끝나는지 보는 중…");
         // The first pass captures the whole curve under a time cap (three minutes by default),
         // because the cliff can only be found from the curve.
-        var first = WriteBench.Measure(verdict, root, temperature, ct, budgetCap: cap, captureCurve: true);
+        var first = WriteBench.Measure(verdict, root, temperature, ct, timeCap: cap, stopAfterCliff: true);
         if (first.Curve.Count == 0)
             return Empty(first.Unavailable is { Length: > 0 } ? first.Unavailable : "쓰기 곡선을 얻지 못했습니다");
         var cliff = WriteCurve.FindCliff(first.Curve, first.WrittenMb);
@@ -58,7 +58,7 @@ public static class CacheProbe
         // 돌아왔는지 — 조금만 더 쓰고 그 속도를 잽니다.
         var after = WriteBench.Measure(
             verdict with { BudgetMb = CacheRecovery.ProbeMb }, root, temperature, ct,
-            budgetCap: System.TimeSpan.FromSeconds(30), captureCurve: false);
+            timeCap: System.TimeSpan.FromSeconds(30), stopAfterCliff: false);
         // Recovery compares the first peak with the peak of a short 512 MB write after the rest;
         // the rest length is passed so the verdict text can state it.
         var recovery = CacheRecovery.Judge(first.PeakMbps, after.PeakMbps, rest.TotalSeconds, sawCliff: true);

@@ -348,7 +348,7 @@ public static class StorageBench
 
     // ---- 무버퍼/정렬 메모리 ----
 
-    private static unsafe Memory<byte> Aligned(int size)
+    internal static unsafe Memory<byte> Aligned(int size)
     {
         // 비관리 정렬 할당 — 무버퍼 읽기용 4KB 정렬 버퍼를 관리 힙 밖에 둔다.
         nint p = (nint)NativeMemory.AlignedAlloc((nuint)size, (nuint)Align);

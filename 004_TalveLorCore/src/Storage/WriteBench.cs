@@ -161,7 +161,7 @@ public static class WriteBench
             : null, capped);
     }
 
-    private static void FillIncompressible(Span<byte> s)
+    internal static void FillIncompressible(Span<byte> s)
     {
         // A fixed seed writes the same bytes every run, so results from different runs can be
         // compared.

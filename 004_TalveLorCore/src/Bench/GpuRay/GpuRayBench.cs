@@ -223,10 +223,10 @@ public sealed partial class GpuRayBenchSession
 
             // Rest judged on the chip's own thermometer, then the round curve decides.
             List<TempSample> cur; lock (_temps) cur = _temps.ToList();
-            // Rest is judged only on the GPU column of the samples, with timedOut always false.
+            // Rest is judged only on the GPU column of the samples, with throttled always false.
             // The time limit is left to mode.Cap and the round curve.
             var gpuCool = SoakDecision.Judge(cur, DateTime.Now, mode.MinHold, mode.Cap,
-                timedOut: false, runStart: t0, temp: t => t.Gpu);
+                throttled: false, windowStart: t0, pick: t => t.Gpu);
             var s = RoundCurve.Stop(gpuCool.End, RoundCurve.Rest(rounds),
                                     DateTime.Now - t0, rounds.Count, mode);
             if (s != SoakEnd.KeepGoing) { end = s; break; }
@@ -242,7 +242,7 @@ public sealed partial class GpuRayBenchSession
                     Invalid: stop.Value, Detail: detail),
                 rounds.Count > 0 ? rounds[0].RaysPerSec : null,
                 rounds, end, RoundCurve.Rest(rounds), elapsed,
-                Hottest: hottest, Mode: mode, Warm: start.Warm);
+                PeakC: hottest, Mode: mode, WarmStart: start.Warm);
 
         // Repeated rounds score the sustained rate, falling back to the last round;
         // a single round scores that round.
@@ -253,8 +253,8 @@ public sealed partial class GpuRayBenchSession
 
         return new GpuRayRunResult(score,
             rounds.Count > 0 ? rounds[0].RaysPerSec : null,
-            rounds, end, RoundCurve.Rest(rounds), elapsed, Hottest: hottest,
-            Mode: mode, Warm: start.Warm);
+            rounds, end, RoundCurve.Rest(rounds), elapsed, PeakC: hottest,
+            Mode: mode, WarmStart: start.Warm);
     }
 
     /// <summary>

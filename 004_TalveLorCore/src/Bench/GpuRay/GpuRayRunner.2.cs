@@ -30,6 +30,9 @@ public sealed record GpuRayRunResult(
     public double? RetainShown => Score.Invalid == GpuRayInvalid.None && Mode.Repeats
         ? RoundCurve.RetainShown(Rounds) : null;
 
+    /// <summary>버티는 속도를 잰 판인지 — 첫 판 대비 비율을 읽을 수 있을 때.</summary>
+    public bool HasSustained => RetainPercent is not null;
+
     public string Verdict {
         get {
             // An invalid score's reason wins over every other verdict, and a mode that cannot

@@ -5,6 +5,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using TalveLor.Core.Bench.Ray;
 
 namespace TalveLor.Core.Bench.GpuRay;
 
@@ -220,7 +221,7 @@ public sealed partial class GpuRayRunner : IDisposable
             onFrame?.Invoke(new GpuRayFrame(image, Warmup: false));
 
             // ---------- anti-cheat: did the GPU really path-trace? ----------
-            var check = GpuRayVerify.Check(image, plan.Width, plan.Height);
+            var check = GpuRayVerify.Check(image, plan.Width, plan.Height, RayScene.At(plan.SceneId));
             if (!check.Ok)
                 return new GpuRayScore(null, AdapterName, RayHlsl.SceneVersion, completed,
                     GpuRayInvalid.WrongImage, check.Why);
@@ -344,7 +345,7 @@ public sealed partial class GpuRayRunner : IDisposable
         if (_disposed) return;
         _disposed = true;
         _sync?.Dispose(); _staging?.Dispose(); _rtv?.Dispose(); _rt?.Dispose();
-        _raster?.Dispose(); _ps?.Dispose(); _vs?.Dispose();
+        _params?.Dispose(); _raster?.Dispose(); _ps?.Dispose(); _vs?.Dispose();
         _ctx?.Dispose(); _device?.Dispose();
         _device = null; _ctx = null;
     }

@@ -18,7 +18,8 @@ public static class GpuRayVerify {
     /// <summary>그림의 가장 밝은 값과 가장 어두운 값이 적어도 이만큼은 벌어져야 한다.</summary>
     public const double MinSpread = 0.05;
 
-    public static GpuRayCheck Check(IReadOnlyList<float> rgb, int width, int height) {
+    /// <summary><paramref name="scene"/> 는 그래픽이 그린 장면 — 없으면 기본 장면과 견준다.</summary>
+    public static GpuRayCheck Check(IReadOnlyList<float> rgb, int width, int height, RaySceneDef? scene = null) {
         // The multiplication is done in long so that large sizes cannot overflow int; a short
         // buffer fails with the maximum difference of 1.
         if (width <= 0 || height <= 0 || rgb.Count < (long)width * height * 3)
@@ -41,7 +42,7 @@ public static class GpuRayVerify {
         // fails the check.
         foreach ((int bx, int by) in spots) {
             var g = BlockMean(rgb, width, bx, by);
-            var r = ReferenceBlockMean(width, height, bx, by);
+            var r = ReferenceBlockMean(width, height, bx, by, scene);
             float d = MathF.Max(MathF.Abs(g.X - r.X),
                                 MathF.Max(MathF.Abs(g.Y - r.Y), MathF.Abs(g.Z - r.Z)));
             if (d > worst) worst = d;
@@ -88,11 +89,11 @@ public static class GpuRayVerify {
     /// Recomputes every pixel on the CPU with ReferenceSamples samples, which is costly: five
     /// blocks of 64 pixels at 96 samples each.
     /// </summary>
-    private static Vector3 ReferenceBlockMean(int width, int height, int bx, int by) {
+    private static Vector3 ReferenceBlockMean(int width, int height, int bx, int by, RaySceneDef? scene) {
         Vector3 sum = Vector3.Zero;
         for (int y = by; y < by + BlockSize; y++) {
             for (int x = bx; x < bx + BlockSize; x++)
-                sum += RayTracer.Pixel(x, y, width, height, ReferenceSamples, null);
+                sum += RayTracer.Pixel(x, y, width, height, ReferenceSamples, scene);
         }
         return sum / (BlockSize * BlockSize);
     }

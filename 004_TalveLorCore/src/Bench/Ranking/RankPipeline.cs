@@ -28,7 +28,7 @@ public static class RankPipeline
             memory?.ConfiguredClockMhz is > 0 ? memory.ConfiguredClockMhz : null,
             sys.TotalMemoryGb > 0 ? sys.TotalMemoryGb : null,
             powerPlan ?? PowerPlanNow(), cooler, ambientC, BiosNow(sys), BoardNow(sys),
-            peakTempC, peakPackageW, Throttled: throttled, Processes: processes, OnBattery: WallPower.OnBattery()));
+            peakTempC, peakPackageW, ThrottledDuringRun: throttled, BackgroundProcesses: processes, OnBattery: WallPower.OnBattery()));
         // A null result can come from CpuFacts rejecting the input, an invalid run tag, a missing
         // grouping basis or a failed write; the caller cannot tell which.
         return Enqueue(set, sys.Cpu.Name, run, scores, spread, queueDir);
@@ -47,7 +47,7 @@ public static class RankPipeline
             null, LaptopHint(),
             peakTempC, peakPowerW, peakClockMhz,
             powerPlan ?? PowerPlanNow(), throttled, OnBattery: WallPower.OnBattery(),
-            Board: BoardNow(), Bios: BiosNow()));
+            Board: BoardNow(), BiosVersion: BiosNow()));
         return Enqueue(set, gpu.Name, run, scores, spread, queueDir);
     }
 
@@ -185,7 +185,7 @@ public static class RankPipeline
     {
         // Only I/O, access and invalid-operation errors become a failed result. Cancellation and
         // other exceptions still reach the caller.
-        try { return await RankUploader.SendAsync(QueueDir, cancellation: ct).ConfigureAwait(false); }
+        try { return await RankUploader.SendAsync(QueueDir, ct: ct).ConfigureAwait(false); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             return new RankUploadResult(false, false, 0, "보내지 못했습니다", -1);
@@ -202,7 +202,7 @@ public static class RankPipeline
         var key = ParsePart(item.Part);
         return key is null
             ? Task.FromResult<RankStanding?>(null)
-            : RankUploader.AskAsync(key, metric, score, item.AskFacts, cancellation: ct);
+            : RankUploader.AskAsync(key, metric, score, item.AskFacts, ct: ct);
     }
 
     /// <summary>`{종류}:{제조사}/{이름}` → 열쇠. 형식을 벗어나면 null.</summary>

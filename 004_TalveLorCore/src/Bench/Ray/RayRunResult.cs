@@ -28,6 +28,9 @@ public sealed record RayRunResult(
     public double? RetainShown =>
         Score.Invalid == RayInvalid.None && Mode.Repeats ? RoundCurve.RetainShown(Rounds) : null;
 
+    /// <summary>버티는 속도를 잰 판인지 — 첫 판 대비 비율을 읽을 수 있을 때.</summary>
+    public bool HasSustained => RetainPercent is not null;
+
     /// <summary><b>좋은가.</b> — 버티기 모드에서만. 채점 모드에는 판단이 없다.</summary>
     public string Verdict
     {
