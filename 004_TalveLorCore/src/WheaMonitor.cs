@@ -25,6 +25,8 @@ public sealed class WheaMonitor : IDisposable
         // Start is idempotent: a second call while a watcher exists does nothing, so OnRecord is
         // never subscribed twice.
         if (_watcher != null) return;
+        // Off Windows there is no event log to watch, so no alert ever comes.
+        if (!OperatingSystem.IsWindows()) return;
         const string query = $"*[System[Provider[@Name='{Provider}']]]";
         var q = new EventLogQuery("System", PathType.LogName, query);
         _watcher = new EventLogWatcher(q);
@@ -39,6 +41,8 @@ public sealed class WheaMonitor : IDisposable
     /// <summary>읽기 성공 여부 + 결과 — 권한/채널 오류를 "정상 0건"과 구분(시간 창 비교용).</summary>
     public static (bool Ok, IReadOnlyList<WheaEvent> Events) ReadRecentChecked(TimeSpan window)
     {
+        // Off Windows the log cannot be read: that is "unknown", not "no errors".
+        if (!OperatingSystem.IsWindows()) return (false, Array.Empty<WheaEvent>());
         // The XPath filter compares against UTC system time, so the cutoff is built from UtcNow
         // and written in round-trip "o" format.
         var since = DateTime.UtcNow - window;

@@ -64,6 +64,9 @@ public static partial class DumpReader
     public static IReadOnlyList<CrashDump> ReadSystemDumps()
     {
         var win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        // Off Windows the folder comes back empty; the paths below would then point into the
+        // working directory.
+        if (win.Length == 0) return Array.Empty<CrashDump>();
         // A missing Minidump folder gives an empty list, and MEMORY.DMP is still checked after it.
         var list = new List<CrashDump>(ReadAll(System.IO.Path.Combine(win, "Minidump")));
 

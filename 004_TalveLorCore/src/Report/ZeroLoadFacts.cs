@@ -140,6 +140,10 @@ var links = Read(() => PcieLinkProbe.Read(), Array.Empty<PcieLink>());
             write = MeasureWrite(d, sys, ct, deepWrite);
         }
 
+        Step("지난 종료 기록 조회");
+        var history = Read(() => TalveLor.Core.Safety.CrashHistory.Read(),
+                           (Array.Empty<CrashEvent>(), (DateTime?)null));
+
         Step("그래픽카드 기능 조회");
         // Every probe below runs inside Read, so an unreadable source becomes an empty list or an
         // "unreadable" state rather than a missing report.
@@ -168,6 +172,7 @@ var links = Read(() => PcieLinkProbe.Read(), Array.Empty<PcieLink>());
 
             UsbLinks = Read(() => UsbLinkProbe.Read(), Array.Empty<UsbHubScan>()),
             Wireless = Read(() => Peripherals.Wireless(), Array.Empty<WirelessDevice>()),
+            Crashes = history.Events, CrashOldestSeen = history.OldestSeen,
 
             FaultyDevices = d.FaultyDevices,
 
