@@ -295,9 +295,9 @@ public partial class CertView : UserControl
     private async Task AskServerThenStartAsync(CertTier tier)
     {
         // The server makes the final decision even when the local quota allowed the tier.
-        // StartRequested is raised only when the answer is Ok.
+        // StartRequested is raised only when the answer is Ok and allows the start.
         var ans = await _api.CertStartAsync(tier);
-        if (!ans.Ok)
+        if (!ans.Ok || !ans.Allowed)
         {
             MessageBox.Show(Window.GetWindow(this),
                 (ans.NeedLogin ? "account.example 회원 로그인이 풀려 있습니다. 다시 로그인한 뒤 인증 결과를 받아 드릴 수 있습니다."

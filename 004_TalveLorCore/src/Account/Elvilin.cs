@@ -16,7 +16,8 @@ namespace TalveLor.Core.Account;
 /// </summary>
 public sealed class Elvilin
 {
-    public const string BaseUrl = "https://portal.example/luxauth";
+    /// <summary>계정 서비스 주소 — 환경변수 TALVELOR_ACCOUNT_BASE 로 덮어쓴다.</summary>
+    public static string BaseUrl => Environment.GetEnvironmentVariable("TALVELOR_ACCOUNT_BASE")?.Trim().TrimEnd('/') is { Length: > 0 } e ? e : "https://portal.example/luxauth";
     public const string GuideUrl = "https://portal.example/check/";
 
     private readonly HttpClient _http;
@@ -271,7 +272,7 @@ public sealed class Elvilin
         // A 401 is answered without reading the body, because an expired sign-in needs its own
         // wording whatever the server sent.
         if (res.StatusCode == HttpStatusCode.Unauthorized)
-            return "로그인이 만료되었습니다. 다시 로그인해 주세요.";
+            return CertPlanAnswer.SignInExpired;
         try
         {
             var body = await res.Content.ReadFromJsonAsync<CertErrorBody>(Json, ct);
@@ -660,6 +661,7 @@ public sealed class Elvilin
         // 같은 상황이 다른 말로 보이지 않게 문구를 한 곳에 둔다(PLAN-16).
         public const string NotReceived = "portal.example 에서 계정 등급을 받지 못했습니다. 인증 검사를 시작할 수 없습니다.";
         public const string NeedSignIn = "portal.example 계정으로 로그인해야 인증 검사를 시작할 수 있습니다.";
+        public const string SignInExpired = "로그인이 만료되었습니다. 다시 로그인해 주세요.";
         /// <summary>
         /// Every numeric field is zero and Ok is false, so a caller that checks only Left still
         /// sees no quota.
@@ -671,6 +673,10 @@ public sealed class Elvilin
     {
         // 시작 허가를 받지 못했으면 시작하지 않는다(PLAN-14).
         public static CertStartAnswer Refused(string why) => new(false, false, why, 0, 0);
+        /// <summary>서버가 답했지만 시작을 허락하지 않았다.</summary>
+        public bool Blocked => Ok && !Allowed;
+        /// <summary>로그인하지 않았거나 로그인이 만료돼 허가를 받지 못했다.</summary>
+        public bool NeedLogin => Why is CertPlanAnswer.NeedSignIn or CertPlanAnswer.SignInExpired;
     }
 
     /// <summary>

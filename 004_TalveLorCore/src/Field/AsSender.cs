@@ -77,7 +77,8 @@ public static class AsSender
     /// <summary>접수 번호 길이(WYH-d08) — 긴 해시를 읽으러 보내지 않게 짧습니다.</summary>
     public const int CodeLength = 8;
 
-    public static string Endpoint => "https://as-desk.example/luxauth/api/as/send";
+    /// <summary>목적지 — 환경변수 TALVELOR_AS_ENDPOINT 로 덮어쓴다.</summary>
+    public static string Endpoint => Environment.GetEnvironmentVariable("TALVELOR_AS_ENDPOINT")?.Trim() is { Length: > 0 } e ? e : "https://as-desk.example/luxauth/api/as/send";
 
     /// <summary>접수 번호 모양을 손질합니다 — 공백·하이픈을 빼고 대문자로(WYH-d08).</summary>
     /// <remarks>PC에서 입력받을 때도 이 구역에서 손질합니다(WYH-i82).</remarks>

@@ -121,8 +121,8 @@ public sealed class FieldReportSender
         }
     }
 
-    /// <summary>기본 목적지.</summary>
-    public static string Endpoint => "https://fieldreports.example/luxauth/api/field-report";
+    /// <summary>목적지 — 환경변수 TALVELOR_FIELD_ENDPOINT 로 덮어쓴다.</summary>
+    public static string Endpoint => Environment.GetEnvironmentVariable("TALVELOR_FIELD_ENDPOINT")?.Trim() is { Length: > 0 } e ? e : "https://fieldreports.example/luxauth/api/field-report";
 
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
 

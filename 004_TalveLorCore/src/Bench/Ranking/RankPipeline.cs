@@ -185,7 +185,7 @@ public static class RankPipeline
     {
         // Only I/O, access and invalid-operation errors become a failed result. Cancellation and
         // other exceptions still reach the caller.
-        try { return await RankUploader.SendAsync(QueueDir, cancellation: ct).ConfigureAwait(false); }
+        try { return await RankUploader.SendAsync(QueueDir, ct: ct).ConfigureAwait(false); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             return new RankUploadResult(false, false, 0, "보내지 못했습니다", -1);
@@ -202,7 +202,7 @@ public static class RankPipeline
         var key = ParsePart(item.Part);
         return key is null
             ? Task.FromResult<RankStanding?>(null)
-            : RankUploader.AskAsync(key, metric, score, item.AskFacts, cancellation: ct);
+            : RankUploader.AskAsync(key, metric, score, item.AskFacts, ct: ct);
     }
 
     /// <summary>`{종류}:{제조사}/{이름}` → 열쇠. 형식을 벗어나면 null.</summary>

@@ -117,9 +117,8 @@ public static class RankUploader
         // This uses the same rule as RankSubmission.From, so a score that could not be uploaded is
         // never asked about either.
         if (!double.IsFinite(score) || score <= 0) return null;
-        // This always uses DefaultEndpoint and ignores the environment override that SendAsync
-        // honours.
-        var sb = new StringBuilder(DefaultEndpoint + "/standing")
+        // This asks the same endpoint SendAsync sends to, so the environment override covers both.
+        var sb = new StringBuilder(ResolveEndpoint() + "/standing")
             .Append("?part=").Append(Uri.EscapeDataString(part.Value))
             .Append("&metric=").Append(Uri.EscapeDataString(metric))
             .Append("&score=").Append(score.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
