@@ -38,6 +38,7 @@ partial class Program
         if (Has(args, "--gpus")) return ListGpus();
         if (Has(args, "--serials")) return ShowSerials();
         if (Has(args, "--security")) return CheckSecurity();
+        if (Has(args, "--changelog-page")) return WriteChangelogPage(args);
         // --help 와, 아직 작업이 붙지 않은 호출(옵션 없음 포함)은 사용법을 보여 준다.
         Console.Write(Usage);
         return 0;
@@ -60,6 +61,9 @@ partial class Program
           --gpus                 그래픽 어댑터 목록
           --serials              부품 시리얼 대장 (저장해 둔 판과 합쳐 남김)
           --security             소프트웨어 상태 (백신·정품 인증·부팅 보호·자동 실행)
+
+        [보고서]
+          --changelog-page [경로]  패치 노트 웹 페이지를 파일로 씀 (기본 changelog.html)
 
         """;
 }

@@ -67,6 +67,95 @@ internal static class BoardDiagram
         ".dnum{display:inline-block;width:18px;height:18px;border-radius:50%;background:var(--ink);color:#fff;" +
         "font:700 10px/18px Consolas,ui-monospace,monospace;text-align:center}";
 
+    /// <summary>
+    /// 보드 배치도 SVG 와 번호별 범례 표. 스캔이 찾은 것만 그린다 — CPU, 메모리 슬롯(빈 칸은 점선), NVMe 는 M.2 자리,
+    /// 그 밖의 내장 드라이브는 베이, 카드는 PCIe 자리. 최대보다 좁거나 느리게 붙은 카드는 빨갛게 칠하고 범례에도 표시한다.
+    /// </summary>
+    internal static string Render(SystemSnapshot s, IReadOnlyList<PcieLink> links)
+    {
+        var legend = new List<LegendRow>();
+        var g = new System.Text.StringBuilder();
+        g.Append($"<svg viewBox=\"0 0 {W} {H}\" xmlns=\"http://www.w3.org/2000/svg\" role=\"img\" aria-label=\"메인보드 배치도\" font-family=\"sans-serif\">")
+         .Append(Rect(BoardX, BoardY, BoardW, BoardH, 10, AcSoft, Line, 1.2))
+         .Append(Label(BoardX + BoardW / 2.0, BoardY + 14, (s.Board.Manufacturer + " " + s.Board.Product).Trim(), Ink3));
+        void Mark(double x, double y, string part, string where, string what, bool warn = false)
+        {
+            legend.Add(new LegendRow(legend.Count + 1, part, where, what, warn));
+            g.Append(Callout(x, y, legend.Count));
+        }
+
+        g.Append(Rect(CpuX, CpuY, CpuS, CpuS, 6, "#fff", Ink, 1.5))
+         .Append(Label(CpuX + CpuS / 2.0, CpuY + CpuS / 2.0 + 3, HtmlReport.Trim(HtmlReport.CpuShortName(s.Cpu.Name), 16), Ink));
+        Mark(CpuX, CpuY, "CPU", "소켓", s.Cpu.Name);
+
+        // Slots to the right of x = M2X would run into the M.2 column, so at most five are drawn.
+        var cells = SlotPlacement.Plan(s.Memory, s.MemorySlotsTotal, SlotLabels.For(s.Memory)).Cells
+            .Take((M2X - RamX0) / RamPitch).ToList();
+        for (int i = 0; i < cells.Count; i++)
+        {
+            double x = RamX0 + i * RamPitch;
+            bool filled = cells[i].ModuleIndex is not null;
+            g.Append(Rect(x, RamY, RamW, RamH, 3, filled ? Ac : "#fff", filled ? Ac : Line, 1, dashed: !filled))
+             .Append(Label(x + RamW / 2.0, RamY + RamH + 12, HtmlReport.Trim(cells[i].Label, 4), Ink2));
+        }
+        if (s.Memory.Count > 0)
+            Mark(RamX0, RamY, "메모리", string.Join(" · ", cells.Where(c => c.ModuleIndex is not null).Select(c => c.Label)),
+                Bench.MemoryTheory.Describe(s.Memory));
+
+        var internalDisks = s.Storage.Where(d => !d.IsExternal).ToList();
+        var nvme = internalDisks.Where(d => string.Equals(d.BusType, "NVMe", StringComparison.OrdinalIgnoreCase)).Take(4).ToList();
+        for (int i = 0; i < nvme.Count; i++)
+        {
+            int y = M2Y0 + i * M2Pitch;
+            g.Append(Rect(M2X, y, M2W, M2H, 3, "#fff", Ink2, 1))
+             .Append(Label(M2X + M2W / 2.0, y + M2H / 2.0 + 3, HtmlReport.Trim(nvme[i].Model, 26), Ink));
+            Mark(M2X, y, "저장장치", "M.2", $"{nvme[i].Model} · {nvme[i].SizeGb:0}GB");
+        }
+        var bays = internalDisks.Except(nvme).Take((PsuY - BayY0) / BayPitch).ToList();
+        for (int i = 0; i < bays.Count; i++)
+        {
+            int y = BayY0 + i * BayPitch;
+            g.Append(Rect(BayX, y, BayW, BayH, 4, "#fff", Ink2, 1))
+             .Append(Label(BayX + BayW / 2.0, y + BayH / 2.0 + 3, HtmlReport.Trim(bays[i].Model, 16), Ink));
+            Mark(BayX, y, "저장장치", $"베이 · {bays[i].BusType}", $"{bays[i].Model} · {bays[i].SizeGb:0}GB");
+        }
+
+        g.Append(Rect(ChipX, ChipY, ChipS, ChipS, 4, Soft, Ink3, 1))
+         .Append(Label(ChipX + ChipS / 2.0, ChipY + ChipS / 2.0 + 3, "칩셋", Ink2));
+
+        // The graphics card takes the x16 row; the next card, if any, the x1 row.
+        var cards = PcieSlotMap.OnePerCard(links)
+            .OrderByDescending(l => s.Gpus.Any(x => string.Equals(x.Name, l.Device, StringComparison.OrdinalIgnoreCase)))
+            .Take(2).ToList();
+        int[] rows = [X16Y, X1Y];
+        for (int i = 0; i < rows.Length; i++)
+        {
+            if (i >= cards.Count)
+            {
+                g.Append(Rect(PcieX, rows[i], PcieW, 22, 3, "#fff", Line, 1, dashed: true));
+                continue;
+            }
+            var l = cards[i];
+            bool warn = l.WidthDegraded || l.SpeedBelowMax;
+            string name = GpuNaming.DisplayFor(s.Gpus, l.Device);
+            g.Append(Rect(PcieX, rows[i], PcieW, 22, 3, warn ? BadSoft : "#fff", warn ? Bad : Ink2, warn ? 1.5 : 1))
+             .Append(Label(PcieX + PcieW / 2.0, rows[i] + 14, HtmlReport.Trim(name, 40) + " · " + l.Describe(), warn ? Bad : Ink));
+            Mark(PcieX, rows[i], "확장 카드", "PCIe", $"{name} · {l.Describe()}", warn);
+        }
+
+        g.Append(Rect(PsuX, PsuY, PsuW, PsuH, 6, Soft, Ink3, 1, dashed: true))
+         .Append(Label(PsuX + PsuW / 2.0, PsuY + PsuH / 2.0, "파워", Ink2))
+         .Append(Label(PsuX + PsuW / 2.0, PsuY + PsuH / 2.0 + 12, "(통신 없음)", Ink3))
+         .Append("</svg>");
+
+        g.Append("<table class=\"diaglegend\"><thead><tr><th>번호</th><th>부품</th><th>자리</th><th>내용</th></tr></thead><tbody>");
+        foreach (var r in legend)
+            g.Append(r.Warn ? "<tr class=\"warn\">" : "<tr>").Append("<td><span class=\"dnum\">").Append(r.No)
+             .Append("</span></td><td class=\"part\">").Append(SvgPlot.Esc(r.Part)).Append("</td><td>").Append(SvgPlot.Esc(r.Where))
+             .Append("</td><td>").Append(SvgPlot.Esc(r.What)).Append("</td></tr>");
+        return g.Append("</tbody></table>").ToString();
+    }
+
     // ---------- 내부 요소 ----------
 
     private static string Rect(double x, double y, double w, double h, double rx, string fill, string stroke, double sw, bool dashed = false, double opacity = 1) =>

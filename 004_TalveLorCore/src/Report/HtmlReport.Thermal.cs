@@ -182,10 +182,10 @@ public static partial class HtmlReport
             TimeSeriesChart.Render(temps,
                 new[]
                 {
-                    new ChartSeries("CPU 온도", t => t.CpuTemp, "#0E8A7E", "", 2.2, "°C", "CPU"),
-                    new ChartSeries("정션(코어 최고)", t => t.CpuJunction, "#0B6F66", "6 3", 1.6, "°C", "정션"),
+                    new ChartSeries("CPU 온도", t => t.Cpu, "#0E8A7E", "", 2.2, "°C", "CPU"),
+                    new ChartSeries("정션(코어 최고)", t => t.CpuCoreMax, "#0B6F66", "6 3", 1.6, "°C", "정션"),
                 },
-                new ChartSeries("CPU 소비전력", t => t.CpuPower, "#A8661C", "", 1.6, "W", "전력"),
+                new ChartSeries("CPU 소비전력", t => t.CpuW, "#A8661C", "", 1.6, "W", "전력"),
                 new[]
                 {
                     new ChartSeries("CPU 쿨러", t => t.CpuFan, "#45413C", "", 1.4, "RPM", "쿨러"),
@@ -199,12 +199,12 @@ public static partial class HtmlReport
             TimeSeriesChart.Render(temps,
                 new[]
                 {
-                    new ChartSeries("코어 온도", t => t.GpuTemp, "#0E8A7E", "", 2.2, "°C", "코어"),
-                    new ChartSeries("핫스팟", t => t.GpuHotspot, "#0B6F66", "6 3", 1.6, "°C", "핫스팟"),
-                    new ChartSeries("VRAM 온도", t => t.GpuVram, "#5C5852", "2 3", 1.6, "°C", "VRAM"),
-                    new ChartSeries("내장 그래픽 온도", t => t.IgpuTemp, "#0B6F66", "1 3", 1.6, "°C", "내장"),
+                    new ChartSeries("코어 온도", t => t.Gpu, "#0E8A7E", "", 2.2, "°C", "코어"),
+                    new ChartSeries("핫스팟", t => t.GpuHot, "#0B6F66", "6 3", 1.6, "°C", "핫스팟"),
+                    new ChartSeries("VRAM 온도", t => t.GpuMem, "#5C5852", "2 3", 1.6, "°C", "VRAM"),
+                    new ChartSeries("내장 그래픽 온도", t => t.IGpu, "#0B6F66", "1 3", 1.6, "°C", "내장"),
                 },
-                new ChartSeries("소비전력", t => t.GpuPower, "#A8661C", "", 1.6, "W", "전력"),
+                new ChartSeries("소비전력", t => t.GpuW, "#A8661C", "", 1.6, "W", "전력"),
                 new[]
                 {
                     new ChartSeries("그래픽카드 쿨러", t => t.GpuFan, "#45413C", "", 1.4, "RPM", "쿨러"),
@@ -216,14 +216,14 @@ public static partial class HtmlReport
 
         // The power overlay on the VRM panel is added only when some sample has CPU power, so an
         // all-empty series is not passed.
-        var vrmPower = temps.Any(t => t.CpuPower.HasValue)
-            ? new ChartSeries("CPU 소비전력", t => t.CpuPower, "#A8661C", "", 1.6, "W", "전력")
+        var vrmPower = temps.Any(t => t.CpuW.HasValue)
+            ? new ChartSeries("CPU 소비전력", t => t.CpuW, "#A8661C", "", 1.6, "W", "전력")
             : null;
         Panel(sb, "전원부 열평형",
             TimeSeriesChart.Render(temps,
                 new[]
                 {
-                    new ChartSeries("메인보드 전원부", t => t.BoardVrm, "#0E8A7E", "", 2.2, "°C", "보드"),
+                    new ChartSeries("메인보드 전원부", t => t.Vrm, "#0E8A7E", "", 2.2, "°C", "보드"),
                     new ChartSeries("그래픽카드 전원부", t => t.GpuVrm, "#5C5852", "2 3", 1.6, "°C", "그래픽"),
                 },
                 vrmPower, null, null, d.Soak, 110f),
@@ -233,7 +233,7 @@ public static partial class HtmlReport
             TimeSeriesChart.Render(temps,
                 new[]
                 {
-                    new ChartSeries("칩셋 온도", t => t.ChipsetTemp, "#0E8A7E", "", 2.2, "°C", "칩셋"),
+                    new ChartSeries("칩셋 온도", t => t.Chipset, "#0E8A7E", "", 2.2, "°C", "칩셋"),
                 },
                 null,
                 new[]
@@ -247,10 +247,10 @@ public static partial class HtmlReport
             TimeSeriesChart.Render(temps,
                 new[]
                 {
-                    new ChartSeries("CPU 온도", t => t.CpuTemp, "#0E8A7E", "", 2.2, "°C", "CPU"),
-                    new ChartSeries("그래픽카드 온도", t => t.GpuTemp, "#0B6F66", "6 3", 2.2, "°C", "그래픽"),
+                    new ChartSeries("CPU 온도", t => t.Cpu, "#0E8A7E", "", 2.2, "°C", "CPU"),
+                    new ChartSeries("그래픽카드 온도", t => t.Gpu, "#0B6F66", "6 3", 2.2, "°C", "그래픽"),
                 },
-                new ChartSeries("합계 소비전력", t => t.TotalPower, "#A8661C", "", 1.6, "W", "합계"),
+                new ChartSeries("합계 소비전력", t => t.TotalW, "#A8661C", "", 1.6, "W", "합계"),
                 null, 95f, d.Soak, 140f),
             null);
     }

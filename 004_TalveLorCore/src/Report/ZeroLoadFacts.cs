@@ -192,7 +192,7 @@ var links = Read(() => PcieLinkProbe.Read(), Array.Empty<PcieLink>());
             // 그 사실을 한 줄로 남긴다.
             PowerSpinUpNote = PowerBudget.SpinUpNote(
                 sys.Storage.Count(x => (x.MediaType ?? "").Contains("HDD",
-                    StringComparison.OrdinalIgnoreCase)), shareKnown: true),
+                    StringComparison.OrdinalIgnoreCase)), fast7200: true),   // rpm is not read: the 7200 rpm figure is the upper one
 
             // 기준선이 있을 때만 판정한다 — 없으면 추세가 아예 없다.
             StorageChanges = before is null ? Array.Empty<StorageChange>()
