@@ -39,6 +39,7 @@ partial class Program
         if (Has(args, "--serials")) return ShowSerials();
         if (Has(args, "--security")) return CheckSecurity();
         if (Has(args, "--dumps")) return ListDumps();
+        if (Has(args, "--preview-report")) return PreviewReport(args);
         if (Has(args, "--changelog-page")) return WriteChangelogPage(args);
         // --help 와, 아직 작업이 붙지 않은 호출(옵션 없음 포함)은 사용법을 보여 준다.
         Console.Write(Usage);
@@ -65,7 +66,9 @@ partial class Program
 
         [고장 기록]
           --dumps                이 PC 에 남은 블루스크린 덤프 (날짜·코드·원인)
+
         [보고서]
+          --preview-report       합성값으로 성적서·요약본 미리보기 (--layout classic|a4, --pdf | --no-pdf)
           --changelog-page [경로]  패치 노트 웹 페이지를 파일로 씀 (기본 changelog.html)
 
         """;

@@ -36,7 +36,7 @@ public class ConsoleStartTests
     [Fact]
     public void Every_option_the_usage_names_is_known()
     {
-        var named = Program.Usage.Split(' ', ',', '\n').Where(w => w.StartsWith("--")).ToList();
+        var named = System.Text.RegularExpressions.Regex.Matches(Program.Usage, "--[a-z0-9-]+").Select(m => m.Value).ToList();
         Assert.NotEmpty(named);
         Assert.Empty(CommandLine.Unknown(named));
     }

@@ -22,35 +22,35 @@ public static class CertPlan {
                     TimeSpan.FromMinutes(2), TimeSpan.FromSeconds(60), false, 8192,
                     false, true, true, false, false, false, false,
                     TimeSpan.FromMinutes(15), false, null, TimeSpan.FromSeconds(100), false, false, false,
-                    pass: true);
+                    HoldFullSoak: true);
             case CertTier.Silver:
                 return new GradeProfile(
                     CheckGrade.Basic, p.Name, p.Cap,
                     TimeSpan.FromMinutes(2), TimeSpan.FromSeconds(85), true, 16384,
                     false, true, true, false, false, true, true,
                     TimeSpan.FromMinutes(20), false, null, TimeSpan.FromMinutes(2), false, false, false,
-                    pass: true);
+                    HoldFullSoak: true);
             case CertTier.Gold:
                 return new GradeProfile(
                     CheckGrade.Standard, p.Name, p.Cap,
                     TimeSpan.FromMinutes(2), TimeSpan.FromSeconds(135), true, 24576,
                     true, true, true, false, false, true, true,
                     TimeSpan.FromMinutes(33), true, null, TimeSpan.FromSeconds(150), false, false, true,
-                    pass: true);
+                    HoldFullSoak: true);
             case CertTier.Platinum:
                 return new GradeProfile(
                     CheckGrade.Certified, p.Name, p.Cap,
                     TimeSpan.FromMinutes(3), TimeSpan.FromMinutes(5), true, 32768,
                     true, true, true, false, true, true, true,
                     TimeSpan.FromHours(2), true, TimeSpan.FromHours(1), TimeSpan.FromMinutes(3), false, true, true,
-                    pass: true);
+                    HoldFullSoak: true);
             case CertTier.Diamond:
                 return new GradeProfile(
                     CheckGrade.Certified, p.Name, p.Cap,
                     TimeSpan.FromMinutes(3), TimeSpan.FromMinutes(8), true, 65536,
                     true, true, true, false, true, true, true,
                     TimeSpan.FromHours(3), true, TimeSpan.FromMinutes(90), TimeSpan.FromMinutes(5), false, true, true,
-                    pass: true);
+                    HoldFullSoak: true);
             default:
                 // Reached only for enum values outside the five tiers, such as casted integers.
                 // WhatIsNew also lands here if tier - 1 is not a defined tier.

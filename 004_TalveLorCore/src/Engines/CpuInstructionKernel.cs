@@ -298,6 +298,22 @@ public static partial class CpuInstructionKernel
         return (lo, hi);
     }
 
+    /// <summary>AES-128 정답 대조 — FIPS-197 부록 C.1 의 키·평문으로 암호문을 만들어 정답과 비교한다.</summary>
+    private static bool AesKnownAnswerOk()
+    {
+        var key = Vector128.Create((byte)0x00, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07,
+                                   0x08, 0x09, 0x0a, 0x0b, 0x0c, 0x0d, 0x0e, 0x0f);
+        var plain = Vector128.Create((byte)0x00, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77,
+                                     0x88, 0x99, 0xaa, 0xbb, 0xcc, 0xdd, 0xee, 0xff);
+        var want = Vector128.Create((byte)0x69, 0xc4, 0xe0, 0xd8, 0x6a, 0x7b, 0x04, 0x30,
+                                    0xd8, 0xcd, 0xb7, 0x80, 0x70, 0xb4, 0xc5, 0x5a);
+        Span<Vector128<byte>> rk = stackalloc Vector128<byte>[11];
+        ExpandKey128(key, rk);
+        var state = Sse2.Xor(plain, rk[0]);
+        for (int r = 1; r < 10; r++) state = Aes.Encrypt(state, rk[r]);
+        return Aes.EncryptLast(state, rk[10]).Equals(want);
+    }
+
     /// <summary>AES-128 키 펼치기 — KEYGENASSIST로 라운드 키 11개를 만든다.</summary>
     private static void ExpandKey128(Vector128<byte> key, Span<Vector128<byte>> rk)
     {

@@ -290,14 +290,14 @@ void VerifyCS(uint3 id : SV_DispatchThreadID)
             sw.Stop();
 
             return new GpuTestResult(mismatched == 0L, mismatched, first, 0, 0, sw.Elapsed,
-                ErrorMessage: mismatched == 0L ? null : "고정 기능 결과 불일치");
+                Note: mismatched == 0L ? null : "고정 기능 결과 불일치");
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)
         {
             sw.Stop();
             return new GpuTestResult(false, 0, -1, 0, 0, sw.Elapsed,
-                ErrorMessage: "고정 기능 검사를 마치지 못했습니다: " + ex.Message);
+                Note: "고정 기능 검사를 마치지 못했습니다: " + ex.Message);
         }
     }
 

@@ -28,6 +28,12 @@ public sealed record TempSample(
     float? ChipsetFan = null,
     float? IGpu = null)
 {
+    /// <summary>센서 한 번 읽은 값으로 만든 표본.</summary>
+    public static TempSample Of(SafetyReadings r, DateTime at) => new(
+        at, r.CpuTemp, r.GpuTemp, r.VrmTemp, r.CpuPower, r.GpuPower, r.CpuClockMhz, r.MemoryTemp, r.GpuMemoryTemp,
+        r.CoreSpread, r.CoreTemps is { Count: > 0 } c ? c.Max() : null, r.CpuFanRpm, r.PumpRpm, r.GpuFanRpm,
+        r.GpuHotspot, r.GpuVrmTemp, r.ChipsetTemp, r.ChipsetFanRpm, r.IGpuTemp);
+
     /// <summary>CPU and GPU draw added together, where both were read.</summary>
     public float? TotalW => CpuW is { } c && GpuW is { } g ? c + g : null;
 
