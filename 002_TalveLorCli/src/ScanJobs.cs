@@ -1,4 +1,5 @@
 using TalveLor.Core;
+using TalveLor.Core.Bench;
 using TalveLor.Core.Engines;
 using TalveLor.Core.Security;
 
@@ -15,6 +16,12 @@ partial class Program
             Console.WriteLine("  Direct3D 어댑터를 찾지 못했습니다 (알 수 없음).");
         foreach (var a in adapters)
             Console.WriteLine($"  #{a.Index} {a.Name} — {a.Describe()}");
+        // With no adapter in the scan there is no name to judge.
+        var sys = SystemScanner.Scan();
+        if (sys.Gpus.Count == 0) return 0;
+        var trust = GpuNameTrust.JudgeNow(sys, Paths.Serials);
+        if (trust.Trusted) Ok($"그래픽카드 이름을 믿을 수 있습니다 — {sys.Gpus[0].DisplayName}");
+        else Warn(trust.Why);
         return 0;
     }
 
