@@ -38,6 +38,10 @@ partial class Program
         if (Has(args, "--gpus")) return ListGpus();
         if (Has(args, "--serials")) return ShowSerials();
         if (Has(args, "--security")) return CheckSecurity();
+        if (Has(args, "--sensors")) return ListSensors();
+        if (Has(args, "--intensity")) return ShowIntensity(args);
+        if (Has(args, "--load-compare")) return CompareLoads(args);
+        if (Has(args, "--install-sensor")) return InstallSensor();
         if (Has(args, "--dumps")) return ListDumps();
         if (Has(args, "--preview-report")) return PreviewReport(args);
         if (Has(args, "--changelog-page")) return WriteChangelogPage(args);
@@ -63,6 +67,13 @@ partial class Program
           --gpus                 그래픽 어댑터 목록
           --serials              부품 시리얼 대장 (저장해 둔 판과 합쳐 남김)
           --security             소프트웨어 상태 (백신·정품 인증·부팅 보호·자동 실행)
+
+        [센서·부하]
+          --sensors              센서 값 전부 (온도·클럭·부하·전력·팬·전압)
+          --intensity            CPU 에 부하를 걸어 규격 대비 부하 강도 판정 (--seconds N, 기본 15)
+                                 규격 전력(W)은 환경변수 TALVELOR_CPU_RATED_W · TALVELOR_GPU_RATED_W
+          --load-compare         검사의 CPU 부하 커널별 최고 온도·전력·클럭 (--seconds N 기본 30, --rounds N, --raw 표본 전부)
+          --install-sensor       센서 드라이버(PawnIO) 설치
 
         [고장 기록]
           --dumps                이 PC 에 남은 블루스크린 덤프 (날짜·코드·원인)
