@@ -39,6 +39,9 @@ partial class Program
         if (Has(args, "--serials")) return ShowSerials();
         if (Has(args, "--security")) return CheckSecurity();
         if (Has(args, "--dumps")) return ListDumps();
+        if (Has(args, "--bench")) return RunBench(args);
+        if (Has(args, "--render-test")) return RunRenderTest(args);
+        if (Has(args, "--write-bench")) return RunWriteBench(args);
         if (Has(args, "--preview-report")) return PreviewReport(args);
         if (Has(args, "--changelog-page")) return WriteChangelogPage(args);
         // --help 와, 아직 작업이 붙지 않은 호출(옵션 없음 포함)은 사용법을 보여 준다.
@@ -63,6 +66,12 @@ partial class Program
           --gpus                 그래픽 어댑터 목록
           --serials              부품 시리얼 대장 (저장해 둔 판과 합쳐 남김)
           --security             소프트웨어 상태 (백신·정품 인증·부팅 보호·자동 실행)
+
+        [벤치마크]
+          --bench                CPU 레이트레이싱 (한 코어·전체 코어, 「빠르게」 한 판) — 보낼 줄에 남기고 같은 구성과 견줌
+          --bench --gpu N        N번 그래픽 어댑터의 레이트레이싱
+          --render-test          그래픽 렌더링 검사 — 그린 화면을 픽셀마다 맞춰 봄 (--seconds N, 기본 30)
+          --write-bench [폴더]   시스템 디스크에 써도 되는지 판단한 뒤 그 폴더(기본 데이터 폴더)에 써서 쓰기 속도 곡선
 
         [고장 기록]
           --dumps                이 PC 에 남은 블루스크린 덤프 (날짜·코드·원인)

@@ -233,7 +233,7 @@ var links = Read(() => PcieLinkProbe.Read(), Array.Empty<PcieLink>());
     /// 그 저장장치를 확정하지 못하면 연결된 저장장치 전체에서 보수적으로 고르고,
     /// 그 사실을 문장으로 돌려준다.
     /// </summary>
-    internal static (StorageInfo? Disk, string? Note) PickWriteTarget(
+    public static (StorageInfo? Disk, string? Note) PickWriteTarget(
         IReadOnlyList<StorageInfo> disks, string root,
         Func<StorageInfo, int?>? indexOf = null,
         Func<string, IReadOnlyList<int>>? numbersFor = null)
@@ -275,7 +275,7 @@ var links = Read(() => PcieLinkProbe.Read(), Array.Empty<PcieLink>());
     /// SMART 판독을 쓰기 대상 드라이브에 맞춘다.
     /// 일련번호가 맞는 것을 먼저 고르고, 없으면 모델이 하나로만 맞을 때 그것을 쓴다.
     /// </summary>
-    internal static SmartLife? MatchLife(IReadOnlyList<SmartLife> lives, StorageInfo disk)
+    public static SmartLife? MatchLife(IReadOnlyList<SmartLife> lives, StorageInfo disk)
     {
         if (lives == null || lives.Count == 0) return null;
 

@@ -50,7 +50,7 @@ public static class WriteBudget
     /// freeBytes 를 알 수 없으면 추정하지 않고 거부합니다 — 꽉 찬 드라이브에 쓰기 시작해
     /// 내부 에러를 만드는 사고를 막습니다.
     /// </summary>
-    public static WriteVerdict Judge(CheckGrade grade, RunMode mode, SmartLife life, StorageInfo disk, long? freeBytes)
+    public static WriteVerdict Judge(CheckGrade grade, RunMode mode, SmartLife? life, StorageInfo disk, long? freeBytes)
     {
         // Remote runs are refused before anything else, so a remote check never reaches the SMART,
         // media or free-space tests.
@@ -122,7 +122,7 @@ public static class WriteBudget
     /// 원격·수명·매체 조건은 Certified 등급의 <see cref="Judge"/> 로 먼저 거르고,
     /// 여유 공간이 <paramref name="wantMb"/> 의 <see cref="BenchHeadroom"/> 배(최소 <see cref="BenchMinFreeGb"/>GB) 이상일 때만 씁니다.
     /// </summary>
-    public static WriteVerdict JudgeBench(RunMode mode, SmartLife life, StorageInfo disk,
+    public static WriteVerdict JudgeBench(RunMode mode, SmartLife? life, StorageInfo disk,
                                           long? freeBytes, long wantMb)
     {
         if (wantMb <= 0)

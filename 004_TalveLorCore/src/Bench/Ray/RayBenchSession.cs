@@ -29,7 +29,9 @@ public sealed partial class RayBenchSession
                 "온도 센서를 읽지 못해 시작하지 않았습니다 — 지켜보지 못하는 채로 부하를 걸지 않습니다. " +
                 "센서 프로그램이 함께 돌고 있지 않은지 확인해 주십시오.");
         }
-        if (!_guard.CanStartLoad(r, out var why)) return new Ready(false, why);
+        // Only the CPU is loaded and watched here (NotNormal reads the CPU temperature), so the
+        // graphics card's temperature is not required to start.
+        if (!_guard.CanStartLoad(r, out var why, hasDiscreteGpu: false)) return new Ready(false, why);
         // 처음부터 임계에 걸려 있는지.
         var (verdict, idleWhy) = IdleTempRule.Judge(r.CpuTemp, r.CpuTemp, _cpuName, r.CpuTjmaxMeasured);
         if (verdict == IdleVerdict.Block)
