@@ -43,6 +43,9 @@ partial class Program
         if (Has(args, "--load-compare")) return CompareLoads(args);
         if (Has(args, "--install-sensor")) return InstallSensor();
         if (Has(args, "--dumps")) return ListDumps();
+        if (Has(args, "--bench")) return RunBench(args);
+        if (Has(args, "--render-test")) return RunRenderTest(args);
+        if (Has(args, "--write-bench")) return RunWriteBench(args);
         if (Has(args, "--preview-report")) return PreviewReport(args);
         if (Has(args, "--changelog-page")) return WriteChangelogPage(args);
         // --help 와, 아직 작업이 붙지 않은 호출(옵션 없음 포함)은 사용법을 보여 준다.
@@ -74,6 +77,11 @@ partial class Program
                                  규격 전력(W)은 환경변수 TALVELOR_CPU_RATED_W · TALVELOR_GPU_RATED_W
           --load-compare         검사의 CPU 부하 커널별 최고 온도·전력·클럭 (--seconds N 기본 30, --rounds N, --raw 표본 전부)
           --install-sensor       센서 드라이버(PawnIO) 설치
+        [벤치마크]
+          --bench                CPU 레이트레이싱 (한 코어·전체 코어, 「빠르게」 한 판) — 보낼 줄에 남기고 같은 구성과 견줌
+          --bench --gpu N        N번 그래픽 어댑터의 레이트레이싱
+          --render-test          그래픽 렌더링 검사 — 그린 화면을 픽셀마다 맞춰 봄 (--seconds N, 기본 30)
+          --write-bench [폴더]   시스템 디스크에 써도 되는지 판단한 뒤 그 폴더(기본 데이터 폴더)에 써서 쓰기 속도 곡선
 
         [고장 기록]
           --dumps                이 PC 에 남은 블루스크린 덤프 (날짜·코드·원인)
