@@ -41,6 +41,13 @@ partial class Program
         if (Has(args, "--dumps")) return ListDumps();
         if (Has(args, "--preview-report")) return PreviewReport(args);
         if (Has(args, "--changelog-page")) return WriteChangelogPage(args);
+        if (Has(args, "--login")) return LogIn(args).GetAwaiter().GetResult();
+        if (Has(args, "--logout")) return LogOut().GetAwaiter().GetResult();
+        if (Has(args, "--whoami")) return WhoAmI().GetAwaiter().GetResult();
+        if (Has(args, "--upload")) return Upload().GetAwaiter().GetResult();
+        if (Has(args, "--send-report")) return SendFieldReports().GetAwaiter().GetResult();
+        if (Has(args, "--as")) return SendAs(args).GetAwaiter().GetResult();
+        if (Has(args, "--trade")) return Trade(args).GetAwaiter().GetResult();
         // --help 와, 아직 작업이 붙지 않은 호출(옵션 없음 포함)은 사용법을 보여 준다.
         Console.Write(Usage);
         return 0;
@@ -70,6 +77,15 @@ partial class Program
         [보고서]
           --preview-report       합성값으로 성적서·요약본 미리보기 (--layout classic|a4, --pdf | --no-pdf)
           --changelog-page [경로]  패치 노트 웹 페이지를 파일로 씀 (기본 changelog.html)
+
+        [계정·보내기]
+          --login [아이디]       계정 로그인 (비밀번호는 화면에 찍지 않고 물음)
+          --logout               로그아웃
+          --whoami               로그인한 계정·마지막 직원, 서버의 검사 허가·인증 검사 등급
+          --upload               밀린 순위 기록·벤치 기록·성적서를 서버로 보냄
+          --send-report          밀린 현장 보고를 보냄
+          --as 코드 [--yes]      원격 AS 진단 — 이 PC 의 구성·오류 기록을 접수 코드로 보냄 (--yes: 묻지 않음)
+          --trade                거래 성적서 발급 (--target pc|gpu|ssd|ram, --dry-run: 보낼 내용만 출력)
 
         """;
 }
