@@ -23,7 +23,8 @@ partial class Program
             return relaunched;
 
         int code = Dispatch(args);
-        ConsoleOwnership.PauseIfLaunchedByDoubleClick(suppress: Has(args, "--no-pause"));
+        // The probe is started unseen by the task scheduler, so it never waits for a key.
+        ConsoleOwnership.PauseIfLaunchedByDoubleClick(suppress: Has(args, "--no-pause") || Has(args, "--probe-elevation"));
         return code;
     }
 
@@ -41,6 +42,11 @@ partial class Program
         if (Has(args, "--dumps")) return ListDumps();
         if (Has(args, "--preview-report")) return PreviewReport(args);
         if (Has(args, "--changelog-page")) return WriteChangelogPage(args);
+        if (Has(args, "--probe-elevation")) return ProbeElevation(args);
+        if (Has(args, "--ready")) return ShowReadiness();
+        if (Has(args, "--cleanup")) return Cleanup();
+        // The resume entry relaunches with the same arguments plus --resumed, so a resumed run lands here too.
+        if (Has(args, "--cycle-test") || Has(args, "--sleep-only") || Has(args, "--resumed")) return CycleTest(args);
         // --help 와, 아직 작업이 붙지 않은 호출(옵션 없음 포함)은 사용법을 보여 준다.
         Console.Write(Usage);
         return 0;
@@ -70,6 +76,18 @@ partial class Program
         [보고서]
           --preview-report       합성값으로 성적서·요약본 미리보기 (--layout classic|a4, --pdf | --no-pdf)
           --changelog-page [경로]  패치 노트 웹 페이지를 파일로 씀 (기본 changelog.html)
+
+        [재부팅·절전 검사]
+          --cycle-test           부하 없이 재부팅·절전 사이클만 도는 검사 (--grade 등급, 기본 출고 인증)
+          --with-sleep           절전 복귀도 더함
+          --sleep-only           절전 복귀만
+          --allow-power-cycle    실제로 재부팅·절전함 (없으면 건너뛰고 미실시로 기록)
+          --resumed              재부팅 뒤 자동 시작이 붙임 — 끊긴 검사를 이어 끝냄
+          --finish-reboot        끝나면 식힌 뒤 재시작 (--finish-shutdown 은 종료)
+          --finish-uninstall     끝나면 프로그램 삭제 예약
+          --ready                사전 점검 (권한·자동 재시작·자동 로그인·절전)
+          --probe-elevation 파일  사전 점검의 시험 실행 — 권한을 파일에 씀
+          --cleanup              끊긴 검사가 남긴 자동 재시작·자동 로그인·임시 파일 정리
 
         """;
 }
