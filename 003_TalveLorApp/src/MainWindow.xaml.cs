@@ -112,7 +112,6 @@ public partial class MainWindow : Window
         _monitor.StutterReportRequested += SendStutterReport;
         _start.SensorsRequested += () => { _monitor.Begin(MonitorView.Mode.Sensors, null); Swap(_monitor); };
         _stability.SensorsRequested += () => { _monitor.Begin(MonitorView.Mode.Sensors, null); Swap(_monitor); };
-        _stability.StutterRequested += () => { _monitor.Begin(MonitorView.Mode.Frames, null); Swap(_monitor); };
 
         _start.SystemScanned += sys =>
         {
@@ -151,8 +150,6 @@ public partial class MainWindow : Window
         };
 
         _stability.BackRequested += () => Swap(_start);
-        _stability.CertRequested += () => _start.RaiseCertRequested();
-        _stability.BenchRequested += () => _start.RaiseBenchRequested();
         _stability.MonitorRequested +=
             () => { _monitor.Begin(MonitorView.Mode.Watch, null); Swap(_monitor); };
         _stability.RunRequested += (grade, stages, tweaks) =>
@@ -398,7 +395,7 @@ public partial class MainWindow : Window
     }
 
     private static CheckGrade GradeOf(JournalState state)
-        => Enum.TryParse<CheckGrade>(state.GradeKey, out var g) ? g : CheckGrade.CertReady;
+        => Enum.TryParse<CheckGrade>(state.GradeKey, out var g) ? g : CheckGrade.Certified;
 
     private void ReportCrash(Exception ex)
     {
@@ -416,6 +413,29 @@ public partial class MainWindow : Window
             FlushFieldReports();
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException or System.Management.ManagementException) { }
+    }
+
+    /// <summary>현장 리포트를 만들어 보낼 줄에 올린다. 센서 이름과 값은 지금 읽은 것.</summary>
+    private static void QueueFieldReport(SystemSnapshot sys, IReadOnlyList<string> notes, string grade,
+        IEnumerable<(string Stage, Exception Error)> errors, string? abortedWhy, IReadOnlyList<string>? log)
+    {
+        SensorHub? hub = null;
+        try { hub = new SensorHub(); }
+        catch (Exception e) when (e is InvalidOperationException or System.Management.ManagementException) { }
+        try
+        {
+            var readings = SafeRead(hub);
+            var r = FieldReport.From(sys, notes, "0.1.2608377", Environment.OSVersion.VersionString, grade,
+                                     readings is { Count: > 0 }, readings?.Count ?? 0);
+            r.AddSensorNames(readings);
+            r.AddSensorValues(readings);
+            foreach (var (stage, e) in errors) r.AddError(stage, e);
+            r.AbortedWhy = abortedWhy;
+            r.AddLog(log);
+            FieldReportQueue.Enqueue(Paths.FieldOutbox, r);
+        }
+        catch (ArgumentException) { /* Enqueue refuses a report that carries personal data. */ }
+        finally { hub?.Dispose(); }
     }
 
     private static void SweepUnfinished()

@@ -124,10 +124,10 @@ internal static class StampPaint
             case VerdictStamp.Icon.Check:
                 dc.DrawGeometry(null, w2, Scaled("M41.4 31.4L47.6 38.2L60.6 18.6", k));
                 break;
-            case VerdictStamp.Icon.X:
+            case VerdictStamp.Icon.Cross:
                 dc.DrawGeometry(null, w2, Scaled("M43.4 27.6L56.6 37.4M56.6 27.6L43.4 37.4", k));
                 break;
-            // Any mark other than Check or X gets an exclamation stroke and dot.
+            // Any mark other than Check or Cross gets an exclamation stroke and dot.
             default:
                 dc.DrawGeometry(null, new Pen(brush, 2.5 * k)
                 { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round },

@@ -327,9 +327,8 @@ public partial class CpuBenchView : UserControl
             var run = RunTag.CpuRay(score.SceneVersion, _plan.Width, _plan.Height, _plan.MultiSamples,
                 _plan.SingleSamples, _plan.TileSize, 1, (_run?.Mode ?? RayMode.Proper).Tag + (_warm ? "잔열" : ""));
             var submission = await Task.Run(() => RankPipeline.Cpu(sys, run, scores,
-                peakCpuC: _peakCpuC > 0 ? _peakCpuC : null, peakCpuW: _peakCpuW > 0 ? _peakCpuW : null,
-                suspectInvalid: score.Invalid == RayInvalid.Speed,
-                processCount: System.Diagnostics.Process.GetProcesses().Length)).ConfigureAwait(true);
+                peakTempC: _peakCpuC > 0 ? _peakCpuC : null, peakPackageW: _peakCpuW > 0 ? _peakCpuW : null,
+                processes: System.Diagnostics.Process.GetProcesses().Length)).ConfigureAwait(true);
             if (submission is null) { PanelRank.Visibility = Visibility.Collapsed; return; }
 
             _ = RankPipeline.FlushAsync();

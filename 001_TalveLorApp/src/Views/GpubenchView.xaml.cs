@@ -505,9 +505,8 @@ public partial class GpuBenchView : UserControl
                 _plan.Samples, 3, (_run?.Mode ?? RayMode.Proper).Tag + (_warm ? "잔열" : ""));
             var sub = await Task.Run(() => RankPipeline.Gpu(gpu, run,
                 new Dictionary<string, double> { ["gpu.ray"] = rays },
-                gpuWatts: _peakGpuW > 0 ? _peakGpuW : null,
-                gpuCelsius: _peakGpuC > 0 ? _peakGpuC : null,
-                invalid: score.Invalid == GpuRayInvalid.Sustained)).ConfigureAwait(true);
+                peakPowerW: _peakGpuW > 0 ? _peakGpuW : null,
+                peakTempC: _peakGpuC > 0 ? _peakGpuC : null)).ConfigureAwait(true);
             if (sub is null) { PanelRank.Visibility = Visibility.Collapsed; return; }
             RankPipeline.FlushAsync();
             RankStanding st = await RankPipeline.AskAsync(sub, "gpu.ray").ConfigureAwait(true);

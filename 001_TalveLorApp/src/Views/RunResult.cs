@@ -22,4 +22,5 @@ public sealed record RunResult(
     string? PublishProblem = null,
     TimeSpan? Estimated = null,
     string? SummaryPdfPath = null,
-    string? SummaryHtmlPath = null);
+    string? SummaryHtmlPath = null,
+    IReadOnlyList<TempSample>? TradeSamples = null);

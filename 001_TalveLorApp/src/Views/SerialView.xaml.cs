@@ -61,7 +61,7 @@ public sealed class SerialRow : INotifyPropertyChanged
             _entry.Serial = string.IsNullOrWhiteSpace(v) ? null : v;
             // 손으로 적는 칸(잠기지 않은 행)만 출처를 바꾼다
             if (!SerialLocked)
-                _entry.Source = _entry.Filled ? SerialSource.Entered : OriginalSource;
+                _entry.Source = _entry.Filled ? SerialSource.Manual : OriginalSource;
             Notify(nameof(Serial));
             Notify(nameof(How));
             Notify(nameof(HowBg));
@@ -83,16 +83,16 @@ public sealed class SerialRow : INotifyPropertyChanged
     /// <summary>How 칸의 배경.</summary>
     public Brush HowBg => _res(_entry.Source switch
     {
-        SerialSource.DetectedLive => "OkSoft",     // 장비가 말함
-        SerialSource.Entered      => "AccentSoft", // 사람이 넣음
+        SerialSource.Auto         => "OkSoft",     // 장비가 말함
+        SerialSource.Manual       => "AccentSoft", // 사람이 넣음
         _                         => "Surface2",
     });
 
     /// <summary>How 칸의 글자색.</summary>
     public Brush HowFg => _res(_entry.Source switch
     {
-        SerialSource.DetectedLive => "Ok",
-        SerialSource.Entered      => "Accent",
+        SerialSource.Auto         => "Ok",
+        SerialSource.Manual       => "Accent",
         _                         => "Ink2",
     });
     /// <summary>자동으로 읽힌 칸은 사실의 무게로.</summary>
@@ -117,7 +117,7 @@ public sealed class SerialRow : INotifyPropertyChanged
 public partial class SerialView : System.Windows.Controls.UserControl
 {
     /// <summary>앱이 넣는다 — 문서번호 머리말에 쓴다.</summary>
-    public Account.ShopInfo Shop { get; set; }
+    public Core.Account.ShopInfo Shop { get; set; }
     private SerialSheet? _sheet;
     private readonly ObservableCollection<SerialRow> _rows = new();
     private string _path = "";

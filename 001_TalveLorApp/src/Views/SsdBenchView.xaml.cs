@@ -254,13 +254,13 @@ public partial class SsdBenchView : UserControl
             var sub = await Task.Run(() =>
                 TalveLor.Core.Bench.Ranking.RankPipeline.Storage(
                     info, run: run, scores: scores,
-                    smart: smart,
-                    systemOnSameDrive: TalveLor.Core.Storage.SystemDisk
+                    life: smart,
+                    isSystemDisk: TalveLor.Core.Storage.SystemDisk
                         .NumbersFor(System.IO.Path.GetPathRoot(Environment.SystemDirectory) ?? "")
                         is { } nums ? nums.Contains(disk.Index) : (bool?)null,
-                    freeMb: free,
+                    freeBytes: free,
                     processes: System.Diagnostics.Process.GetProcesses().Length,
-                    root: root)).ConfigureAwait(true);
+                    driveRoot: root)).ConfigureAwait(true);
             if (sub is null) { PanelRank.Visibility = Visibility.Collapsed; return; }
             _ = TalveLor.Core.Bench.Ranking.RankPipeline.FlushAsync();
             var key = scores.ContainsKey("disk.read") ? "disk.read" : scores.Keys.First();

@@ -392,6 +392,25 @@ public partial class SettingsView : UserControl
         TxtInspectorNote.Visibility = Visibility.Visible;
     }
 
+    /// <summary>계정에서 받아 온 프로필을 들인다. 받지 못했으면(null) 명부는 잠근 채로 둔다.</summary>
+    internal void AfterPull(AccountProfile? got)
+    {
+        if (got is null)
+        {
+            TxtInspectorNote.Text = InspectorNotFetchedText;
+            TxtInspectorNote.Foreground = (Brush)FindResource("Warn");
+            TxtInspectorNote.Visibility = Visibility.Visible;
+            return;
+        }
+        _profile = got;
+        _profileReady = true;
+        SetInspectorInput(true);
+        ShowInspectors();
+        ApplyPulled(LoadLocal().WithSynced(got.Settings));
+        // A save made before the pull goes up now, over the pulled profile.
+        if (_savedBeforePull is { } saved) { _savedBeforePull = null; _ = Push(saved); }
+    }
+
     /// <summary>
     /// 계정에서 받아 온 설정을 화면에 그린다 — 이 PC 에서 고치던 중이면
     /// 받지 않았음을 알린다. 화면을 덮지는 않는다 — 고치던 값이 날아가지 않도록.

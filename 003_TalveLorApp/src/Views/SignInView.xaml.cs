@@ -118,7 +118,7 @@ public partial class SignInView : UserControl
             return;
         }
         // Say what the access rule says, and where an account can be made.
-        var d = AccessGate.Decide(payable: false);
+        var d = AccessGate.Decide();
         BtnContinue.IsEnabled = d.Allowed;
         BtnContinue.Content   = d.Allowed ? "계속  (Enter)" : "로그인이 필요합니다";
         TxtGateHint.Text      = d.Allowed
@@ -265,7 +265,7 @@ public partial class SignInView : UserControl
         finally { BtnContinue.Content = prevLabel; BtnContinue.IsEnabled = true; }
 
         // The server's answer decides; the payment flag is not trusted here.
-        var d = AccessGate.Decide(a, payable: false);
+        var d = AccessGate.Decide(a);
         if (!d.Allowed)
         {
             // Focus goes to the login id, since the usual cure for a refusal is to sign in.

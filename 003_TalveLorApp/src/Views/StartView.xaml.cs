@@ -259,14 +259,14 @@ public partial class StartView : UserControl
         InitializeComponent();
         TxtVersion.Text = "v0.1.2608377";
 
-        // 설정의 기본 등급을 고릅니다. 없거나 목록에 없는 등급이면 고급 → 첫 등급 순으로 정합니다.
-        var wanted = Enum.TryParse(_settings.DefaultGrade, out GradeCore parsed) ? parsed : GradeCore.Advanced;
-        // The grade falls back in this order: the setting, then Advanced, then the first card,
-        // then Compatibility when the list is empty. _picked therefore always names a listed grade
+        // 설정의 기본 등급을 고릅니다. 없거나 목록에 없는 등급이면 정밀 → 첫 등급 순으로 정합니다.
+        var wanted = Enum.TryParse(_settings.DefaultGrade, out GradeCore parsed) ? parsed : GradeCore.Precision;
+        // The grade falls back in this order: the setting, then Precision, then the first card,
+        // then Basic when the list is empty. _picked therefore always names a listed grade
         // whenever any grade exists.
         _picked = _grades.Any(g => g.Grade == wanted) ? wanted
-                : _grades.Any(g => g.Grade == GradeCore.Advanced) ? GradeCore.Advanced
-                : (_grades.Count > 0 ? _grades[0].Grade : GradeCore.Compatibility);
+                : _grades.Any(g => g.Grade == GradeCore.Precision) ? GradeCore.Precision
+                : (_grades.Count > 0 ? _grades[0].Grade : GradeCore.Basic);
         ListGrades.ItemsSource = _grades;
 
         // 인증 등급을 돌릴 수 없는 판에서는 안정성·인증 단추를 숨깁니다
@@ -473,15 +473,15 @@ public partial class StartView : UserControl
 
     // 칸에 적힌 것을 그대로 읽습니다 — 「이 등급은 이렇게 한다」를 따로 쓰지 않아요.
     private FinishActions ReadFinish() => new(
-        AttachReport: true,
-        WritePdf: ChkPdf.IsChecked == true,
+        HtmlReport: true,
+        PdfReport: ChkPdf.IsChecked == true,
         Uninstall: ChkUninstall.IsChecked == true,
         Power: RadReboot.IsChecked == true ? FinishPower.Reboot
              : RadShutdown.IsChecked == true ? FinishPower.Shutdown
              : FinishPower.None,
-        WriteSummary: ChkSummary.IsChecked == true,
-        IncludeGaming: ChkSummaryGames.IsChecked == true,
-        IncludeProfessional: ChkSummaryPro.IsChecked == true);
+        Summary: ChkSummary.IsChecked == true,
+        SummaryGames: ChkSummaryGames.IsChecked == true,
+        SummaryProApps: ChkSummaryPro.IsChecked == true);
 
     /// <summary>마무리 단계를 실제 실행 순서대로 보여 줍니다.</summary>
     private void RefreshFinishHint()
@@ -526,7 +526,7 @@ public partial class StartView : UserControl
         TxtCovCount.Text = $"{covered.Count}개";
 
         PanelNotCovered.Visibility = Visibility.Visible;
-        ListNotCovered.ItemsSource = not.Select(x => new NotCoveredRow(x.Name, x.Reason, x.Course)).ToList();
+        ListNotCovered.ItemsSource = not.Select(x => new NotCoveredRow(x.What, x.Why, x.Time)).ToList();
         TxtNcCount.Text = not.Count == 0 ? "이 등급은 가능한 모든 항목을 확인합니다" : $"이 등급에서 하지 않는 검사 {not.Count}개 보기";
         TxtNcNone.Visibility = not.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }

@@ -44,7 +44,7 @@ public partial class WhatsNewWindow : Window
         TxtSub.Text = lastSeen == null
             ? "이 프로그램이 무엇을 하는지 한 번 훑어보세요. 다음부터는 바뀐 점만 보여 드립니다."
             : "지난번 사용하신 " + lastSeen + " 이후 달라진 점입니다. 검사 결과가 달라 보일 수 있는 항목은 「바뀜」으로 표시했습니다.";
-        TxtFoot.Text = "현재 버전 " + Ref.AppVersion;
+        TxtFoot.Text = "현재 버전 " + AppVersion.Current;
 
         ListSets.ItemsSource = sets.Select(s => new ChangeSetRow(
             s.Version, s.WhenText, s.Headline,
