@@ -90,6 +90,7 @@ partial class Program
                                  규격 전력(W)은 환경변수 TALVELOR_CPU_RATED_W · TALVELOR_GPU_RATED_W
           --load-compare         검사의 CPU 부하 커널별 최고 온도·전력·클럭 (--seconds N 기본 30, --rounds N, --raw 표본 전부)
           --install-sensor       센서 드라이버(PawnIO) 설치
+
         [벤치마크]
           --bench                CPU 레이트레이싱 (한 코어·전체 코어, 「빠르게」 한 판) — 보낼 줄에 남기고 같은 구성과 견줌
           --bench --gpu N        N번 그래픽 어댑터의 레이트레이싱
@@ -111,6 +112,7 @@ partial class Program
           --send-report          밀린 현장 보고를 보냄
           --as 코드 [--yes]      원격 AS 진단 — 이 PC 의 구성·오류 기록을 접수 코드로 보냄 (--yes: 묻지 않음)
           --trade                거래 성적서 발급 (--target pc|gpu|ssd|ram, --dry-run: 보낼 내용만 출력)
+
         [재부팅·절전 검사]
           --cycle-test           부하 없이 재부팅·절전 사이클만 도는 검사 (--grade 등급, 기본 출고 인증)
           --with-sleep           절전 복귀도 더함

@@ -104,9 +104,9 @@ public sealed class AccountJobTests : IDisposable
             new ReportOutbox.Item(LookupToken.New(), "LUX-1", "A", "ok", DateTime.Now, "", DateTime.Now), "<p>1</p>");
         var (code, output) = ConsoleRun.Main("--upload");
         Assert.Equal(0, code);
-        Assert.Contains("순위 기록: 보냄 1 · 남음 0", output);
-        Assert.Contains("벤치 기록: 보냄 1 · 남음 0", output);
-        Assert.Contains("성적서: 보냄 1 · 남음 0", output);
+        // Other console tests share the data root and may have queued lines of their own.
+        foreach (var queue in new[] { "순위 기록", "벤치 기록", "성적서" })
+            Assert.Matches(queue + @": 보냄 [1-9]\d* · 남음 0", output);
     }
 
     [Fact]
