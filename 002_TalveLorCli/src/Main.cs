@@ -41,9 +41,13 @@ partial class Program
         if (Has(args, "--dumps")) return ListDumps();
         if (Has(args, "--preview-report")) return PreviewReport(args);
         if (Has(args, "--changelog-page")) return WriteChangelogPage(args);
-        // --help 와, 아직 작업이 붙지 않은 호출(옵션 없음 포함)은 사용법을 보여 준다.
-        Console.Write(Usage);
-        return 0;
+        if (Has(args, "--help") || Has(args, "-h") || Has(args, "/?"))
+        {
+            Console.Write(Usage);
+            return 0;
+        }
+        // 작업 옵션이 없으면(옵션 없음, --run 포함) 점검을 한다.
+        return RunCheck(args);
     }
 
     internal static bool Has(string[] args, string name)
@@ -58,6 +62,22 @@ partial class Program
           --help, -h, /?         이 안내
           --version              프로그램 버전
           --no-pause             끝난 뒤 키를 기다리지 않음
+
+        [점검]  옵션 없이 또는 --run — 사전 건강검진부터 성적서까지 (로그인 필요)
+          --grade 등급           basic·standard·precision·certified, 인증 bronze·silver·gold·platinum·diamond
+                                 (없으면 계정 설정의 기본 등급)
+          --quick                개발용 빠른 확인
+          --repeat N             N회 반복
+          --check cpu,memory     고른 단계만 (필수 단계는 늘 함)
+          --order 경로           주문서(order.json)와 실물 대조
+          --remote               원격 모드 (온도 한계를 10°C 낮춤)
+          --inject cpu|memory    불합격 경로 확인용 오류 주입 (성적서가 아님)
+          --ambient °C --cooler 제품명 --paste 제품명   검사 조건 (없으면 묻는다)
+          --with-sleep           절전 복귀 검사 포함
+          --allow-power-cycle    재부팅·절전을 실제로 함
+          --no-pdf               PDF 를 만들지 않음
+          --finish-reboot | --finish-shutdown | --finish-uninstall   끝난 뒤 처리
+          --resumed              재부팅 뒤 이어서 (로그인을 다시 묻지 않음)
 
         [이 PC 확인]
           --gpus                 그래픽 어댑터 목록

@@ -39,10 +39,9 @@ public static class GpuDriverRecovery
     /// <summary>지난 window 안의 드라이버 복구 이벤트 (Windows만)</summary>
     public static Scan Read(TimeSpan window)
     {
-        // Off Windows the result is empty with no error text, so it reads as zero events rather
-        // than unreadable.
+        // Off Windows there is no event log, so the result is unreadable, not zero events.
         if (!OperatingSystem.IsWindows())
-            return new([], null);
+            return new([], "이벤트 로그를 읽지 못했습니다");
         var ms = (long)window.TotalMilliseconds;
         try
         {

@@ -77,12 +77,13 @@ public sealed record GradeProfile(
         return RunTimePlan.Calibrate(plan, lines);
     }
 
+    /// <param name="isFirstBoot">새로 시작하는 검사인지 — 재부팅에서 돌아온 검사는 재부팅·절전 시간을 다시 세지 않는다.</param>
     public RunTimePlan Estimate(
         MachineFacts facts,
         TimingBaseline? baseline = null,
-        bool willCycle = true,
+        bool isFirstBoot = true,
         bool allowPowerCycle = false)
-        => RunTimePlan.For(this, facts, baseline, willCycle, allowPowerCycle);
+        => RunTimePlan.For(this, facts, baseline, isFirstBoot, allowPowerCycle);
 
     public IReadOnlyList<CoveredItem> Covered()
     {
@@ -139,7 +140,7 @@ public sealed record GradeProfile(
     /// A fresh list is built on every call, so callers can hold the result without it changing
     /// afterwards.
     /// </summary>
-    public IReadOnlyList<(string What, string Why, string Time, CheckItem? Key)> NotCovered(
+    public IReadOnlyList<(string Name, string Reason, string Course, CheckItem? Key)> NotCovered(
         CycleDone done = default)
         => NotCoveredCore(done, new List<(string, string, string, CheckItem?)>());
 
@@ -154,9 +155,9 @@ public sealed record GradeProfile(
         return Covered().Where(c => !missed.Contains(c.Key)).ToList();
     }
 
-    IReadOnlyList<(string What, string Why, string Time, CheckItem? Key)> NotCoveredCore(
+    IReadOnlyList<(string Name, string Reason, string Course, CheckItem? Key)> NotCoveredCore(
         CycleDone done,
-        List<(string What, string Why, string Time, CheckItem? Key)> list)
+        List<(string Name, string Reason, string Course, CheckItem? Key)> list)
     {
         // These three entries mirror the flags in Covered. Each one appears exactly when the
         // matching Covered item is absent, and they carry no Key, so CoveredActually ignores them.

@@ -20,15 +20,14 @@ public static class LinkStability
     public static readonly TimeSpan BootGuard = TimeSpan.FromSeconds(60);
 
     /// <summary>
-    /// Returns empty results off Windows; otherwise collects boot marks first because the LAN count
-    /// filters against them.
+    /// Off Windows both sources are unreadable; otherwise collects boot marks first because the LAN
+    /// count filters against them.
     /// </summary>
     public static LinkScan Read(TimeSpan window)
     {
-        // Off Windows there is no event log, so the scan reports no flaps, no failed sources and
-        // zero boots.
+        // Off Windows there is no event log: both sources are reported as unreadable, not as quiet.
         if (!OperatingSystem.IsWindows())
-            return new LinkScan(Array.Empty<LinkFlap>(), Array.Empty<string>(), 0);
+            return new LinkScan(Array.Empty<LinkFlap>(), ["랜 끊김 이력", "USB 끊김 이력"], 0);
 
         List<LinkFlap> flaps = [];
         List<string> bad = [];
