@@ -65,7 +65,7 @@ partial class Program
             Console.WriteLine();
             if (result.MustDisclose) Warn("결과: " + result.Note);
             else Ok("결과: " + result.Note);
-            RunFinish(args, journal.State.IdleTempBaseline, hub);
+            RunFinish(FinishFrom(args), journal.State.IdleTempBaseline, hub);
         }
         return 0;
     }
@@ -74,18 +74,21 @@ partial class Program
     /// --finish-reboot·--finish-shutdown·--finish-uninstall: 검사(또는 --cycle-test)가 끝났을 때의 뒤처리 —
     /// 전원을 고르면 검사 전 온도(<paramref name="baselineC"/>)까지 식힌 뒤 삭제 예약·재시작·종료.
     /// </summary>
-    internal static void RunFinish(string[] args, double? baselineC, SensorHub? hub)
+    internal static void RunFinish(FinishActions finish, double? baselineC, SensorHub? hub)
     {
-        var finish = new FinishActions(
-            Uninstall: Has(args, "--finish-uninstall"),
-            Power: Has(args, "--finish-reboot") ? FinishPower.Reboot
-                : Has(args, "--finish-shutdown") ? FinishPower.Shutdown : FinishPower.None);
         if (!finish.Uninstall && !finish.WantsPower) return;
         Console.WriteLine();
         Console.WriteLine("[뒤처리]");
         FinishRunner.RunAsync(finish, baselineC, () => CpuPeakTemp(hub),
             (level, msg) => { if (level == "WARN") Warn(msg); else Ok(msg); }).GetAwaiter().GetResult();
     }
+
+    /// <summary>명령줄이 고른 뒤처리 — --no-pdf, --finish-uninstall, --finish-reboot·--finish-shutdown.</summary>
+    internal static FinishActions FinishFrom(string[] args) => new(
+        PdfReport: !Has(args, "--no-pdf"),
+        Uninstall: Has(args, "--finish-uninstall"),
+        Power: Has(args, "--finish-reboot") ? FinishPower.Reboot
+            : Has(args, "--finish-shutdown") ? FinishPower.Shutdown : FinishPower.None);
 
     /// <summary>--ready: 재부팅·절전 검사를 걸어 두고 자리를 비워도 되는지 사전 점검. 막는 항목이 있으면 1.</summary>
     static int ShowReadiness()
