@@ -16,6 +16,8 @@ public static class ConsoleRun
     {
         Environment.SetEnvironmentVariable("TALVELOR_NO_ELEVATE", "1");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        // Reports are delivered under the data home, not into the desktop folder (none here) or the working folder.
+        TalveLor.Core.Report.Delivery.Override ??= Path.Combine(DataHome, "delivered");
         var before = Console.Out;
         var sw = new StringWriter();
         Console.SetOut(sw);
