@@ -5,7 +5,7 @@
 // (coretemp, k10temp, zenpower) or else /sys/class/thermal (x86_pkg_temp). Where the machine has no
 // CPU temperature sensor, it stands in for the sensor chip with one "CPU Package" temperature
 // modelled from the measured CPU load: 35 °C idle rising to 80 °C at full load, following the load
-// with a lag of a few seconds. That reading is a model, not a measurement.
+// with a lag of some fifteen seconds, as a package under a cooler warms. That reading is a model, not a measurement.
 using System.Diagnostics;
 using System.Globalization;
 
@@ -66,7 +66,7 @@ internal sealed class LinuxCpu : IHardware
 {
     internal const string Stat = "/proc/stat";
     private const float IdleC = 35f, FullLoadRiseC = 45f;
-    private const double LagSeconds = 4;
+    private const double LagSeconds = 15;
 
     private readonly Sensor[] _loads;   // [0] "CPU Total", then one per logical processor
     private readonly Sensor[] _clocks;

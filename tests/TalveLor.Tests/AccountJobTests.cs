@@ -98,15 +98,18 @@ public sealed class AccountJobTests : IDisposable
     public async Task Upload_sends_the_rank_queue_the_bench_outbox_and_the_report_outbox()
     {
         await SignedIn("jung");
+        // Start from empty queues: other console tests share the data root and leave lines there.
+        foreach (var dir in new[] { Paths.Bench, Paths.ReportOutbox })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
         RankQueue.Enqueue(Paths.Bench, new RankSubmission { Kind = "cpu", Part = "cpu:amd/r5", Scores = { ["multi"] = 10 } });
         UploadQueue.Enqueue(Paths.Bench, Snapshot());
         ReportOutbox.Enqueue(Paths.ReportOutbox,
             new ReportOutbox.Item(LookupToken.New(), "LUX-1", "A", "ok", DateTime.Now, "", DateTime.Now), "<p>1</p>");
         var (code, output) = ConsoleRun.Main("--upload");
         Assert.Equal(0, code);
-        // Other console tests share the data root and may have queued lines of their own.
-        foreach (var queue in new[] { "순위 기록", "벤치 기록", "성적서" })
-            Assert.Matches(queue + @": 보냄 [1-9]\d* · 남음 0", output);
+        Assert.Contains("순위 기록: 보냄 1 · 남음 0", output);
+        Assert.Contains("벤치 기록: 보냄 1 · 남음 0", output);
+        Assert.Contains("성적서: 보냄 1 · 남음 0", output);
     }
 
     [Fact]
@@ -127,6 +130,16 @@ public sealed class AccountJobTests : IDisposable
         // Off Windows the scan names no CPU, board or graphics card, and an empty report is not sent.
         Assert.Contains(OperatingSystem.IsWindows() ? AsConsent.SentOk : "구성을 읽지 못했습니다", output);
         Assert.Equal(OperatingSystem.IsWindows() ? 0 : 1, code);
+    }
+
+    [Fact]
+    public async Task As_desk_takes_a_report_with_a_configuration_and_counts_what_is_left()
+    {
+        using var http = new HttpClient();
+        var r = await AsSender.SendAsync(http, "hjkm-npqr", new AsReport { Cpu = "AMD Ryzen 5 7600" });
+        Assert.True(r.Ok, r.Why);
+        Assert.NotNull(r.Left);
+        Assert.False((await AsSender.SendAsync(http, "hjkm-npqr", new AsReport())).Ok);
     }
 
     [Fact]

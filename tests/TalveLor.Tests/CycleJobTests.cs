@@ -43,6 +43,8 @@ public class CycleJobTests
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["XDG_DATA_HOME"] = _tmp;
         psi.Environment["TALVELOR_NO_ELEVATE"] = "1";
+        // The runner refuses to reboot a program that runs from the temp folder; a checkout may sit under /tmp.
+        psi.Environment["TMPDIR"] = _tmp;
         using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();

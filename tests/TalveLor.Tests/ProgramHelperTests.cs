@@ -3,6 +3,7 @@ using TalveLor.Core;
 
 namespace TalveLor.Tests;
 
+[Collection("console")]
 public class ProgramHelperTests
 {
     [Fact]

@@ -24,6 +24,7 @@ public class ReportJobTests
     }
 }
 
+[Collection("console")]
 public class ReportRuleTests
 {
     [Fact]
