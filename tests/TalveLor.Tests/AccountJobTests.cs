@@ -98,6 +98,8 @@ public sealed class AccountJobTests : IDisposable
     public async Task Upload_sends_the_rank_queue_the_bench_outbox_and_the_report_outbox()
     {
         await SignedIn("jung");
+        // The console check test queues its report, which is larger than the stand-in keeps, so it never leaves.
+        if (Directory.Exists(Paths.ReportOutbox)) Directory.Delete(Paths.ReportOutbox, true);
         RankQueue.Enqueue(Paths.Bench, new RankSubmission { Kind = "cpu", Part = "cpu:amd/r5", Scores = { ["multi"] = 10 } });
         UploadQueue.Enqueue(Paths.Bench, Snapshot());
         ReportOutbox.Enqueue(Paths.ReportOutbox,

@@ -467,7 +467,7 @@ public sealed class SensorRow : INotifyPropertyChanged
 
     private void Changed()
     {
-        foreach (var p in new[] { nameof(Now), nameof(Min), nameof(Max), nameof(Avg) })
+        foreach (var p in new[] { nameof(Now), nameof(Min), nameof(Max), nameof(Avg), nameof(Latest) })
             PropertyChanged?.Invoke(this, new(p));
     }
 

@@ -526,7 +526,7 @@ public partial class StartView : UserControl
         TxtCovCount.Text = $"{covered.Count}개";
 
         PanelNotCovered.Visibility = Visibility.Visible;
-        ListNotCovered.ItemsSource = not.Select(x => new NotCoveredRow(x.What, x.Why, x.Time)).ToList();
+        ListNotCovered.ItemsSource = not.Select(x => new NotCoveredRow(x.Name, x.Reason, x.Course)).ToList();
         TxtNcCount.Text = not.Count == 0 ? "이 등급은 가능한 모든 항목을 확인합니다" : $"이 등급에서 하지 않는 검사 {not.Count}개 보기";
         TxtNcNone.Visibility = not.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }

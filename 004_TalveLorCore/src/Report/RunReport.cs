@@ -23,8 +23,10 @@ public static class RunReport
     /// <param name="gatherFacts">부하 없이 조회할 사실(저장장치·PCIe·전원…)을 채울지 — 합성값 미리보기는 끈다.</param>
     /// <param name="say">진행 한 줄(수준, 문장).</param>
     /// <param name="portal">405 창구 — 없으면 새로 만든다(로그인했을 때만 쓴다).</param>
+    /// <param name="deepWrite">저장장치를 채워 가며 쓰기 속도 곡선을 잴지 (앱의 「디스크 깊은 쓰기 검사」).</param>
     public static async Task<Outcome> MakeAsync(ReportData d, string runDir, FinishActions finish,
-        bool gatherFacts = true, Action<string, string>? say = null, Elvilin? portal = null, CancellationToken ct = default)
+        bool gatherFacts = true, Action<string, string>? say = null, Elvilin? portal = null, CancellationToken ct = default,
+        bool deepWrite = false)
     {
         ArgumentNullException.ThrowIfNull(d);
         void Say(string level, string text) => say?.Invoke(level, text);
@@ -35,7 +37,7 @@ public static class RunReport
         if (gatherFacts)
         {
             var run = d;   // the worker may outlive the deadline; it keeps reading this copy
-            d = FactsGuard.Run(t => ZeroLoadFacts.Fill(run, ct: t, step: s => Say("INFO", s)), run, ct, Say);
+            d = FactsGuard.Run(t => ZeroLoadFacts.Fill(run, allowWrite: deepWrite, ct: t, deepWrite: deepWrite, step: s => Say("INFO", s)), run, ct, Say);
         }
         d = FinalVerdict.Apply(d);
 
