@@ -136,12 +136,16 @@ public partial class MainWindow
                 OrderNo = order?.OrderNo ?? "",
             };
             var finish = _start.Finish;
+            // The settings' report folder is where the documents are delivered (empty: the desktop).
+            Delivery.Override = _cfg.ReportFolder;
             Begin("facts");
             var made = RunReport.MakeAsync(data, session.Directory, finish, say: (level, text) => Say(level, "report", text),
                 ct: ct, deepWrite: _start.DeepWrite).GetAwaiter().GetResult();
             End("facts", StageStatus.Passed, null);
             End("report", StageStatus.Passed, made.HtmlPath);
             _reportMade = made.HtmlPath;
+            if (_cfg.OpenReportWhenDone) StartView.Open(made.PdfPath ?? made.HtmlPath);
+            if (_cfg.BeepOnFinish) System.Media.SystemSounds.Asterisk.Play();
 
             // Each stage's measured time feeds the next estimate on this PC.
             timing.Record(profile.Grade, TimingBaseline.FromStages(state.Stages));
