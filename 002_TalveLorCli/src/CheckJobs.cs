@@ -177,6 +177,4 @@ partial class Program
         else if (level is "WARN" or "GUARD" or "ABORT") Warn(msg);
         else Console.WriteLine("       " + msg);
     }
-
-    /// <summary>끝난 뒤 처리(식히기·삭제 예약·전원).</summary>
 }
