@@ -1,4 +1,6 @@
 using System.Management;
+using System.Runtime.Intrinsics.X86;
+using System.Text;
 using Microsoft.Win32;
 
 namespace TalveLor.Core;
@@ -9,7 +11,7 @@ public sealed record CpuInfo(string Name, string Vendor, string Socket,
 
 /// <summary>
 /// PC 를 한 번 훑어 <see cref="SystemSnapshot"/> 을 만든다. Windows 에서는 WMI 로 읽고,
-/// 다른 OS 에서는 .NET 이 알려 주는 것(논리 프로세서·설치 메모리·고정 드라이브)만 채운다.
+/// 다른 OS 에서는 .NET 이 알려 주는 것(CPU 이름·논리 프로세서·설치 메모리·고정 드라이브)만 채운다.
 /// 던지지 않으며 Cpu 는 늘 채워진다.
 /// </summary>
 public static class SystemScanner
@@ -74,9 +76,22 @@ public static class SystemScanner
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         return new SystemSnapshot(
-            new CpuInfo("", "", "", 0, Environment.ProcessorCount, 0),
+            new CpuInfo(BrandString(), "", "", 0, Environment.ProcessorCount, 0),
             new BoardInfo(null, null, null, null, null),
             memory, Array.Empty<GpuInfo>(), disks, Array.Empty<FaultyDevice>(), DateTime.Now);
+    }
+
+    /// <summary>.NET 의 CPUID(0x80000002~4)가 알려 주는 프로세서 이름. x86 이 아니면 빈 문자열.</summary>
+    static string BrandString()
+    {
+        if (!X86Base.IsSupported || (uint)X86Base.CpuId(unchecked((int)0x80000000), 0).Eax < 0x80000004) return "";
+        var bytes = new List<byte>();
+        for (var leaf = 0x80000002; leaf <= 0x80000004; leaf++)
+        {
+            var (a, b, c, d) = X86Base.CpuId(unchecked((int)leaf), 0);
+            foreach (var r in new[] { a, b, c, d }) bytes.AddRange(BitConverter.GetBytes(r));
+        }
+        return Encoding.ASCII.GetString(bytes.ToArray()).TrimEnd('\0').Trim();
     }
 
     static CpuInfo ReadCpu()

@@ -127,9 +127,8 @@ public sealed class AccountJobTests : IDisposable
         var (code, output) = ConsoleRun.Main("--as", "acde-fghj", "--yes");
         Assert.Contains("[AS 접수 ACDEFGHJ]", output);
         Assert.Contains(AsConsent.WhoSees, output);
-        // Off Windows the scan names no CPU, board or graphics card, and an empty report is not sent.
-        Assert.Contains(OperatingSystem.IsWindows() ? AsConsent.SentOk : "구성을 읽지 못했습니다", output);
-        Assert.Equal(OperatingSystem.IsWindows() ? 0 : 1, code);
+        Assert.Contains(AsConsent.SentOk, output);
+        Assert.Equal(0, code);
     }
 
     [Fact]

@@ -80,7 +80,7 @@ public class CheckRunnerTests
         var log = new List<string>();
         var (r, dir) = WithSensors(Seconds, cpu, runner =>
         {
-            runner.StageBegan += (id, _) => { if (id == "ramp") cpu.Value = 99; };
+            runner.StageBegan += (id, _) => { if (id == "ramp") cpu.Value = 110; };
             runner.Log += (level, _, msg) => { lock (log) log.Add(level + " " + msg); };
         });
 
