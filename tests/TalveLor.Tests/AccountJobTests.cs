@@ -127,18 +127,17 @@ public sealed class AccountJobTests : IDisposable
         var (code, output) = ConsoleRun.Main("--as", "acde-fghj", "--yes");
         Assert.Contains("[AS 접수 ACDEFGHJ]", output);
         Assert.Contains(AsConsent.WhoSees, output);
-        Assert.Contains(AsConsent.SentOk, output);
+        Assert.Contains(AsConsent.SentOk + " (이 코드로 2번 더", output);
         Assert.Equal(0, code);
     }
 
     [Fact]
-    public async Task As_desk_takes_a_report_with_a_configuration_and_counts_what_is_left()
+    public async Task A_report_with_no_configuration_is_not_sent()
     {
         using var http = new HttpClient();
-        var r = await AsSender.SendAsync(http, "hjkm-npqr", new AsReport { Cpu = "AMD Ryzen 5 7600" });
-        Assert.True(r.Ok, r.Why);
-        Assert.NotNull(r.Left);
-        Assert.False((await AsSender.SendAsync(http, "hjkm-npqr", new AsReport())).Ok);
+        var r = await AsSender.SendAsync(http, "hjkm-npqr", new AsReport());
+        Assert.False(r.Ok);
+        Assert.Null(r.Left);
     }
 
     [Fact]
