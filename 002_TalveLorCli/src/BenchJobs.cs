@@ -128,7 +128,12 @@ partial class Program
     static int RunWriteBench(string[] args)
     {
         var folder = StrArg(args, "--write-bench") is { Length: > 0 } given ? Path.GetFullPath(given) : Paths.DataRoot;
-        Directory.CreateDirectory(folder);
+        try { Directory.CreateDirectory(folder); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            Warn($"이 폴더를 쓸 수 없습니다: {folder} — {e.Message}");
+            return 1;
+        }
         var sys = SystemScanner.Scan();
         // The system volume, as the check's own write step picks it.
         var (disk, note) = ZeroLoadFacts.PickWriteTarget(sys.Storage, Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\");

@@ -55,7 +55,6 @@ partial class Program
             ? CheckStages.Normalize(StrArg(args, "--check").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
             : null;
         var mode = Has(args, "--remote") ? RunMode.Remote : RunMode.Factory;
-        var conditions = AskConditions(args);
 
         var shop = new Elvilin().ShopAsync().GetAwaiter().GetResult();
         var operatorName = Elvilin.LastOperator is { Length: > 0 } op ? op : Elvilin.SavedUsername ?? "";
@@ -69,6 +68,13 @@ partial class Program
             StartedAt = DateTime.Now,
             Stages = CheckRunner.Stages(),
         });
+        if (CheckSession.ShouldQuitSilently(session, resumed))
+        {
+            // Started by the resume entry with nothing to continue: no new check is begun.
+            Warn("이어 갈 검사가 없어 끝냅니다" + (session.Refused is { } why ? " — " + why : ""));
+            return 0;
+        }
+        var conditions = AskConditions(args);
         if (session.Refused is { } notResumed) Warn(notResumed);
         if (session.AutoStartFailed) Warn(CheckSession.AutoStartFailedMessage);
         var journal = CheckSession.Open(session);

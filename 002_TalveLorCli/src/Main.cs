@@ -59,8 +59,8 @@ partial class Program
         if (Has(args, "--probe-elevation")) return ProbeElevation(args);
         if (Has(args, "--ready")) return ShowReadiness();
         if (Has(args, "--cleanup")) return Cleanup();
-        // The resume entry relaunches with the same arguments plus --resumed, so a resumed run lands here too.
-        if (Has(args, "--cycle-test") || Has(args, "--sleep-only") || Has(args, "--resumed")) return CycleTest(args);
+        // The resume entry relaunches with the same arguments plus --resumed, so a resumed run goes back to the job that began it.
+        if (Has(args, "--cycle-test") || Has(args, "--sleep-only")) return CycleTest(args);
         if (Has(args, "--help") || Has(args, "-h") || Has(args, "/?"))
         {
             Console.Write(Usage);

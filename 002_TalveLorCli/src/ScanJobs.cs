@@ -48,6 +48,7 @@ partial class Program
         Console.WriteLine(sheet.Pending.Count == 0
             ? "  채울 항목이 없습니다."
             : "  남은 항목: " + string.Join(" · ", sheet.Pending.Select(p => p.Label)));
+        foreach (var problem in sheet.Validate()) Warn(problem);
         Console.WriteLine($"  저장: {path}");
         return 0;
     }

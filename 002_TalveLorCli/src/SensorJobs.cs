@@ -52,8 +52,10 @@ partial class Program
             Console.WriteLine($"  {p.Part}: {p.Describe()}");
         Console.WriteLine($"  {report.MeterNote}");
         Console.WriteLine();
-        if (report.IsAdequate == true) Ok(report.Verdict);
-        else Warn(report.Verdict);
+        // Only the CPU was loaded, so the verdict is the CPU's alone; the graphics card's row above is only what was measured.
+        var cpu = report with { Parts = report.Parts.Where(p => p.Part == "CPU").ToList() };
+        if (cpu.IsAdequate == true) Ok(cpu.Verdict);
+        else Warn(cpu.Verdict);
         return 0;
     }
 

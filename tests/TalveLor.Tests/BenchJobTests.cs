@@ -45,6 +45,15 @@ public class BenchJobTests
     }
 
     [Fact]
+    public void Write_bench_refuses_a_folder_it_cannot_make()
+    {
+        var file = Path.GetTempFileName();
+        var (code, output) = ConsoleRun.Main("--write-bench", file);
+        Assert.Equal(1, code);
+        Assert.Contains("이 폴더를 쓸 수 없습니다: " + file, output);
+    }
+
+    [Fact]
     public void Cpu_bench_starts_without_a_graphics_card_temperature_but_never_without_the_cpus()
     {
         static SafetyReadings R(float? cpu) => new(cpu, null, null, null, null, null, null);

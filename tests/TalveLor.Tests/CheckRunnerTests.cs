@@ -43,6 +43,29 @@ public class CheckRunnerTests
     }
 
     [Fact]
+    public async Task A_repeated_check_puts_its_rounds_on_the_report_and_the_summary()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", ConsoleRun.DataHome);
+        Environment.SetEnvironmentVariable("TALVELOR_ACCOUNT_BASE", StandIn.Url + "/luxauth");
+        try
+        {
+            Assert.True((await new Elvilin().LoginAsync("shop1", "pw")).Ok);
+            var (_, output) = ConsoleRun.Main("--quick", "--check", "link", "--repeat", "2", "--ambient", "24", "--cooler", "Stock",
+                "--paste", "Stock", "--no-pdf", "--no-pause");
+
+            Assert.Contains("[2/2회차]", output);
+            var dir = CheckSession.FindLatest(Paths.Runs).Dir!;
+            foreach (var page in new[] { "report.html", "summary.html" })
+                Assert.Contains("2회 반복 · 2회 합격", File.ReadAllText(Path.Combine(dir, page)));
+        }
+        finally
+        {
+            await new Elvilin().LogoutAsync();
+            Environment.SetEnvironmentVariable("TALVELOR_ACCOUNT_BASE", null);
+        }
+    }
+
+    [Fact]
     public void A_run_of_seconds_goes_through_every_stage_and_an_injected_fault_fails_it()
     {
         using var hub = new SensorHub();

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using TalveLor.Cli;
 using TalveLor.Core;
+using TalveLor.Core.Account;
 using TalveLor.Core.Persistence;
 using TalveLor.Core.Power;
 
@@ -45,6 +46,9 @@ public class CycleJobTests
         psi.Environment["TALVELOR_NO_ELEVATE"] = "1";
         // The runner refuses to reboot a program that runs from the temp folder; a checkout may sit under /tmp.
         psi.Environment["TMPDIR"] = _tmp;
+        // Report copies go to the desktop folder, here one under this class's folder.
+        psi.Environment["HOME"] = _tmp;
+        Directory.CreateDirectory(Path.Combine(_tmp, "Desktop"));
         using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
@@ -63,10 +67,17 @@ public class CycleJobTests
         });
         journal.ExpectReboot();
         journal.Close();
-        var state = CheckJournal.Load(dir)!;
-        state.LastHeartbeat = CheckSession.BootedAt(now).AddMinutes(-1);
-        File.WriteAllText(Path.Combine(dir, "state.json"), JsonSerializer.Serialize(state));
+        RebootedOnce(dir);
         return dir;
+    }
+
+    /// <summary>Leaves the journal as the first of two reboots leaves it: one boot counted, last written before this machine booted.</summary>
+    private static void RebootedOnce(string dir)
+    {
+        var state = CheckJournal.Load(dir)!;
+        state.BootCount = 1;
+        state.LastHeartbeat = CheckSession.BootedAt(DateTime.Now).AddMinutes(-1);
+        File.WriteAllText(Path.Combine(dir, "state.json"), JsonSerializer.Serialize(state));
     }
 
     [Fact]
@@ -115,6 +126,35 @@ public class CycleJobTests
         var state = CheckJournal.Load(dir)!;
         Assert.Equal((2, false, StageStatus.Passed), (state.BootCount, state.RebootExpected, state.Stages.Single().Status));
         Assert.Contains("shutdown.exe /s /t 20", Asked);
+    }
+
+    [Fact]
+    public async Task A_check_that_reboots_resumes_as_the_check_and_ends_with_its_report()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _tmp);
+        Environment.SetEnvironmentVariable("TALVELOR_ACCOUNT_BASE", StandIn.Url + "/luxauth");
+        try
+        {
+            Assert.True((await new Elvilin().LoginAsync("shop1", "pw")).Ok);
+            Child("--quick", "--check", "link,cycle", "--allow-power-cycle", "--ambient", "24", "--cooler", "Stock", "--paste", "Stock", "--no-pdf");
+            var runs = Path.Combine(_tmp, "TalveLor", "runs");
+            RebootedOnce(CheckSession.FindLatest(runs).Dir!);
+            var stored = File.ReadAllText(Path.Combine(Tasks, "TalveLorResume")).Trim();
+
+            var (code, output) = Child(stored[(stored.LastIndexOf('"') + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            Assert.Contains("재부팅에서 이어받음", output);
+            Assert.Contains("판정: 합격", output);
+            Assert.Equal(0, code);
+            Assert.True(File.Exists(Path.Combine(CheckSession.FindLatest(runs).Dir!, "report.html")));
+            // Run again by the resume entry, nothing is left to carry on, so no check is begun.
+            Assert.Contains("이어 갈 검사가 없어 끝냅니다", Child("--resumed", "--quick", "--no-pdf").Output);
+            Assert.Single(Directory.GetDirectories(runs));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", ConsoleRun.DataHome);
+            Environment.SetEnvironmentVariable("TALVELOR_ACCOUNT_BASE", null);
+        }
     }
 
     [Fact]

@@ -26,6 +26,22 @@ public class ScanJobTests
     }
 
     [Fact]
+    public void Serials_prints_the_saved_sheets_problems()
+    {
+        ConsoleRun.Main("--serials");
+        var path = Directory.GetFiles(Paths.Serials, "*.json").MaxBy(File.GetLastWriteTimeUtc)!;
+        var sheet = SerialSheet.Load(path)!;
+        var (psu, cooler, pc) = (sheet.Parts.Single(p => p.Kind == PartKind.Psu), sheet.Parts.Single(p => p.Kind == PartKind.Cooler),
+            sheet.Parts.Single(p => p.Kind == PartKind.Case));
+        (psu.Serial, cooler.Serial, pc.Serial) = ("PSU12345", "PSU12345", "AB1");
+        sheet.Save(path);
+
+        var (_, output) = ConsoleRun.Main("--serials");
+        Assert.Contains($"같은 시리얼이 2개 부품에 들어갔습니다 ({psu.Label}, {cooler.Label}) — PSU12345", output);
+        Assert.Contains($"{pc.Label} 시리얼이 너무 짧습니다: AB1", output);
+    }
+
+    [Fact]
     public void Security_reports_why_it_could_not_look_off_windows()
     {
         var (code, output) = ConsoleRun.Main("--security");

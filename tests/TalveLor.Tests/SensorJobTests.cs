@@ -1,3 +1,5 @@
+using LibreHardwareMonitor.Hardware;
+using TalveLor.Core;
 using TalveLor.Core.Engines;
 
 namespace TalveLor.Tests;
@@ -16,13 +18,26 @@ public class SensorJobTests
     }
 
     [Fact]
-    public void Intensity_loads_the_cpu_and_gives_a_verdict()
+    public void Intensity_judges_the_cpu_it_loaded_and_only_shows_the_idle_graphics_card()
     {
-        var (code, output) = ConsoleRun.Main("--intensity", "--seconds", "1");
-        Assert.Equal(0, code);
-        Assert.Contains("CPU: ", output);
-        Assert.Contains("전력계(PMD)", output);
-        Assert.Matches(@"(OK|WARN) +(부하|전력·클럭)", output);
+        var before = SensorHub.NewTree;
+        SensorHub.NewTree = () => new SensorHubTests.FakeTree(new SensorHubTests.FakeHardware("Test CPU", HardwareType.Cpu,
+            [new SensorHubTests.FakeSensor("CPU Package", SensorType.Power, 100)], []));
+        Environment.SetEnvironmentVariable("TALVELOR_CPU_RATED_W", "100");
+        Environment.SetEnvironmentVariable("TALVELOR_GPU_RATED_W", "200");
+        try
+        {
+            var (code, output) = ConsoleRun.Main("--intensity", "--seconds", "1");
+            Assert.Equal(0, code);
+            Assert.Contains("그래픽카드: 측정 불가", output);
+            Assert.Contains("OK   부하가 부품을 규격까지 밀었습니다", output);
+        }
+        finally
+        {
+            SensorHub.NewTree = before;
+            Environment.SetEnvironmentVariable("TALVELOR_CPU_RATED_W", null);
+            Environment.SetEnvironmentVariable("TALVELOR_GPU_RATED_W", null);
+        }
     }
 
     [Fact]

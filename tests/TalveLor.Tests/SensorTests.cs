@@ -11,14 +11,14 @@ namespace TalveLor.Tests;
 [Collection("console")]
 public class SensorHubTests
 {
-    sealed record FakeSensor(string Name, SensorType SensorType, float? Value) : ISensor;
+    internal sealed record FakeSensor(string Name, SensorType SensorType, float? Value) : ISensor;
 
-    sealed record FakeHardware(string Name, HardwareType HardwareType, ISensor[] Sensors, IHardware[] SubHardware) : IHardware
+    internal sealed record FakeHardware(string Name, HardwareType HardwareType, ISensor[] Sensors, IHardware[] SubHardware) : IHardware
     {
         public void Update() { }
     }
 
-    sealed class FakeTree(params IHardware[] hardware) : SensorHub.ITree
+    internal sealed class FakeTree(params IHardware[] hardware) : SensorHub.ITree
     {
         public void Open() { }
         public void Close() { }

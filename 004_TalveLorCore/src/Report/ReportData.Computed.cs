@@ -18,6 +18,9 @@ public sealed partial record ReportData
     /// <summary>서명·표지에 쓸 상호 정보. 없으면 ShopInfo.None.</summary>
     public ShopInfo ShopOrNone => Shop ?? ShopInfo.None;
 
+    /// <summary>--repeat 로 되풀이한 검사의 「N회 반복 · M회 합격」 — 한 번만 돌았으면 null.</summary>
+    public string? RepeatSummary => RepeatRounds > 1 ? $"{RepeatRounds}회 반복 · {RepeatPassed}회 합격" : null;
+
     public float? PeakCpu => Max(Temps.Select(static t => t.Cpu));
 
     public float? PeakMem => Max(Temps.Select(t => t.Mem));

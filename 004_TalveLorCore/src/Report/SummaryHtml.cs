@@ -235,7 +235,8 @@ public static class SummaryHtml
         sb.Append("<div class=\"page\">");
 
         Head(sb, shop, d, FileTag, page, total,
-            $"{d.StartedAt:yyyy-MM-dd HH:mm} ~ {d.FinishedAt:HH:mm} · 등급 <b>{E(d.Grade.DisplayName)}</b>");
+            $"{d.StartedAt:yyyy-MM-dd HH:mm} ~ {d.FinishedAt:HH:mm} · 등급 <b>{E(d.Grade.DisplayName)}</b>"
+            + (d.RepeatSummary is { } rounds ? " · " + rounds : ""));
 
         // ── 3초 안에 끝. 도장 없이 글자만이면 장식으로 보인다. 성적서와 같은 도장(v26.8.35).
         sb.Append($"<div class=\"verdict {(pass ? "ok" : "no")}\">")
