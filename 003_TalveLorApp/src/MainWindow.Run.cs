@@ -51,8 +51,10 @@ public partial class MainWindow
                 QueueFieldReport(sys, [], profile.DisplayName, [], why, TailLog(session.Directory));
             });
 
-            // The start screen's picks, and the stability screen's settings where it set them.
-            var opt = RunOptions.From(profile) with { Stages = _start.PickedStages, Gpus = _start.PickedGpus };
+            // The start screen's picks, and the stability screen's settings where it set them;
+            // a certificate run runs its tier's own stages and GPUs.
+            var opt = _certTier is not null ? RunOptions.From(profile)
+                : RunOptions.From(profile) with { Stages = _start.PickedStages, Gpus = _start.PickedGpus };
             if (_tweaks is { } t)
                 opt = opt with
                 {

@@ -156,6 +156,7 @@ public partial class MainWindow : Window
         {
             _start.UseOnly(stages, tweaks.DeepWrite);
             _tweaks = tweaks;
+            _certTier = null;
             _ = RunCheckAsync(grade, conditions: _start.Conditions);
         };
 
@@ -617,7 +618,8 @@ public partial class MainWindow : Window
         _stop = new CancellationTokenSource();
 
         var profile = (certPlan ?? GradeProfile.For(grade));
-        profile = GradeProfile.WithOptIn(profile, _start.SleepCycle);
+        // The start screen's sleep option, or the stability screen's "재부팅 · 절전 복귀" item.
+        profile = GradeProfile.WithOptIn(profile, _start.SleepCycle || _tweaks is not null && CheckStages.IsOn(_start.PickedStages, "cycle"));
         // A load-bearing profile without quick-check permission stops before any session or
         // directory is created. It then restores the state that the start of this method changed.
         if (profile.AppliesLoad && !FeatureGate.CanQuickCheck)

@@ -291,7 +291,9 @@ public sealed partial class CheckRunner
     StageEnd StorageStage(CancellationToken ct)
     {
         var before = _findings.Count;
-        foreach (var d in DiskHealthProbe.Read(_hub.Read(), _sys.Storage.Select(s => s.Model)))
+        // Only the disks the options name (their positions in the scan), else every disk.
+        var storage = _opt.Disks is { } picked ? _sys.Storage.Where((_, i) => picked.Contains(i)).ToList() : _sys.Storage;
+        foreach (var d in DiskHealthProbe.Read(_hub.Read(), storage.Select(s => s.Model)))
         {
             if (d.IsFaulty)
                 Find($"저장장치 {d.Model} — 운영체제가 이상을 보고합니다 (상태 {d.Health}" + (d.PredictFailure == true ? " · 고장 예측" : "")
@@ -299,12 +301,12 @@ public sealed partial class CheckRunner
             else if (d.NeedsAttention)
                 _observations.Add($"저장장치 {d.Model} — 수명이나 예비 블록이 많이 줄었습니다. 교체 시기를 살펴보십시오");
         }
-        _disks = SmartLifeProbe.Read(_sys.Storage);
+        _disks = SmartLifeProbe.Read(storage);
         if (!_disks.Any(k => k.HasAnyData)) _unmeasured.Add("저장장치 SMART — 이 PC 에서 사용 이력을 읽지 못했습니다");
-        var how = $"저장장치 {_sys.Storage.Count}개 상태";
+        var how = $"저장장치 {storage.Count}개 상태";
         if (_opt.ComboPeak)
         {
-            var drives = _sys.Storage.Select(d => (Index: SmartLifeProbe.DriveIndexOf(d), Disk: d)).Where(x => x.Index is not null)
+            var drives = storage.Select(d => (Index: SmartLifeProbe.DriveIndexOf(d), Disk: d)).Where(x => x.Index is not null)
                 .Select(x => (x.Index!.Value, $@"\\.\PhysicalDrive{x.Index}", (long)x.Disk.SizeBytes)).ToList();
             var r = ChipsetLoad.Run(drives, RunSpans.ChipsetLoad(_opt.CpuPerCore), null, ct);
             ct.ThrowIfCancellationRequested();

@@ -108,6 +108,26 @@ public class CheckRunnerTests
     }
 
     [Fact]
+    public void With_disks_picked_the_storage_stage_checks_only_those()
+    {
+        using var hub = new SensorHub();
+        var sys = SystemScanner.Scan() with
+        {
+            Storage = [new("Disk A", "A1", 500_000_000_000, "NVMe", "SSD"), new("Disk B", "B1", 1_000_000_000_000, "SATA", "SSD")],
+        };
+        var state = new JournalState { Serial = "TEST", StartedAt = DateTime.Now, Stages = CheckRunner.Stages() };
+        foreach (var s in state.Stages.Where(s => s.Id is "preflight" or "ramp")) s.Status = StageStatus.Passed;
+        var journal = new CheckJournal(Directory.CreateTempSubdirectory("talvelor-run-").FullName, state);
+        var runner = new CheckRunner(Seconds with { Stages = ["storage"], Disks = [1] }, sys, hub, journal);
+        string? note = null;
+        runner.StageEnded += (id, _, n) => { if (id == "storage") note = n; };
+
+        runner.Run();
+
+        Assert.StartsWith("저장장치 1개 상태", note);
+    }
+
+    [Fact]
     public void The_verdict_comes_from_the_findings()
     {
         RunOutcome Outcome(bool completed, bool load, string[] findings, string[]? observations = null)
@@ -119,6 +139,16 @@ public class CheckRunnerTests
         Assert.Equal(Verdict.Conditional, Outcome(true, true, [], ["PCIe x8"]).Verdict);
         Assert.Equal(Verdict.Conditional, Outcome(true, false, []).Verdict);
         Assert.Equal(Verdict.Passed, Outcome(true, true, []).Verdict);
+    }
+
+    [Fact]
+    public void A_clean_run_is_the_good_verdict_the_result_screen_stamps_under_the_name_passed()
+    {
+        var clean = new RunOutcome(true, true, "", [], [], []).Verdict;
+
+        Assert.Equal(Verdict.Good, clean);
+        // The report's integrity value hashes the verdict's name.
+        Assert.Equal("Passed", clean.ToString());
     }
 
     /// <summary>Every span at its shortest: one second of idle, whole-CPU load, 64 MB without walking ones.</summary>

@@ -305,7 +305,7 @@ public partial class CpuBenchView : UserControl
     {
         try
         {
-            var snap = RaySubmit.Snapshot(score, _plan, _cpuName ?? "", "0.1.2608296", null);
+            var snap = RaySubmit.Snapshot(score, _plan, _cpuName ?? "", Core.Update.AppVersion.Current.ToString(), null);
             if (snap is null) return;
             UploadQueue.Enqueue(Paths.Bench, snap);
         }

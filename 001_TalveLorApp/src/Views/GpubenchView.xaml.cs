@@ -479,7 +479,7 @@ public partial class GpuBenchView : UserControl
         // already done and on screen.
         try
         {
-            var snap = GpuRaySubmit.Snapshot(score, _plan, _cpuName ?? "", "0.1.2608296");
+            var snap = GpuRaySubmit.Snapshot(score, _plan, _cpuName ?? "", Core.Update.AppVersion.Current.ToString());
             if (snap is null) return;
             UploadQueue.Enqueue(Paths.Bench, snap);
         }

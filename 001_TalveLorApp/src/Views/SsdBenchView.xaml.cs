@@ -425,8 +425,8 @@ public partial class SsdBenchView : UserControl
             Tail = Tail(r.Test.Label),
             Read = Big(r.ReadMbps),
             Write = Big(r.WriteMbps),
-            ReadSub = Sub(r, r.ReadIops, r.ReadMbps),
-            WriteSub = Sub(r, r.WriteIops, r.WriteMbps),
+            ReadSub = Sub(r.ReadLatency, r.ReadIops, r.ReadMbps),
+            WriteSub = Sub(null, r.WriteIops, r.WriteMbps),
             Tip = string.IsNullOrWhiteSpace(r.Note) ? r.Test.Korean : r.Test.Korean + Environment.NewLine + Environment.NewLine + r.Note,
         }).ToList();
     private static string Head(string label)
@@ -440,12 +440,12 @@ public partial class SsdBenchView : UserControl
         return i > 0 ? label[(i + 1)..] : "";
     }
     private static string Big(double? mbps) => mbps is > 0 ? $"{mbps:N2}" : "—";
-    private static string Sub(DiskMarkRow row, double? iops, double? mbps)
+    private static string Sub(LatencySummary? latency, double? iops, double? mbps)
     {
         if (mbps is not > 0) return "";
         var parts = new List<string>();
         if (iops is > 0) parts.Add($"{iops:N0} IOPS");
-        if (row.ReadLatency is { P50Us: { } p50 } l)
+        if (latency is { P50Us: { } p50 } l)
             parts.Add(l.P99Us is { } p99
                 ? $"{Latency.Human(p50)} · 99% {Latency.Human(p99)}"
                 : Latency.Human(p50));

@@ -153,7 +153,7 @@ public partial class StabilityView : UserControl
     public StabilityView()
     {
         InitializeComponent();
-        TxtVersion.Text = "v0.1.2608296";
+        TxtVersion.Text = "v" + Core.Update.AppVersion.Current;
 
         ListTests.ItemsSource = _tests;
         ListDepth.ItemsSource = _depths;

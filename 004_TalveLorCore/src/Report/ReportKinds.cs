@@ -1,7 +1,7 @@
 namespace TalveLor.Core.Report;
 
-/// <summary>성적서의 판정. 이름마다 값이 따로다(<see cref="HtmlReport"/> 무결성 해시가 이름을 쓴다).</summary>
-public enum Verdict { Passed, Failed, Conditional, ConfigLimit, Aborted, AllClean, NoStress, Good, NoDamageFound }
+/// <summary>성적서의 판정. Good 은 Passed 의 다른 표기로 같은 값이고, 이름으로는 Passed 가 찍힌다(<see cref="HtmlReport"/> 무결성 해시가 이름을 쓴다).</summary>
+public enum Verdict { Passed, Good = Passed, Failed, Conditional, ConfigLimit, Aborted, AllClean, NoStress, NoDamageFound }
 
 /// <summary>부품 한 줄의 판정.</summary>
 public enum PartState { Passed, PassedWithGaps, Noted, Partial, Failed, Unmeasured, Omitted, NotApplicable }
