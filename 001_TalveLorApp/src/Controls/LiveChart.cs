@@ -99,7 +99,7 @@ public sealed class LiveChart : FrameworkElement
         // MaxValue only ever grows. Shrinking it bounces every axis label around,
         // which reads as motion even when nothing has actually changed.
         foreach (var v in values)
-            if (v is { } f && f > MaxValue) MaxValue = Math.Ceiling(f / 10d) * 10;
+            if (v is { } f && float.IsFinite(f) && f > MaxValue) MaxValue = Math.Ceiling(f / 10d) * 10;
 
         // Pushes arrive on the UI thread already, but this path is hammered and a
         // monitor rarely needs more than ~1 Hz. Skip the redraw rather than queue
@@ -191,7 +191,7 @@ public sealed class LiveChart : FrameworkElement
                 var x = x0 + (w * i) / (pts.Count - 1);
                 // A null ends the current run. Its area is closed to the baseline, and the next
                 // value starts a new figure.
-                if (pts[i] is not { } v) { if (gap) CloseArea(a, firstX, lastX, lastY, h); gap = false; continue; }
+                if (pts[i] is not { } v || float.IsNaN(v)) { if (gap) CloseArea(a, firstX, lastX, lastY, h); gap = false; continue; }
                 // Values above MaxValue or below zero are pinned to the top or bottom edge.
                 var y = PadTop + h - h * Math.Clamp(v / MaxValue, 0, 1);
 
