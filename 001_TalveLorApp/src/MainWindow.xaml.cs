@@ -373,7 +373,7 @@ public partial class MainWindow : Window
                 new[] { ("run", ex) },
                 FieldReport.Scrub(ex.Message, 300),
                 TailLog());
-            FlushFieldReports();
+            _ = Task.Run(FlushFieldReports);
         }
         catch (Exception ex2) when (ex2 is IOException or UnauthorizedAccessException or InvalidOperationException or System.Management.ManagementException)
         {
