@@ -26,6 +26,7 @@ public partial class CertView : UserControl
     /// </summary>
     private bool _asking;                        // true면 서버 답이 올 때까지 막는다
     private CertTier? _picked;
+    private bool _starting;                      // 서버 시작 확인이 진행 중인지
     private readonly Dictionary<CertTier, Border> _cards = new();
 
     public CertView()
@@ -262,6 +263,7 @@ public partial class CertView : UserControl
     /// </summary>
     private async void TryStart(CertTier tier)
     {
+        if (_starting) return;
         var boot = SignOnAfterReboot.IsOn();
         var ans = CertAutoLogon.Check(tier, boot);
 
@@ -286,7 +288,9 @@ public partial class CertView : UserControl
             if (!ans.CanStart || r != MessageBoxResult.OK) return;
         }
 
-        await AskServerThenStartAsync(tier);
+        _starting = true;
+        try { await AskServerThenStartAsync(tier); }
+        finally { _starting = false; }
     }
 
     /// <summary>
