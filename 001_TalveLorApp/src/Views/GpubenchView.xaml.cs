@@ -375,6 +375,7 @@ public partial class GpuBenchView : UserControl
         // made for each run.
         _cts?.Dispose();
         _cts = new CancellationTokenSource();
+        CancellationTokenSource cts = _cts;
         var ct = _cts.Token;
 
         // The hub and adapter are copied into locals so the worker and the sensor callback keep
@@ -430,6 +431,8 @@ public partial class GpuBenchView : UserControl
             }
             finally { _runner = null; }
         }, ct).ConfigureAwait(true);
+        // A newer run has started since this one was stopped, so this result no longer owns the screen.
+        if (!ReferenceEquals(cts, _cts)) return;
         _run = run;
         GpuRayScore score = run.Score;
 
