@@ -191,8 +191,8 @@ public partial class ResultView
                 "이 결과는 문서로 발급되지 않아 중고 거래 증빙으로는 쓸 수 없습니다.",
                 "검사 결과는 이 PC 에만 저장됩니다. 다만 어떤 부품에서 무엇을 읽었는지는 이름·연락처 없이 저희에게 전해집니다 — 처음 보는 부품을 지원하는 데 씁니다.",
                 "유료 점검은 여기에 판정과 성적서가 더해집니다.");
-            // This also overrides the Visible that ShowQr may set later, because ShowQr returns
-            // early only when there is no image.
+            // ShowQr may set Visible again later, so the panel is collapsed once more after it
+            // runs.
             PanelQr.Visibility = Visibility.Collapsed;     // 무료에는 QR 이 없다
             BtnReport.Content = "결과 열기";               // 성적서가 아니라 결과 화면이다
             TxtUnmeasuredNote.Text = "못 잰 항목은 정상으로 치지 않고 그대로 표시합니다.";
@@ -221,6 +221,7 @@ public partial class ResultView
         else TxtVsEstimate.Visibility = Visibility.Collapsed;
 
         ShowQr(r);
+        if (light || !judged) PanelQr.Visibility = Visibility.Collapsed;
         ShowSummary(r);
 
         ListUnmeasured.ItemsSource = r.Unmeasured;
