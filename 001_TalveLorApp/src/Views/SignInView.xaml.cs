@@ -99,6 +99,7 @@ public partial class SignInView : UserControl
         _shop = await _api.ShopAsync();
         Busy(false);
         ShowSigned();
+        await FillInspectorsAsync();
     }
 
     async Task SignOutAsync()
@@ -106,6 +107,7 @@ public partial class SignInView : UserControl
         Busy(true);
         await _api.LogoutAsync();
         _shop = ShopInfo.None;
+        _profile = AccountProfile.Empty;
         Busy(false);
         ShowSignedOut("로그아웃했습니다");
     }
