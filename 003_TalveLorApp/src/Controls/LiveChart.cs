@@ -45,7 +45,7 @@ public sealed class LiveChart : FrameworkElement
             Series[i].Tally(v);
         }
         foreach (var v in values)
-            if (v is { } x && x > MaxValue) MaxValue = Math.Ceiling(x / 10d) * 10;
+            if (v is { } x && float.IsFinite(x) && x > MaxValue) MaxValue = Math.Ceiling(x / 10d) * 10;
         var now = DateTime.Now;
         // The throttle skips only the redraw; the sample is already stored and appears on the next
         // drawn frame.
@@ -142,7 +142,7 @@ public sealed class LiveChart : FrameworkElement
                 double x = x0 + w * i / (pts.Count - 1.0);
                 // A null ends the current run: its area is closed down to the baseline and the
                 // next value starts a new figure.
-                if (pts[i] is not { } v) { if (inRun) CloseArea(ac, runStart, lastX, lastY, h); inRun = false; continue; }
+                if (pts[i] is not { } v || float.IsNaN(v)) { if (inRun) CloseArea(ac, runStart, lastX, lastY, h); inRun = false; continue; }
                 // Values above MaxValue or below zero are pinned to the plot edges.
                 double y = PadTop + h - h * Math.Clamp(v / MaxValue, 0, 1);
                 if (!inRun)
