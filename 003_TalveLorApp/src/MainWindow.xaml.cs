@@ -652,20 +652,33 @@ public partial class MainWindow : Window
         // A resumed session keeps its own journal. Otherwise Decide either continues an unfinished
         // run or builds fresh state from the factory, so serial, grade and operator are fixed at
         // start.
-        var session = pending ?? CheckSession.Decide(Paths.Runs, DateTime.Now,
-            () => new JournalState
-            {
-                Serial = DocumentNumber.For(_ctx.Shop, DateTime.Now),
-                Grade = profile.DisplayName,
-                GradeKey = grade.ToString(),
-                Operator = _ctx.Operator,
-                Shop = _ctx.Shop,
-                StartedAt = DateTime.Now,
-                Stages = CheckRunner.Stages()
-            });
+        SessionStart session;
+        try
+        {
+            session = pending ?? CheckSession.Decide(Paths.Runs, DateTime.Now,
+                () => new JournalState
+                {
+                    Serial = DocumentNumber.For(_ctx.Shop, DateTime.Now),
+                    Grade = profile.DisplayName,
+                    GradeKey = grade.ToString(),
+                    Operator = _ctx.Operator,
+                    Shop = _ctx.Shop,
+                    StartedAt = DateTime.Now,
+                    Stages = CheckRunner.Stages()
+                });
+            // The run directory must exist before Execute and the journal write into it.
+            Directory.CreateDirectory(session.Directory);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            _busy = false;
+            _stop?.Dispose(); _stop = null;
+            _bar.StartWatching();
+            MessageBox.Show(this, $"검사를 시작하지 못했습니다.\n\n{e.Message}",
+                EditionBrand.Name, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         var serial = session.State.Serial;
-        // The run directory must exist before Execute and the journal write into it.
-        Directory.CreateDirectory(session.Directory);
 
         _run.Log.Clear();
         if (FeatureGate.CanIssueCertificate && (_ctx.Shop is null || _ctx.Shop.IsEmpty))
