@@ -209,8 +209,8 @@ public partial class ResultView : UserControl
 
     public void Show(RunResult r, bool light = false)
     {
-        // Light runs hide the QR card at first, but ShowQr further down sets its visibility again
-        // from LookupUrl alone and can show it anyway.
+        // Light runs hide the QR card at first; ShowQr further down sets its visibility from
+        // LookupUrl, so the card is hidden again after it for light and free runs.
         PanelQr.Visibility = light ? Visibility.Collapsed : Visibility.Visible;
 
         var stamp = VerdictStamp.For(r.Verdict);
@@ -247,8 +247,8 @@ public partial class ResultView : UserControl
                 "검사 결과는 이 PC 에만 저장됩니다. 다만 어떤 부품에서 무엇을 읽었는지는 이름·연락처 없이 저희에게 전해집니다 — 처음 보는 부품을 지원하는 데 씁니다.",
                 "유료 점검은 여기에 판정과 성적서가 더해집니다.",
             });
-            // Hiding the card here does not hold either, for the same reason: ShowQr runs
-            // afterwards and decides the visibility on its own.
+            // ShowQr runs afterwards and decides the visibility on its own, so the card is
+            // hidden again after that call as well.
             PanelQr.Visibility = Visibility.Collapsed;
             BtnReport.Content = "결과 열기";
             TxtUnmeasuredNote.Text = "못 잰 항목은 정상으로 치지 않고 그대로 표시합니다.";
@@ -278,6 +278,7 @@ public partial class ResultView : UserControl
         else TxtVsEstimate.Visibility = Visibility.Collapsed;
 
         ShowQr(r);
+        if (light || !allowed) PanelQr.Visibility = Visibility.Collapsed;
         ShowSummary(r);
 
         ListUnmeasured.ItemsSource = r.Unmeasured;
