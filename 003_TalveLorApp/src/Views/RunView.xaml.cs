@@ -300,6 +300,12 @@ public partial class RunView : UserControl
         TxtBudget.Text = Mmss(plan.Total);
         TxtEstimateLabel.Text = plan.AnyMeasured ? "전체 예상 (이 PC 실측)" : "전체 예상";
         BuildTicks(plan);
+        foreach (var tick in _ticks)
+        {
+            var st = Stages.FirstOrDefault(s => s.Id == tick.Id)?.State;
+            if (st is "Failed") tick.Fill.Background = (Brush)FindResource("Err");
+            else if (st is "Skipped") tick.Fill.Background = (Brush)FindResource("Warn");
+        }
 
         if (cpuName is null) return;
         // When no Tjmax can be estimated for this CPU, the fixed 95 °C limit set in Begin stays in
