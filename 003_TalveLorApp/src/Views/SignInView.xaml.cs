@@ -24,6 +24,8 @@ public partial class SignInView : UserControl
 
     ShopInfo _shop = ShopInfo.None;
 
+    bool _checking;
+
     public SignInView()
     {
         InitializeComponent();
@@ -255,6 +257,8 @@ public partial class SignInView : UserControl
             Ready?.Invoke(InspectionContext.Anonymous);
             return;
         }
+        if (_checking) return;
+        _checking = true;
         BtnContinue.IsEnabled = false;
         var prevLabel = BtnContinue.Content;
         BtnContinue.Content   = "계정 확인 중…";
@@ -262,7 +266,7 @@ public partial class SignInView : UserControl
         // A fresh Elvilin instance makes this call, not _api; the finally restores the label
         // and re-enables the button even when the check throws.
         try { a = await new Elvilin().CheckAccessAsync(); }
-        finally { BtnContinue.Content = prevLabel; BtnContinue.IsEnabled = true; }
+        finally { BtnContinue.Content = prevLabel; BtnContinue.IsEnabled = true; _checking = false; }
 
         // The server's answer decides; the payment flag is not trusted here.
         var d = AccessGate.Decide(a);
