@@ -97,9 +97,10 @@ public static class UploadQueue
     public static bool CompactIfDrained(string dir)
     {
         // Deleting while anything is still pending would lose unsent records.
-        if (PendingCount(dir) > 0) return false;
         try
         {
+            if (File.Exists(Outbox(dir))
+                && File.ReadLines(Outbox(dir)).Count(l => !string.IsNullOrWhiteSpace(l)) > ReadCursor(dir)) return false;
             if (File.Exists(Outbox(dir))) File.Delete(Outbox(dir));
             if (File.Exists(Cursor(dir))) File.Delete(Cursor(dir));
             return true;
