@@ -311,7 +311,7 @@ void VerifyCS(uint3 id : SV_DispatchThreadID)
 
         // Both words must start at zero; only the thread that sees a previous count of 0 stores
         // the index.
-        _ctx!.ClearUnorderedAccessView(counterUav!, new Vortice.Mathematics.Color4(0, 0, 0, 0));
+        _ctx!.ClearUnorderedAccessView(counterUav!, new Vortice.Mathematics.Int4(0, 0, 0, 0));
         _ctx.CSSetShader(_verify!);
         _ctx.CSSetShaderResource(1, _rtSrv!);
         _ctx.CSSetShaderResource(2, _texSrv!);
