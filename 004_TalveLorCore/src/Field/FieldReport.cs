@@ -344,7 +344,7 @@ public sealed class FieldReport
     /// <summary>온도 타임라인 — 샘플 하나를 <see cref="TimelineColumns"/> 순서의 한 줄로 싣는다.</summary>
     public void AddTimeline(IReadOnlyList<TempSample>? samples, DateTime? startedAt = null)
     {
-        static string N(float? v) => v is { } x && float.IsFinite(x) ? x.ToString("0.##") : "";
+        static string N(float? v) => v is { } x && float.IsFinite(x) ? x.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
         if (samples is null || samples.Count == 0) return;
         // 기준 시각이 없으면 첫 샘플부터 잰다.
         DateTime baseline = startedAt ?? samples[0].At;
@@ -431,10 +431,12 @@ public sealed class FieldReport
         if (System.Text.RegularExpressions.Regex.IsMatch(json, @"[A-Z]{2,5}-\d{6}-\d{4}"))
             hits.Add("문서번호로 보이는 값이 포함되어 있습니다");
         string user = Environment.UserName;
-        if (!string.IsNullOrWhiteSpace(user) && user.Length > 2 && json.Contains(user, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(user) && user.Length > 2 && (json.Contains(user, StringComparison.OrdinalIgnoreCase)
+            || json.Contains(JsonSerializer.Serialize(user, Json)[1..^1], StringComparison.OrdinalIgnoreCase)))
             hits.Add("사용자 계정명이 포함되어 있습니다");
         string pc = Environment.MachineName;
-        if (!string.IsNullOrWhiteSpace(pc) && pc.Length > 2 && json.Contains(pc, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(pc) && pc.Length > 2 && (json.Contains(pc, StringComparison.OrdinalIgnoreCase)
+            || json.Contains(JsonSerializer.Serialize(pc, Json)[1..^1], StringComparison.OrdinalIgnoreCase)))
             hits.Add("컴퓨터 이름이 포함되어 있습니다");
         if (System.Text.RegularExpressions.Regex.IsMatch(json, @"01[016-9]-?\d{3,4}-?\d{4}"))
             hits.Add("전화번호로 보이는 값이 포함되어 있습니다");
