@@ -86,7 +86,8 @@ public sealed class FieldReportSender
         }
 
         // Sent and dropped lines are left out of keep, so the rewrite removes them; keep preserves
-        // the original order.
+        // the original order. Lines appended while sending are carried over after them.
+        keep.AddRange(FieldReportQueue.Pending(d).Skip(pending.Count));
         FieldReportQueue.Replace(d, keep);
         return new Result(sent, keep.Count, why);
     }
