@@ -58,26 +58,26 @@ public static class GpuOutputs
             .ToList();
 
         var dpSlots = deduped.Where(x => x.kind == "DisplayPort").Select(x => $"{x.adapter}|{x.instance}").ToHashSet();
-        // ToDictionary throws on a repeated target id; a target id repeated under two adapters
-        // would end the call here.
-        var byId = deduped.ToDictionary(x => x.target, x => x);
+        // Keyed by adapter and target id, so a target id repeated under two adapters stays apart;
+        // a repeated key keeps its first entry.
+        var byId = deduped.GroupBy(x => (x.adapter, x.target)).ToDictionary(g => g.Key, g => g.First());
 
         // A DVI entry sharing an adapter and instance with a DisplayPort, or sitting one target id
-        // above a DisplayPort, is treated as that DisplayPort seen again and dropped. Example: DP
-        // at target 4 and DVI at target 5 leave only the DP.
+        // above a DisplayPort on the same adapter, is treated as that DisplayPort seen again and
+        // dropped. Example: DP at target 4 and DVI at target 5 leave only the DP.
         var eaten = deduped.Where(x => x.kind == "DVI" &&
                 (dpSlots.Contains($"{x.adapter}|{x.instance}")
-                 || (byId.TryGetValue(x.target - 1, out var up) && up.kind == "DisplayPort")))
-            .Select(x => x.target)
+                 || (byId.TryGetValue((x.adapter, x.target - 1), out var up) && up.kind == "DisplayPort")))
+            .Select(x => (x.adapter, x.target))
             .ToHashSet();
 
-        var dviSlots = deduped.Where(x => eaten.Contains(x.target)).Select(x => $"{x.adapter}|{x.instance}").ToHashSet();
+        var dviSlots = deduped.Where(x => eaten.Contains((x.adapter, x.target))).Select(x => $"{x.adapter}|{x.instance}").ToHashSet();
 
-        return deduped.Where(x => !eaten.Contains(x.target))
+        return deduped.Where(x => !eaten.Contains((x.adapter, x.target)))
             .OrderBy(x => x.target)
             .Select(x => new GpuOutput(x.kind,
                 x.active,
-                x.kind == "DisplayPort" && (dviSlots.Contains($"{x.adapter}|{x.instance}") || eaten.Contains(x.target + 1)),
+                x.kind == "DisplayPort" && (dviSlots.Contains($"{x.adapter}|{x.instance}") || eaten.Contains((x.adapter, x.target + 1))),
                 x.adapter, x.certain))
             .ToList();
     }
