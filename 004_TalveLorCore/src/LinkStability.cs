@@ -45,12 +45,12 @@ public static class LinkStability
             $"*[System[(EventID=27 or EventID=32 or EventID=33)]]",
             "네트워크 어댑터",
             NotNetwork, boots);
-        // USB events are passed no provider or boot filter, so every matching PnP event in the
-        // window is counted.
+        // USB events are passed no provider filter, but events within the boot radius are
+        // excluded like LAN ones.
         Collect(flaps, bad, "USB", PnpChannel,
             $"*[System[TimeCreated[timediff(@SystemTime) <= {sinceMs}]]] and " +
             $"*[System[(EventID=411 or EventID=430 or EventID=441)]]",
-            "USB 장치");
+            "USB 장치", skipNear: boots);
 
         return new LinkScan(flaps, bad, boots.Count);
     }
