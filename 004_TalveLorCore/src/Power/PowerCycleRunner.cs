@@ -138,6 +138,7 @@ public static class PowerCycleRunner
         var (ok, bad) = ExeSurvivesReboot(exePath);
         if (!ok)
         {
+            AutoLogonSwitch.Restore(journal);
             journal.MarkRebootSkipped(bad);
             say("WARN", "power", "재부팅 검사를 건너뜁니다 — " + bad);
             return new CycleOutcome("재부팅 검사 미실시 — " + bad, CycleResult.NotDone);
@@ -145,6 +146,7 @@ public static class PowerCycleRunner
 
         if (!AutoStart.RegisterResume(exePath, resumeArgs))
         {
+            AutoLogonSwitch.Restore(journal);
             journal.MarkRebootSkipped("자동 재시작을 등록하지 못했습니다");
             return new CycleOutcome("자동 재시작을 등록하지 못해 재부팅 검사를 진행하지 않았습니다", CycleResult.NotDone);
         }
@@ -159,6 +161,7 @@ public static class PowerCycleRunner
             // The resume entry is removed when Windows refuses, so a later manual reboot does not
             // restart the check unexpectedly.
             AutoStart.ClearResume();
+            AutoLogonSwitch.Restore(journal);
             journal.MarkRebootSkipped("윈도우가 재부팅 요청을 거부했습니다");
             say("WARN", "power", "재부팅 요청이 거부되었습니다 — 기록에 남겼습니다");
             return new CycleOutcome("재부팅을 요청하지 못해 재부팅 검사를 진행하지 않았습니다", CycleResult.NotDone);
