@@ -96,9 +96,9 @@ public static class FinalVerdict
         return WithNoted(d with
         {
             Verdict = verdict,
-            Findings = d.Findings.Concat(more).ToList(),
+            Findings = (d.Findings ?? []).Concat(more).ToList(),
             Headline = verdict == Verdict.Failed && d.Verdict == Verdict.Passed
-                ? $"이상 {d.Findings.Count + more.Count}건 발견"
+                ? $"이상 {(d.Findings?.Count ?? 0) + more.Count}건 발견"
                 : d.Headline
         }, noted);
     }
