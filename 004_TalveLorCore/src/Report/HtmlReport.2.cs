@@ -174,7 +174,7 @@ public static partial class HtmlReport
                 // legend about port lists, slot widths and DVI.
                 return;
             }
-            foreach (var g in byAdapter.OrderBy(x => x.Key, StringComparer.Ordinal))
+            foreach (var g in named ? byAdapter.OrderBy(x => x.Key, StringComparer.Ordinal) : outs.GroupBy(x => ""))
             {
                 var mine = g.ToList();
                 if (!GpuOutputs.Trustworthy(mine))
@@ -187,9 +187,9 @@ public static partial class HtmlReport
                       .Append(g.Count(x => x.Connected)).Append("개입니다.</div>");
                     // 표를 그리지 않지만 그 이유를 적었다.
                     if (named) continue;
-                    // Without adapter names the outputs can't be split, so only the first group
-                    // (Ordinal order) is written and the rest are left to the merged-list note
-                    // below. After a warning here, no other group's table follows.
+                    // Without adapter names the outputs can't be split, so all outputs form one
+                    // merged group, described by the merged-list note below. After a warning
+                    // here, no table follows.
                     break;
                 }
 
