@@ -106,10 +106,10 @@ public static partial class HtmlReport
         // 화면이 같은 해상도에서 제 주사율을 내는지. GPU·케이블·모니터 설정의 회귀를 잡는
         // 직접 증거입니다. 모니터가 사양을 알려 주지 않거나 모니터가 여러 대면 판정하지 않습니다.
         var monitors = d.MonitorEdids ?? Array.Empty<MonitorEdid>();
-        // A reference monitor is used only when exactly one is reported. With several, nothing
-        // ties a display entry to a particular monitor, so every display falls back to "지금 적용된
-        // 설정입니다" instead of getting a verdict.
-        var wantOne = monitors.Count == 1 ? monitors[0] : null;
+        // A reference monitor is used only when exactly one is reported and exactly one display is
+        // present. Otherwise nothing ties a display entry to a particular monitor, so every display
+        // falls back to "지금 적용된 설정입니다" instead of getting a verdict.
+        var wantOne = monitors.Count == 1 && displays.Count == 1 ? monitors[0] : null;
         foreach (var dsp in displays)
         {
             // Both width and height must be known to look up the maximum at that resolution.
