@@ -164,6 +164,9 @@ public static class PdfExport
         // including timeouts and exceptions.
         try
         {
+            // 이전 실행의 PDF 가 남아 있으면 이번 결과로 오인하지 않도록 먼저 지운다.
+            if (File.Exists(pdfPath)) File.Delete(pdfPath);
+
             // 종료하지 못한 이전 변환의 핸들을 정리한다.
             GC.Collect();
             GC.WaitForPendingFinalizers();
