@@ -189,7 +189,7 @@ public sealed partial record SafetyReadings(
             GpuLoadPercent: Pick(all, HardwareKind.Gpu, SensorKind.Load, new[] { "GPU Core", "D3D 3D" }),
             RamLoadPercent: all.FirstOrDefault(r => r.HardwareKind == HardwareKind.Ram && r.Kind == SensorKind.Load)?.Value,
             DiskLoadPercent: all.Where(r => r.HardwareKind == HardwareKind.Storage && r.Kind == SensorKind.Load)
-                .Select(r => (float?)r.Value!.Value).DefaultIfEmpty((float?)null).Max());
+                .Select(r => (float?)r.Value).DefaultIfEmpty((float?)null).Max());
     }
 
     /// <summary>
