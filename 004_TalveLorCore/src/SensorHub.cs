@@ -189,7 +189,8 @@ public sealed class SensorHub : IDisposable
                 catch (Exception ex) when (
                     ex is NullReferenceException or InvalidOperationException
                        or System.ComponentModel.Win32Exception
-                       or System.Runtime.InteropServices.COMException)
+                       or System.Runtime.InteropServices.COMException
+                       or IndexOutOfRangeException or ArgumentException)
                 {
                     // Read 와 같은 장치 단위 보존.
                 }
