@@ -319,7 +319,7 @@ public sealed class SerialSheet
     /// <summary>
     /// 저장된 판에 적어 둔 번호와 고친 모델을 (Kind, Slot)이 같은 줄로 가져온다.
     /// - 아직 비어 있는 줄만 번호를 채운다
-    /// - 두 모델이 모두 있고 서로 다르면 다른 부품이므로 건너뛴다
+    /// - 두 모델이 모두 있고 서로 다르면 다른 부품이므로 건너뛴다(사람이 고친 모델은 감지 모델로 대조한다)
     /// </summary>
     public void MergeFrom(SerialSheet saved)
     {
@@ -330,7 +330,9 @@ public sealed class SerialSheet
             if (old is null || !old.Filled) continue;
             // 모델이 바뀌었으면 옛 번호를 옮기지 않는다.
             if (!string.IsNullOrWhiteSpace(mine.Model) && !string.IsNullOrWhiteSpace(old.Model)
-                && !mine.Model.Equals(old.Model, StringComparison.OrdinalIgnoreCase))
+                && !mine.Model.Equals(old.Model, StringComparison.OrdinalIgnoreCase)
+                && !(old.ModelCorrected
+                    && string.Equals(old.DetectedModel.Trim(), mine.DetectedModel.Trim(), StringComparison.Ordinal)))
                 continue;
             // Only empty rows take the saved serial. Any saved source other than Auto becomes
             // Manual, so a carried Fallback row no longer asks for a label check.
