@@ -86,7 +86,7 @@ public static class ChipsetLoad
     static long ReadLoop(int driveIndex, long totalBytes, TimeSpan duration, Stopwatch sw, System.Threading.CancellationToken ct)
     {
         using var handle = RawIo.OpenForRead(driveIndex);
-        if (handle is null || handle.IsInvalid) return 0;
+        if (handle is null || handle.IsInvalid) throw new IOException("저장장치를 열지 못했습니다");
         var buf = RawIo.AlignedBuffer(BlockBytes);
         long read = 0;
 
