@@ -28,7 +28,7 @@ public sealed record SataLink(double? CurrentGbps, double? MaxGbps)
     /// <summary>워드 77 의 현재 속도 비트. 숫자를 다듬지 않습니다.</summary>
     internal static double? SpeedOf(int bits) => bits switch
     {
-        2 => 1.5, 4 => 3.0, 8 => 6.0, _ => null,
+        2 => 1.5, 4 => 3.0, 6 => 6.0, _ => null,
     };
 
     /// <summary>
