@@ -186,9 +186,9 @@ public static class StorageBench
         for (int i = 0; i < qd; i++) mems[i] = Aligned(b);
         long span = readEnd - lo;
         double? freshest = null;
+        var inflight = new Task<int>[qd];
         try
         {
-            var inflight = new ValueTask<int>[qd];
             for (int pass = 0; pass < loops; pass++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -217,15 +217,15 @@ public static class StorageBench
                         // requires. Sequential reads lay the qd blocks back to back from off.
                         long pos = t.Random ? lo + AlignDown(rng.NextInt64(span - b))
                                             : off + (long)i * b;
-                        inflight[i] = RandomAccess.ReadAsync(h, mems[i], pos, ct);
+                        inflight[i] = RandomAccess.ReadAsync(h, mems[i], pos, ct).AsTask(); // ValueTask는 1회 소비
                     }
                     // 읽기 한 건의 지연(µs) — 묶음(QD>1)은 묶음 전체 시간이라 QD1만 잰다.
                     long stepT0 = latencyUs is not null && qd == 1 ? Stopwatch.GetTimestamp() : 0;
                     for (int i = 0; i < qd; i++)
                     {
-                        // A ValueTask may be awaited only once. AsTask() converts it, and then the
+                        // Each ValueTask was converted once with AsTask() when issued; here the
                         // thread blocks until the read completes.
-                        int r = inflight[i].AsTask().GetAwaiter().GetResult(); // ValueTask는 1회 소비
+                        int r = inflight[i].GetAwaiter().GetResult();
                         // Zero-byte results add nothing to the byte count, but the loop continues.
                         if (r > 0) bytes += r;
                     }
@@ -247,6 +247,7 @@ public static class StorageBench
         }
         catch (OperationCanceledException) { throw; }
         catch (IOException) { return freshest; } // 컨트롤러가 읽기 전용 핸들의 일부 요청을 거부 — 먼저 잰 값은 쓴다
+        finally { ReleaseAfter(inflight, mems); }
     }
 
     private static long? LengthOf(SafeFileHandle h)
@@ -266,7 +267,7 @@ public static class StorageBench
         var mem = Aligned(SequentialChunk);
         long lo = AlignDown(Math.Min(1L << 30, size / 4));
         long hiBase = AlignDown(size - SequentialChunk);
-        if (hiBase <= lo) return null;
+        if (hiBase <= lo) { Release(mem); return null; }
         long bytes = 0; long off = lo;
         var sw = Stopwatch.StartNew();
         try
@@ -283,6 +284,7 @@ public static class StorageBench
             }
         }
         catch (IOException) { return null; } // 컨트롤러가 읽기 전용 핸들의 일부 요청을 거부
+        finally { Release(mem); }
         sw.Stop();
         if (bytes <= 0 || sw.Elapsed.TotalSeconds <= 0) return null;
         // Throughput is in decimal MB per second.
@@ -294,7 +296,7 @@ public static class StorageBench
     {
         var mem = Aligned(RandomBlock);
         long blocks = size / RandomBlock;
-        if (blocks < 1024) return null;
+        if (blocks < 1024) { Release(mem); return null; }
         var rng = new Random(20260731);
         long n = 0;
         var sw = Stopwatch.StartNew();
@@ -310,6 +312,7 @@ public static class StorageBench
             }
         }
         catch (IOException) { return null; } // 컨트롤러가 읽기 전용 핸들의 일부 요청을 거부
+        finally { Release(mem); }
         sw.Stop();
         if (n <= 0) return null;
         // This is the mean wall time per read, including loop overhead, in microseconds.
@@ -323,6 +326,7 @@ public static class StorageBench
         if (blocks < 1024) return null;
         var mems = new Memory<byte>[32];
         for (int i = 0; i < 32; i++) mems[i] = Aligned(RandomBlock);
+        var tasks = new Task<int>[32];
         var rng = new Random(20260731);
         long n = 0;
         var sw = Stopwatch.StartNew();
@@ -330,17 +334,17 @@ public static class StorageBench
         {
             while (sw.Elapsed.TotalSeconds < seconds && !ct.IsCancellationRequested)
             {
-                var tasks = new ValueTask<int>[32];
                 for (int i = 0; i < 32; i++)
                 {
                     long off = rng.NextInt64(blocks - 1) * RandomBlock;
-                    tasks[i] = RandomAccess.ReadAsync(h, mems[i], off, ct);
+                    tasks[i] = RandomAccess.ReadAsync(h, mems[i], off, ct).AsTask();
                 }
                 // Only reads that returned data count toward the operation total.
-                for (int i = 0; i < 32; i++) if (tasks[i].AsTask().GetAwaiter().GetResult() > 0) n++;
+                for (int i = 0; i < 32; i++) if (tasks[i].GetAwaiter().GetResult() > 0) n++;
             }
         }
         catch (Exception ex) when (ex is IOException or OperationCanceledException) { return null; }
+        finally { ReleaseAfter(tasks, mems); }
         sw.Stop();
         if (n <= 0 || sw.Elapsed.TotalSeconds <= 0) return null;
         return n / sw.Elapsed.TotalSeconds;
@@ -355,6 +359,21 @@ public static class StorageBench
         return new UnmanagedMemoryManager(p, size).Memory;
     }
 
+    private static void Release(Memory<byte> m)
+    {
+        if (MemoryMarshal.TryGetMemoryManager<byte, UnmanagedMemoryManager>(m, out var mm)) ((IDisposable)mm).Dispose();
+    }
+
+    // 진행 중인 읽기가 모두 끝난 뒤에 버퍼를 돌려준다.
+    private static void ReleaseAfter(Task<int>?[] pending, Memory<byte>[] mems)
+    {
+        foreach (var task in pending)
+        {
+            try { task?.Wait(); } catch (AggregateException) { }
+        }
+        foreach (var m in mems) Release(m);
+    }
+
     private sealed unsafe class UnmanagedMemoryManager(nint p, int len) : MemoryManager<byte>
     {
         readonly byte* _p = (byte*)p; readonly int _len = len;
@@ -365,7 +384,7 @@ public static class StorageBench
         /// bookkeeping.
         /// </summary>
         public override void Unpin() { }
-        protected override void Dispose(bool disposing) { }
+        protected override void Dispose(bool disposing) { NativeMemory.AlignedFree(_p); }
     }
 
     /// <summary>
