@@ -54,13 +54,17 @@ public static class StorageDelta
         }
 
         // SATA — **증가한 것이 곧 판정 재료입니다.**
+        // Drives of the same model are paired by their order of appearance among that model.
+        var seenModels = new List<string>();
         foreach (var (model, a) in ataAfter ?? Array.Empty<(string, AtaHealth)>())
         {
+            var nth = seenModels.Count(m => m == model);
+            seenModels.Add(model);
             // SATA pairs are compared only when both readings succeeded, so a failed read is never
             // mistaken for a counter that went up from or down to nothing.
             if (!a.Ok) continue;
             var b = (ataBefore ?? Array.Empty<(string, AtaHealth)>())
-                .FirstOrDefault(x => x.Model == model).Health;
+                .Where(x => x.Model == model).Skip(nth).FirstOrDefault().Health;
             if (b is null || !b.Ok) continue;
 
             // CRC 증가는 **부하 중에 접촉이 흔들렸다는 증거**입니다. 가만히 둘 때는 안 나던
