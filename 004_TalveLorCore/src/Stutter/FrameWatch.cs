@@ -61,6 +61,12 @@ public sealed class FrameWatch : IDisposable
         }
         try
         {
+            lock (_lock)
+            {
+                foreach (var b in _buckets) b.Clear();
+                _drawers.Clear();
+                _baseBucket = _firstBucket = _lastBucket = -1;
+            }
             // StopOnDispose ends the named kernel session when the watcher is disposed, so it
             // doesn't keep running after the process exits.
             _session = new TraceEventSession("TalveLorFrameWatch", TraceEventSessionOptions.Create) { StopOnDispose = true };
