@@ -73,8 +73,10 @@ public static class TradePayloadBuilder
         if (virtualization == "unknown")
             unknown.Add("측정 환경(가상화 여부)");
 
-        // The SSD subject is the first internal drive, whatever its media type.
-        var ssdTarget = snap.Storage.FirstOrDefault(x => !x.IsExternal);
+        // The SSD subject is the first internal drive detected as an SSD; when none is (a drive
+        // may not report its media type), it is the first internal drive.
+        var ssdTarget = snap.Storage.FirstOrDefault(x => !x.IsExternal && IsSsd(x))
+                        ?? snap.Storage.FirstOrDefault(x => !x.IsExternal);
         TradeSubject subject = target switch
         {
             TradeTarget.Gpu when snap.Gpus.Count > 0 =>
