@@ -411,7 +411,7 @@ public partial class MainWindow : Window
 
             QueueFieldReport(sys, notes, "(검사 중 중단)", new (string, Exception)[] { ("run", ex) },
                              exc, log);
-            FlushFieldReports();
+            _ = Task.Run(FlushFieldReports);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException or System.Management.ManagementException) { }
     }
