@@ -248,6 +248,7 @@ public partial class CpuBenchView : UserControl
         // cancelled by Stop.
         _cts?.Dispose();
         _cts = new CancellationTokenSource();
+        CancellationTokenSource cts = _cts;
         var ct = _cts.Token;
 
         var plan = _plan;
@@ -275,6 +276,8 @@ public partial class CpuBenchView : UserControl
             g => Dispatcher.BeginInvoke(() => ShowGate(g)),
             s => Dispatcher.BeginInvoke(() => ShowScene(s)),
             ct), ct).ConfigureAwait(true);
+        // A newer run has started since this one was stopped, so this result no longer owns the screen.
+        if (!ReferenceEquals(cts, _cts)) return;
 
         var score = result.Score;
         _run = result;

@@ -188,6 +188,7 @@ public partial class SsdBenchView : UserControl
         BtnStart.Content = "멈추기";
         TxtPhase.Text = "재는 중…";
         _cts?.Dispose(); _cts = new CancellationTokenSource();
+        CancellationTokenSource cts = _cts;
         var ct = _cts.Token;
         var rows = new List<DiskMarkRow>();
         var total = TalveLor.Core.Storage.DiskMark.Default.Count;
@@ -207,12 +208,15 @@ public partial class SsdBenchView : UserControl
                 }),
                 ct, size?.Mb, loops);
         }, ct).ConfigureAwait(true);
+        // A newer run has started since this one was stopped, so this result no longer owns the screen.
+        if (!ReferenceEquals(cts, _cts)) return;
         var all = done.ToList();
         if (ChkWrite.IsChecked == true && !ct.IsCancellationRequested)
         {
             TxtPhase.Text = "쓰기를 재는 중…";
             BarProgress.Value = 0;
             var wrote = await Task.Run(() => RunWrite(disk, size, cap, plan, ct), ct).ConfigureAwait(true);
+            if (!ReferenceEquals(cts, _cts)) return;
             all = done.Select(r =>
             {
                 var w = wrote.FirstOrDefault(x => x.Test.Label == r.Test.Label);
@@ -308,10 +312,12 @@ public partial class SsdBenchView : UserControl
         BtnCache.Content = "멈추기";
         BtnStart.IsEnabled = false;
         _cts?.Dispose(); _cts = new CancellationTokenSource();
+        CancellationTokenSource cts = _cts;
         var ct = _cts.Token;
         var progress = new Progress<(double Fraction, string What)>(p =>
         { BarProgress.Value = p.Fraction; TxtPhase.Text = p.What; });
         var result = await Task.Run(() => RunCache(disk, progress, ct), ct).ConfigureAwait(true);
+        if (!ReferenceEquals(cts, _cts)) return;
         _running = false;
         BtnCache.Content = "빠른 구간 찾기";
         BtnStart.IsEnabled = true;
