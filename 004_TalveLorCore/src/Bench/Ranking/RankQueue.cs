@@ -75,11 +75,11 @@ public static class RankQueue
     /// </summary>
     public static bool CompactIfDrained(string dir)
     {
-        // PendingCount returns 0 when the outbox cannot be read, so a read failure also lets both
-        // files be deleted.
-        if (PendingCount(dir) > 0) return false;
+        // The outbox is counted inside the try, so a read failure keeps both files.
         try
         {
+            if (File.Exists(Outbox(dir))
+                && File.ReadLines(Outbox(dir)).Count(l => !string.IsNullOrWhiteSpace(l)) > ReadCursor(dir)) return false;
             if (File.Exists(Outbox(dir))) File.Delete(Outbox(dir));
             if (File.Exists(Cursor(dir))) File.Delete(Cursor(dir));
             return true;
