@@ -152,6 +152,14 @@ public class ReportRuleTests
     }
 
     [Fact]
+    public void Graphics_outputs_of_two_cards_with_the_same_target_ids_stay_apart()
+    {
+        var outs = GpuOutputs.Collapse([(4u, "DisplayPort", true, "1:0:DisplayPort:0"), (5u, "DVI", false, "1:0:DVI:1"),
+            (5u, "HDMI", true, "2:0:HDMI:0")]);
+        Assert.Equal([("DisplayPort", "1:0", true), ("HDMI", "2:0", false)], outs.Select(o => (o.Kind, o.Adapter, o.AlsoDvi)));
+    }
+
+    [Fact]
     public void Order_sheet_matches_only_what_it_can_tell_apart()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;

@@ -42,6 +42,20 @@ public class ScanJobTests
     }
 
     [Fact]
+    public void Serials_keeps_a_hand_corrected_model_and_its_serial_on_the_next_scan()
+    {
+        ConsoleRun.Main("--serials");
+        var path = Directory.GetFiles(Paths.Serials, "*.json").MaxBy(File.GetLastWriteTimeUtc)!;
+        var sheet = SerialSheet.Load(path)!;
+        var cpu = sheet.Parts.Single(p => p.Kind == PartKind.Cpu);
+        (cpu.Model, cpu.Serial) = ("손으로 고친 CPU", "CPU98765");
+        sheet.Save(path);
+
+        var (_, output) = ConsoleRun.Main("--serials");
+        Assert.Contains("손으로 고친 CPU  CPU98765", output);
+    }
+
+    [Fact]
     public void Security_reports_why_it_could_not_look_off_windows()
     {
         var (code, output) = ConsoleRun.Main("--security");

@@ -122,6 +122,14 @@ public class SensorRuleTests
         Assert.Null(MissingValueReason.Graphics(ddr5));
     }
 
+    [Fact]
+    public void Disk_load_is_the_busiest_drive_and_a_load_sensor_not_read_yet_is_passed_over()
+    {
+        var r = SafetyReadings.From([R("SSD 1", HardwareKind.Storage, "Total Activity", SensorKind.Load, null),
+            R("SSD 2", HardwareKind.Storage, "Total Activity", SensorKind.Load, 40)]);
+        Assert.Equal(40, r.DiskLoadPercent);
+    }
+
     static PmdReading Meter(double eps, double pcie) => new()
     {
         Channels = [], EpsWatts = eps, PcieWatts = pcie, BoardWatts = 0, TotalWatts = eps + pcie, ChipTempC = 40,

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using TalveLor.Core;
 using TalveLor.Core.Bench.Ranking;
 using TalveLor.Core.Trade;
 
@@ -19,6 +20,16 @@ public class ServerTests
         var taken = await RankUploader.SendAsync(dir, StandIn.Url + "/api/rank");
         Assert.Equal((false, false, true, 1), (refused.Ok, unreachable.Ok, taken.Ok, taken.Accepted));
         Assert.Equal(0, RankQueue.PendingCount(dir));
+    }
+
+    [Fact]
+    public void An_ssd_trade_names_the_ssd_behind_a_hard_disk()
+    {
+        var sys = new SystemSnapshot(new CpuInfo("", "", "", 0, 4, 0), new BoardInfo(null, null, null, null, null),
+            [], [], [new("WDC WD10EZEX", "WD-1111", 1UL << 40, "SATA", "HDD"), new("Samsung SSD 990 PRO", "S6Z2NJ0W2222", 1UL << 40, "NVMe", "SSD")],
+            [], DateTime.Now);
+        var subject = TradePayloadBuilder.Build(sys, TradeTarget.Ssd, 0, "none").Subject;
+        Assert.Equal(("ssd", "Samsung SSD 990 PRO"), (subject.Kind, subject.Name));
     }
 
     [Fact]

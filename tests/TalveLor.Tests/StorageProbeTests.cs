@@ -47,6 +47,24 @@ public class StorageProbeTests
     }
 
     [Fact]
+    public void Sata_link_reads_the_coded_current_speed_of_word_77()
+    {
+        var identify = new byte[512];
+        identify[76 * 2] = 0x0E;                 // 1.5, 3 and 6 Gbps supported
+        identify[77 * 2] = 3 << 1;               // negotiated: Gen3
+        Assert.Equal("6Gbps 로 연결됨", SataLink.Parse(identify).Describe());
+    }
+
+    [Fact]
+    public void Two_sata_drives_of_one_model_are_each_compared_with_their_own_before_reading()
+    {
+        static (string, AtaHealth) Drive(long crc) => ("WDC WD10EZEX", new AtaHealth([new SmartAttribute(199, 200, 200, 0, crc)]));
+        var changes = StorageDelta.Compare([], [], [Drive(0), Drive(7)], [Drive(0), Drive(9)]);
+        var crc = Assert.Single(changes);
+        Assert.Equal((7L, 9L), (crc.Before, crc.After));
+    }
+
+    [Fact]
     public void Latency_gives_P99_from_200_samples_and_P999_only_from_2000()
     {
         var s = Latency.Summarize(Enumerable.Range(1, 200).Select(i => (double)i).ToList());
