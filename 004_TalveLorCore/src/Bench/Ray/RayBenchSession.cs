@@ -106,7 +106,7 @@ public sealed partial class RayBenchSession
         // Temperatures from the single-thread pass are dropped so the soak judgement covers
         // multi-thread rounds only.
         lock (_temps) _temps.Clear();
-        double? coolest = null;
+        double? hottest = null;
         SoakEnd ended = SoakEnd.KeepGoing;
         RayInvalid inv = RayInvalid.None;
 
@@ -130,9 +130,8 @@ public sealed partial class RayBenchSession
                 foreach (var t in _temps)
                 {
                     if (t.Cpu is not { } c) continue;
-                    // Despite the name, this keeps the highest CPU temperature seen across all
-                    // samples so far.
-                    if (coolest is null || c > coolest) coolest = c;
+                    // This keeps the highest CPU temperature seen across all samples so far.
+                    if (hottest is null || c > hottest) hottest = c;
                 }
             }
 
@@ -155,7 +154,7 @@ public sealed partial class RayBenchSession
             // is not Usable.
             var failed = new RayScore(null, single, threads, 2, inv);
             return new RayRunResult(failed, rounds.Count > 0 ? rounds[0].RaysPerSec : null, rounds, ended,
-                RoundCurve.Rest(rounds), totalWall, coolest, mode, gate.Warm);
+                RoundCurve.Rest(rounds), totalWall, hottest, mode, gate.Warm);
         }
 
         // Sustained rate is used only for repeating modes and falls back to the last round when it
@@ -164,7 +163,7 @@ public sealed partial class RayBenchSession
         sustained ??= rounds.Count > 0 ? rounds[^1].RaysPerSec : null;
         var score = new RayScore(sustained, single, threads, 2, RayInvalid.None);
         return new RayRunResult(score, rounds.Count > 0 ? rounds[0].RaysPerSec : null, rounds, ended,
-            RoundCurve.Rest(rounds), totalWall, coolest, mode, gate.Warm);
+            RoundCurve.Rest(rounds), totalWall, hottest, mode, gate.Warm);
     }
 
     /// <summary>시작 조건. 평균이 아니라 지금 순간의 온도를 본다.</summary>
