@@ -235,7 +235,7 @@ public static class PartVerdicts
     };
 
     /// <summary>겉면 요약 — 해당 없음은 전체에서 뺀다.</summary>
-    public static (int Pass, int All) Count(IReadOnlyList<PartRow> rows)
+    public static (int Checked, int All) Count(IReadOnlyList<PartRow> rows)
         => (rows.Count(r => r.State == PartState.Passed || r.State == PartState.Failed || r.State == PartState.Partial
             || r.State == PartState.PassedWithGaps), rows.Count(r => r.State != PartState.NotApplicable));
 }
