@@ -19,7 +19,7 @@ public sealed record StorageInfo(string Model, string Serial, ulong SizeBytes, s
     public bool IsExternal => (BusType ?? "").Trim().ToLowerInvariant() is "usb" or "1394" or "sd" or "mmc";
 }
 
-/// <summary>Внешний носитель: USB-диск/флешка или SD-карта — для приложения <c>usb</c> (16.011).
+/// <summary>Внешний носитель: USB-диск/флешка или SD-карта — для приложения <c>usb</c>.
 /// SD-карта — это ExternalDisk с BusType <c>SD</c>.</summary>
 public sealed record ExternalDisk(string Model, string BusType, double SizeGb); // BusType: "USB" / "SD" / ...
 
@@ -41,8 +41,8 @@ public sealed record SystemSnapshot(
     IReadOnlyList<FaultyDevice> FaultyDevices,
     DateTime ScannedAt,
     int MemorySlotsTotal = 0, // всего слотов на плате (0 — неизвестно, нет WMI/аудита)
-    IReadOnlyList<string>? VirtualDisplays = null, // Удалённый рабочий стол / виртуальный монитор — Winget D4.1 DPS.2
-    IReadOnlyList<ExternalDisk>? ExternalDisks = null) // внешние диски/SD — Smoke (16.011), объект приложения usb
+    IReadOnlyList<string>? VirtualDisplays = null, // Удалённый рабочий стол / виртуальный монитор
+    IReadOnlyList<ExternalDisk>? ExternalDisks = null) // внешние диски/SD — объект приложения usb
 {
     /// <summary>
     /// Sum of module capacities; an empty Memory list gives 0, not unknown.

@@ -60,7 +60,7 @@ public sealed class Elvilin
     /// <summary>마지막으로 일한 직원 이름 — 다음 검사의 직원 이름으로 미리 들어간다.</summary>
     public static string LastOperator => Load().LastOperator;
 
-    /// <summary>검사할 때 담당자로 보낼 직원 이름을 기억해 둬 다음에 바로 쓰게 한다(NOTE-29).</summary>
+    /// <summary>검사할 때 담당자로 보낼 직원 이름을 기억해 둬 다음에 바로 쓰게 한다.</summary>
     public static void RememberOperator(string? name)
     {
         var saved = Load();
@@ -77,10 +77,10 @@ public sealed class Elvilin
         get { var s = Load(); return s == null || string.IsNullOrEmpty(s.Session) ? null : s.Username; }
     }
 
-    /// <summary>로그아웃 없이 창을 닫을 때 세션을 지울지를 묻기 전에 본다(NOTE-31).</summary>
+    /// <summary>로그아웃 없이 창을 닫을 때 세션을 지울지를 묻기 전에 본다.</summary>
     public static bool KeepSignedIn => Load().Keep;
 
-    /// <summary>로그아웃 없이 닫는 경로에서 세션을 지운다(NOTE-32). 지운 경우에만 참.</summary>
+    /// <summary>로그아웃 없이 닫는 경로에서 세션을 지운다. 지운 경우에만 참.</summary>
     public static bool ForgetIfNotKept()
     {
         var saved = Load();
@@ -133,7 +133,7 @@ public sealed class Elvilin
             if (!res.IsSuccessStatusCode || body is null || !body.Ok || string.IsNullOrEmpty(body.Session))
                 return LoginResult.Fail(body?.Message ?? Explain(res.StatusCode));
 
-            // 토큰만 저장한다 — 비밀번호는 보관하지 않는다(NOTE-22).
+            // 토큰만 저장한다 — 비밀번호는 보관하지 않는다.
             Store(new Saved { Session = body.Session, Username = body.Name ?? username.Trim(), LastOperator = Load().LastOperator, Keep = keep });
             return new LoginResult(true, body.Name ?? username.Trim(), null);
         }
@@ -169,7 +169,7 @@ public sealed class Elvilin
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException) { return ShopInfo.None; }
     }
 
-    /// <summary>검사를 시작해도 되는지 서버에 묻는다(NOTE-15).</summary>
+    /// <summary>검사를 시작해도 되는지 서버에 묻는다.</summary>
     public async Task<AccessAnswer> CheckAccessAsync(CancellationToken ct = default)
     {
         var saved = Load();
@@ -187,7 +187,7 @@ public sealed class Elvilin
         { return AccessAnswer.Offline; }
     }
 
-    /// <summary>남은 인증 검사 횟수와 계정 등급 — 검사를 시작하기 전에 본다(PLAN-8~10). 시작 허가의 근거가 아니다.</summary>
+    /// <summary>남은 인증 검사 횟수와 계정 등급 — 검사를 시작하기 전에 본다. 시작 허가의 근거가 아니다.</summary>
     public async Task<CertPlanAnswer> CertPlanAsync(CancellationToken ct = default)
     {
         var saved = Load();
@@ -240,7 +240,7 @@ public sealed class Elvilin
         { return CertPlanAnswer.Unavailable(CertPlanAnswer.NotReceived); }
     }
 
-    /// <summary>인증 검사의 시작을 승인받는다(NOTE-19). 차감은 서버에서만 한다.</summary>
+    /// <summary>인증 검사의 시작을 승인받는다. 차감은 서버에서만 한다.</summary>
     public async Task<CertStartAnswer> CertStartAsync(CertTier tier, CancellationToken ct = default)
     {
         var saved = Load();
@@ -295,7 +295,7 @@ public sealed class Elvilin
             p => p.SaveCache(saved.Username));
     }
 
-    /// <summary>보내지 못한 값이 캐시에 있으면 먼저 서버에 보내고, 없으면 서버에서 받아 캐시에 남긴다(NOTE-29).
+    /// <summary>보내지 못한 값이 캐시에 있으면 먼저 서버에 보내고, 없으면 서버에서 받아 캐시에 남긴다.
     /// 이어지지 않았으면 캐시의 값을 그대로 쓴다.</summary>
     internal static async Task<AccountProfile?> ReconcileAsync(
         AccountProfile cached,
@@ -351,14 +351,14 @@ public sealed class Elvilin
     public async Task<bool> ProfilePutAsync(AccountProfile profile, CancellationToken ct = default)
     {
         var saved = Load();
-        // 쓰기 시각은 지금이다(NOTE-29). 로그인하지 않았으면 서버에 보내지 않는다.
+        // 쓰기 시각은 지금이다. 로그인하지 않았으면 서버에 보내지 않는다.
         return await PutAsync(profile, DateTime.UtcNow,
             string.IsNullOrEmpty(saved.Session) ? null : p => UploadProfileAsync(saved.Session, p, ct),
             p => p.SaveCache(saved.Username));
     }
 
     /// <summary>내 컴퓨터에 먼저 보낼 값으로 남기고, 서버에 저장을 보낸다. 받아들여졌으면 완료로 다시 지역 캐시에 남긴다
-    /// (NOTE-29) — 그러지 않으면 다음 접속에서 서버의 예전 값으로 보이거나 대기 표시가 오래 남는다.
+    /// — 그러지 않으면 다음 접속에서 서버의 예전 값으로 보이거나 대기 표시가 오래 남는다.
     /// <paramref name="upload"/> 은 보낸 값이 받아들여졌는지를 돌려주고, <paramref name="keep"/> 은 놓아 둘 값을 받는다.</summary>
     internal static async Task<bool> PutAsync(
         AccountProfile profile,
@@ -384,7 +384,7 @@ public sealed class Elvilin
         return true;
     }
 
-    /// <summary>로그아웃. 로컬의 세션·사용자 캐시(마지막 직원 이름 제외)를 지우고, 서버의 세션을 무효화한다(NOTE-29).</summary>
+    /// <summary>로그아웃. 로컬의 세션·사용자 캐시(마지막 직원 이름 제외)를 지우고, 서버의 세션을 무효화한다.</summary>
     public async Task LogoutAsync(CancellationToken ct = default)
     {
         var saved = Load();
@@ -404,10 +404,10 @@ public sealed class Elvilin
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { /* 서버 실패 무시 */ }
     }
 
-    /// <summary>보고 결과의 상태 표시(NOTE-21). 보낸 적이 없으면 "안함".</summary>
+    /// <summary>보고 결과의 상태 표시. 보낸 적이 없으면 "안함".</summary>
     public static string PublishState(PublishResult? r) => r == null ? "안함" : (r.Ok ? "ok" : r.Queued ? "대기" : "실패:" + (r.Why ?? "알 수 없는 이유"));
 
-    /// <summary>확인증(성적서 HTML)을 올린다(NOTE-14). 받아들여지면 조회 주소를 돌려준다.
+    /// <summary>확인증(성적서 HTML)을 올린다. 받아들여지면 조회 주소를 돌려준다.
     /// 결과 본문은 기기 밖으로 나가지 않고 완성된 성적서 HTML 만 보낸다.</summary>
     public async Task<PublishResult> PublishAsync(string token, string html, string serial, string grade, string verdict,
         DateTime checkedAt, string operatorName = "", CancellationToken ct = default)
@@ -416,7 +416,7 @@ public sealed class Elvilin
         if (string.IsNullOrEmpty(saved.Session))
             return new PublishResult(false, null, "portal.example 에 로그인하지 않아 보관하지 않았습니다");
         if (!LookupToken.IsValid(token))
-            return new PublishResult(false, null, "조회 번호 형식이 잘못됐습니다", 0, false, Retryable: false); // 같은 경로는 다시 해도 같다 — 보관함에 쌓지 않는다(NOTE-31)
+            return new PublishResult(false, null, "조회 번호 형식이 잘못됐습니다", 0, false, Retryable: false); // 같은 경로는 다시 해도 같다 — 보관함에 쌓지 않는다
         try
         {
             using var res = await _http.PostAsJsonAsync($"{BaseUrl}/api/report/publish", new
@@ -438,11 +438,11 @@ public sealed class Elvilin
                 "toobig"    => "성적서가 너무 커서 보관하지 못했습니다",
                 "full"      => "보관 한도에 도달했습니다 — portal.example 에서 오래된 성적서를 정리하세요",
                 "taken"     => "같은 조회 번호가 이미 있습니다",
-                // 인증 서비스의 사유 문구는 그대로 보여 준다 — 이 사유만 등급을 고치면 풀리므로(LDREQ-7).
+                // 인증 서비스의 사유 문구는 그대로 보여 준다 — 이 사유만 등급을 고치면 풀리므로.
                 "certmismatch" => body?.Message is { Length: > 0 } m ? m : "이 등급으로 검사를 시작한 기록이 없어 인증서를 발급할 수 없습니다.",
                 _           => $"보관하지 못했습니다 ({(int)res.StatusCode})",
             };
-            // certmismatch 는 보관함에 담지 않는다 — 같은 줄로 다시 보내도 풀리지 않는다(NOTE-31).
+            // certmismatch 는 보관함에 담지 않는다 — 같은 줄로 다시 보내도 풀리지 않는다.
             return new PublishResult(false, null, why, 0, Queued: false, Retryable: body?.Error != "certmismatch");
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or IOException or NotSupportedException)
@@ -453,7 +453,7 @@ public sealed class Elvilin
         }
     }
 
-    /// <summary>보내기를 시도하고, 보내지 못하면 관리번호본을 임시 폴더에 보관해 다음 접속에 보낸다(NOTE-31).
+    /// <summary>보내기를 시도하고, 보내지 못하면 관리번호본을 임시 폴더에 보관해 다음 접속에 보낸다.
     /// 다시 시도할 성격이 아닌 실패는 보관하지 않는다.</summary>
     public async Task<PublishResult> PublishOrQueueAsync(
         string token, string html, string serial, string grade, string verdict, DateTime checkedAt,
@@ -463,7 +463,7 @@ public sealed class Elvilin
         if (r.Ok) return r;
         // A failure that is not retryable is returned as is, with Queued false and no file
         // written.
-        if (!r.Retryable) return r; // 서버가 거부한 것(인증 불일치)은 보관하지 않는다 — 같은 경로로 풀리지 않는다(NOTE-31)
+        if (!r.Retryable) return r; // 서버가 거부한 것(인증 불일치)은 보관하지 않는다 — 같은 경로로 풀리지 않는다
         var ok = ReportOutbox.Enqueue(outboxDir ?? Paths.ReportOutbox,
             new ReportOutbox.Item(token, serial, grade, verdict, checkedAt, operatorName, DateTime.Now), html);
         // Queued mirrors whether Enqueue succeeded. The "saved to send later" note is added only
@@ -471,11 +471,11 @@ public sealed class Elvilin
         return r with { Queued = ok, Why = ok ? (r.Why ?? "보관하지 못했습니다") + " — 나중에 다시 보내려고 담아 뒀습니다" : r.Why };
     }
 
-    /// <summary>서버에 보관된 것으로 칠 수 있는가 — 올라갔거나, 이미 있다는 답을 받았으면 보관된 것이다(NOTE-29).</summary>
+    /// <summary>서버에 보관된 것으로 칠 수 있는가 — 올라갔거나, 이미 있다는 답을 받았으면 보관된 것이다.</summary>
     public static bool CountsAsStored(PublishResult? r) =>
         r is { Ok: true } || (r is { Ok: false, Why: var w } && w is not null && w.Contains("이미 있습니다", StringComparison.Ordinal));
 
-    /// <summary>보내지 못해 쌓인 관리번호본을 같은 경로로 다시 보낸다(NOTE-31) — 같은 경로는 같은 관리번호라 두 번 보내도 한 건만 남는다.</summary>
+    /// <summary>보내지 못해 쌓인 관리번호본을 같은 경로로 다시 보낸다 — 같은 경로는 같은 관리번호라 두 번 보내도 한 건만 남는다.</summary>
     /// <returns>보낸 수 / 남은 수.</returns>
     public async Task<(int Sent, int Remaining)> FlushOutboxAsync(string? outboxDir = null, CancellationToken ct = default)
     {
@@ -544,14 +544,14 @@ public sealed class Elvilin
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or IOException) { return null; }
     }
 
-    /// <summary>내 기기에서 본 미확인 장치를 알린다(PLAN-12). 받아들여진 수를 돌려주며, 실패하면 0.</summary>
+    /// <summary>내 기기에서 본 미확인 장치를 알린다. 받아들여진 수를 돌려주며, 실패하면 0.</summary>
     public async Task<int> ReportUnknownDevicesAsync(IReadOnlyList<UnknownDevice> items, CancellationToken ct = default)
     {
         if (items is null || items.Count == 0) return 0;
         var saved = Load();
         // Without a session the method returns 0 without sending, the same value as a failed
         // request, so a caller cannot tell the two apart.
-        if (string.IsNullOrEmpty(saved.Session)) return 0; // 비로그인은 조용히 건너뜀(PLAN-19)
+        if (string.IsNullOrEmpty(saved.Session)) return 0; // 비로그인은 조용히 건너뜀
         try
         {
             using var res = await _http.PostAsJsonAsync($"{BaseUrl}/api/pci/seen", new
@@ -600,7 +600,7 @@ public sealed class Elvilin
         { return null; }
     }
 
-    // 서버가 주는 이름은 camelCase 다 — 대소문자를 가리지 않고 읽는다(NOTE-20). 필드 이름을 바꿔 맞추지 않는다.
+    // 서버가 주는 이름은 camelCase 다 — 대소문자를 가리지 않고 읽는다. 필드 이름을 바꿔 맞추지 않는다.
     private static readonly JsonSerializerOptions Json = new()
     {
         PropertyNameCaseInsensitive = true,
@@ -658,7 +658,7 @@ public sealed class Elvilin
     public sealed record CertPlanAnswer(bool Ok, string Plan, int PerMonth, int LongRunPerMonth, string Month,
         int Used, int LongRunUsed, int Left, int LongLeft, string Why, IReadOnlyList<string>? LongTiers = null)
     {
-        // 같은 상황이 다른 말로 보이지 않게 문구를 한 곳에 둔다(PLAN-16).
+        // 같은 상황이 다른 말로 보이지 않게 문구를 한 곳에 둔다.
         public const string NotReceived = "portal.example 에서 계정 등급을 받지 못했습니다. 인증 검사를 시작할 수 없습니다.";
         public const string NeedSignIn = "portal.example 계정으로 로그인해야 인증 검사를 시작할 수 있습니다.";
         public const string SignInExpired = "로그인이 만료되었습니다. 다시 로그인해 주세요.";
@@ -671,7 +671,7 @@ public sealed class Elvilin
 
     public sealed record CertStartAnswer(bool Ok, bool Allowed, string Why, int Left, int LongLeft, string Month = "")
     {
-        // 시작 허가를 받지 못했으면 시작하지 않는다(PLAN-14).
+        // 시작 허가를 받지 못했으면 시작하지 않는다.
         public static CertStartAnswer Refused(string why) => new(false, false, why, 0, 0);
         /// <summary>서버가 답했지만 시작을 허락하지 않았다.</summary>
         public bool Blocked => Ok && !Allowed;
@@ -748,8 +748,8 @@ public sealed class Elvilin
         public int RetentionDays { get; set; }
     }
 
-    /// <summary>확인증을 올린 결과 — <see cref="Ok"/>=false 여도 검사는 끝난다(서버가 안 돼도 파일은 나온다, NOTE-14).</summary>
-    /// <param name="Queued">보내지 못해 보관함에 담아 둔 것인가(NOTE-31).</param>
+    /// <summary>확인증을 올린 결과 — <see cref="Ok"/>=false 여도 검사는 끝난다(서버가 안 돼도 파일은 나온다).</summary>
+    /// <param name="Queued">보내지 못해 보관함에 담아 둔 것인가.</param>
     /// <param name="Retryable">실패의 이유가 다시 시도할 성격인가 — 서버가 거부한 것(인증 불일치)은 보관하지 않는다.</param>
     public sealed record PublishResult(bool Ok, string? Url, string? Why, int RetentionDays = 0, bool Queued = false, bool Retryable = true);
 
