@@ -59,7 +59,7 @@ public sealed record RunTimePlan(IReadOnlyList<PhaseEstimate> Phases)
     /// </summary>
     public Forecast Remaining(IReadOnlyDictionary<string, TimeSpan> doneActual, string? currentId, TimeSpan currentElapsed)
     {
-        var (doneDeclared, doneActual_sum) = (0.0, 0.0);
+        var (doneDeclared, doneActualSeconds) = (0.0, 0.0);
         var rest = 0.0;
         // With no current stage, every stage not yet finished counts; otherwise counting starts at
         // the current stage, so earlier skipped stages are left out.
@@ -72,13 +72,13 @@ public sealed record RunTimePlan(IReadOnlyList<PhaseEstimate> Phases)
             // fixed overhead would skew it.
             if (p.Span < TimeSpan.FromSeconds(FactsSeconds)) continue;   
             doneDeclared += p.Span.TotalSeconds;
-            doneActual_sum += actual.TotalSeconds;
+            doneActualSeconds += actual.TotalSeconds;
         }
 
         // Example: stages estimated at 100 s that took 150 s give 1.5; the ratio is clamped to
         // 0.4–4.0, and it is 1.0 until some stage has finished.
         var factor = doneDeclared > 0
-            ? Math.Clamp(doneActual_sum / doneDeclared, 0.4, 4.0)
+            ? Math.Clamp(doneActualSeconds / doneDeclared, 0.4, 4.0)
             : 1.0;
 
         foreach (var p in Phases)
@@ -115,9 +115,9 @@ public sealed record RunTimePlan(IReadOnlyList<PhaseEstimate> Phases)
         void Put(string id, string title, double seconds, bool journaled = false)
         {
             if (seconds <= 0) return;
-            var lit = baseline?.SecondsFor(grade.Grade, id);
-            list.Add(new PhaseEstimate(id, title, TimeSpan.FromSeconds(lit ?? seconds),
-                lit is null ? EstimateSource.Declared : EstimateSource.Measured, journaled));
+            var measured = baseline?.SecondsFor(grade.Grade, id);
+            list.Add(new PhaseEstimate(id, title, TimeSpan.FromSeconds(measured ?? seconds),
+                measured is null ? EstimateSource.Declared : EstimateSource.Measured, journaled));
         }
 
         // The preflight window plus 3 s.
@@ -137,7 +137,7 @@ public sealed record RunTimePlan(IReadOnlyList<PhaseEstimate> Phases)
         Put(Ids.Cpu, "CPU 부하 검사", cpu, journaled: true);
 
         Put(Ids.Memory, "메모리 무결성",
-            (double)MemorySeconds(facts.MemoryTestMb, grade.MemoryWalkingOnes, grade.CpuPerCore), journaled: true);
+            MemorySeconds(facts.MemoryTestMb, grade.MemoryWalkingOnes, grade.CpuPerCore), journaled: true);
 
         // Combo and solo soaks are added only when a GPU stage exists at all, so a machine without
         // GPU load never gets GPU time.
