@@ -52,7 +52,7 @@ public partial class MonitorView : System.Windows.Controls.UserControl
 
     // 기록 — 1초마다의 값. 메모리에만 두고 시작 때마다 비운다(모니터 비침습).
     readonly List<(DateTime At, float? Temp, float? Gpu, float? Mem, float? Vrm,
-        float? Power, float? Gp, float? Clock, float? Load, int Fatal, int Corr)> _log = new();
+        float? Power, float? GpuPower, float? Clock, float? Load, int Fatal, int Corrected)> _log = new();
 
     bool _live = true;
 
@@ -619,11 +619,11 @@ public partial class MonitorView : System.Windows.Controls.UserControl
         if (t is { Trusted: true }) _lastThrottleFlags = t.Value.RawFlags;
         var battery = _power is { Known: true, OnBattery: true };
         _loads.Add(new LoadSnapshot(
-            v.GpuLoadPercent is { } g ? g : null,
-            ((double?)v.CpuLoadPercent) ?? s.LoadAvg,
-            s.LoadMax ?? (double?)v.CpuLoadPercent,
-            v.RamLoadPercent is { } ram ? ram : null,
-            v.DiskLoadPercent is { } disk ? disk : null,
+            v.GpuLoadPercent,
+            v.CpuLoadPercent ?? s.LoadAvg,
+            s.LoadMax ?? v.CpuLoadPercent,
+            v.RamLoadPercent,
+            v.DiskLoadPercent,
             battery ? null : (t is { Trusted: true } tt ? (bool?)tt.Thermal : null),
             battery ? null : (t is { Trusted: true } tp ? (bool?)tp.Power : null)));
         // Keeps only the newest MaxLoadSamples entries; with 181 samples the oldest one is
