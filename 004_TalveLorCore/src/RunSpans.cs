@@ -60,7 +60,7 @@ public static class RunSpans
     public static TimeSpan ChipsetLoad(TimeSpan perCore) => TimeSpan.FromSeconds(Math.Clamp(perCore.TotalSeconds, 5, 20));
 
     // 단계마다 머무는 시간의 세 배에 1.5초를 더한다
-    public static TimeSpan Ramp() => TimeSpan.FromSeconds(RampHoldPerStep.TotalSeconds * 3 + 1.5);
+    public static TimeSpan Ramp() => TimeSpan.FromSeconds(RampHoldPerStep.TotalSeconds * RampSteps + 1.5);
 
     /// <summary>
     /// The 3-minute judge window plus 1 minute, giving 4 minutes.
@@ -92,7 +92,7 @@ public static class RunSpans
     /// 30 s per step, times the steps LoadModulator.RoundOf returns, times 2.
     /// </summary>
     public static TimeSpan SwingTotal
-        => TimeSpan.FromSeconds(SwingHoldPerStep.TotalSeconds * LoadModulator.RoundOf(ComboSteps).Length * 2);
+        => TimeSpan.FromSeconds(SwingHoldPerStep.TotalSeconds * LoadModulator.RoundOf(ComboSteps).Length * SwingRounds);
 
     /// <summary>
     /// Inverse of ComboSoakFor: two 30 s ramps are subtracted, so a 270 s soak holds for 210 s.

@@ -154,13 +154,13 @@ public static class VerdictStamp
         // Everything up to the closing tags sits inside this rotation group, so every exit path
         // must close it.
         sb.Append("<g transform=\"rotate(").Append(N(Metrics.Rotate)).Append(" 50 50)\">");
-        Ring(47.0, 3.0);    // 외곽 굵은 링
-        Ring(42.6, 1.5);    // 바깥 보조선
-        Ring(34.2, 1.3);    // 안쪽 판정선
+        Ring(Metrics.OuterR, Metrics.OuterW);    // 외곽 굵은 링
+        Ring(Metrics.SecondR, Metrics.SecondW);    // 바깥 보조선
+        Ring(Metrics.InnerR, Metrics.InnerW);    // 안쪽 판정선
 
         // 빗금 띠 구간을 환형으로 채운다.
         foreach (var (f, t) in HatchBands)
-            sb.Append("<path d=\"").Append(AnnulusPath(50, 50, 33.6, 41.2, f, t))
+            sb.Append("<path d=\"").Append(AnnulusPath(50, 50, Metrics.HatchIn, Metrics.HatchOut, f, t))
               .Append("\" fill=\"url(#").Append(id).Append(")\" stroke=\"none\"/>");
 
         sb.Append(IconSvg(spec.Mark, spec.Color));

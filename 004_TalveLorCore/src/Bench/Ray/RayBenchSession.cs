@@ -172,7 +172,7 @@ public sealed partial class RayBenchSession
         double? cpu = null;
         // Reads the instantaneous temperature, not an average, so a brief spike can block the
         // start.
-        try { cpu = _read().CpuTemp is { } t ? t : null; }
+        try { cpu = _read().CpuTemp; }
         catch (Exception e) when (e is InvalidOperationException or TimeoutException)
         {
             // 못 읽어도 여기서 끊지 않는다 — 읽지 못한 것은 CanStart 가 거른다.
@@ -200,7 +200,7 @@ public sealed partial class RayBenchSession
         if (hold <= TimeSpan.Zero) return TimeSpan.FromSeconds(1);
         // One hold is split into SamplesPerHold pieces, clamped to between 5 ms and 1 s; a 90 s
         // hold gives 500 ms, and a zero or negative hold gives 1 s.
-        var t = TimeSpan.FromTicks(hold.Ticks / 180);
+        var t = TimeSpan.FromTicks(hold.Ticks / SamplesPerHold);
         if (t < TimeSpan.FromMilliseconds(5)) return TimeSpan.FromMilliseconds(5);
         if (t > TimeSpan.FromSeconds(1)) return TimeSpan.FromSeconds(1);
         return t;
