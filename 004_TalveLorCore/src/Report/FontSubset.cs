@@ -195,7 +195,7 @@ public static class FontSubset
         BinaryPrimitives.WriteUInt32BigEndian(newPost.AsSpan(0, 4), 0x00030000);
 
         // Rebuild name table family entries
-        var newName = BuildNewName(ttf, (int)tables["name"].off, tables["name"].len, familyName);
+        var newName = BuildNewName(ttf, tables["name"].off, tables["name"].len, familyName);
 
         // Assemble all tables
         var finalTables = new Dictionary<string, byte[]>();

@@ -64,8 +64,7 @@ public static class WriteCachePolicy
         // At least three bytes must be returned to reach offset 2; a shorter reply is unknown, not
         // off.
         if (buf is null || got < 3) return null;
-        byte write = buf[2];
         // C 의 BOOLEAN 처럼 0 이 아니면 켜짐으로 해석합니다.
-        return write switch { 0 => false, _ => true };
+        return buf[2] != 0;
     }
 }

@@ -265,7 +265,7 @@ public sealed partial class GpuRayBenchSession
         double? temp = null;
         // A sensor failure leaves the temperature null instead of refusing. CanStart has already
         // refused unreadable sensors, and the battery check still applies.
-        try { temp = _read().GpuTemp is { } t ? t : null; }
+        try { temp = _read().GpuTemp; }
         catch (Exception e) when (e is InvalidOperationException or TimeoutException) { }
         return BenchStartGate.Judge("gpu", temp, WallPower.OnBattery(), mode.Repeats);
     }
