@@ -244,7 +244,7 @@ public static partial class HtmlReport
         // Parts are sorted by Kind then Slot with ordinal comparison so the hash does not depend
         // on detection order or the machine's culture.
         foreach (var p in (d.Serials?.Parts ?? new List<SerialEntry>()).OrderBy(p => p.Kind).ThenBy(p => p.Slot, StringComparer.Ordinal))
-            s.Add($"{p.Kind}:{Dsb(p.Slot)}:{Dsb(p.Model)}:{Dsb(p.DetectedModel)}:{Dsb(p.Serial)}");
+            s.Add($"{p.Kind}:{OrEmpty(p.Slot)}:{OrEmpty(p.Model)}:{OrEmpty(p.DetectedModel)}:{OrEmpty(p.Serial)}");
 
         // 검사 조건 — 바꿔치면 결과의 의미가 바뀌므로 무결성에 포함한다.
         var cond = d.Conditions ?? TestConditions.Empty;
@@ -266,7 +266,7 @@ public static partial class HtmlReport
     }
 
     /// <summary>null을 빈 문자열로 접는다.</summary>
-    internal static string Dsb(string? s) => s ?? "";
+    internal static string OrEmpty(string? s) => s ?? "";
 
     /// <summary>번호·제목·힌트가 붙은 섹션 머리를 쓰고 본문 div 를 연다. 닫는 것은 <see cref="SectionEnd"/>.</summary>
     internal static void Section(StringBuilder sb, string no, string title, string? hint)
