@@ -410,7 +410,7 @@ public partial class MainWindow : Window
         try
         {
             return runDir is { Length: > 0 }
-                ? CheckJournal.TailLogIn2(runDir)
+                ? CheckJournal.TailRunLog(runDir)
                 : CheckJournal.TailLogIn(Paths.Runs);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException) { return []; }

@@ -475,7 +475,7 @@ public partial class MainWindow : Window
             // none is given. Any failure yields an empty list so that crash reporting still
             // continues.
             return runDir is { Length: > 0 }
-                ? CheckJournal.TailLogIn2(runDir, 5000)
+                ? CheckJournal.TailRunLog(runDir, 5000)
                 : CheckJournal.TailLogIn(Paths.Runs, 5000);
         }
         catch (Exception e) when (e is not OutOfMemoryException) { return Array.Empty<string>(); }

@@ -128,7 +128,7 @@ public class CheckJournalTests
         var tail = CheckJournal.TailLogIn(_runs, 2);
         Assert.Equal(2, tail.Count);
         Assert.EndsWith("[INFO] stage: 줄 3", tail[1]);
-        Assert.Equal(3, CheckJournal.TailLogIn2(dir).Count);
+        Assert.Equal(3, CheckJournal.TailRunLog(dir).Count);
         Assert.Empty(CheckJournal.TailLogIn(Path.Combine(_runs, "none")));
     }
 }

@@ -62,7 +62,7 @@ public static class UnfinishedRuns
                 : $"검사가 「{stage.Title}」 단계에서 끝나지 않은 채 멈췄습니다 — 까닭은 기록에 남지 않았습니다",
         };
         RunFolder.Attach(report, dir);
-        report.AddLog(CheckJournal.TailLogIn2(dir, FieldReport.MaxLogLines));
+        report.AddLog(CheckJournal.TailRunLog(dir, FieldReport.MaxLogLines));
         report.AddTimeline(samples, state.StartedAt);
         report.NoteUnreadFiles(dir);
         try { FieldReportQueue.Enqueue(outboxDir, report); }

@@ -141,11 +141,11 @@ public sealed class CheckJournal
             .Where(d => File.Exists(Path.Combine(d, LogFile)))
             .OrderByDescending(d => File.GetLastWriteTimeUtc(Path.Combine(d, LogFile)))
             .FirstOrDefault();
-        return latest is null ? [] : TailLogIn2(latest, max);
+        return latest is null ? [] : TailRunLog(latest, max);
     }
 
     /// <summary>이 검사 폴더 로그의 마지막 <paramref name="max"/> 줄.</summary>
-    public static IReadOnlyList<string> TailLogIn2(string runDir, int max = 5000)
+    public static IReadOnlyList<string> TailRunLog(string runDir, int max = 5000)
     {
         var path = Path.Combine(runDir, LogFile);
         return File.Exists(path) ? AtomicFile.ReadAllLinesShared(path).TakeLast(max).ToArray() : [];
