@@ -211,7 +211,7 @@ void VerifyCS(uint3 id : SV_DispatchThreadID)
                     RenderFrame(frame, loops);
                     // The render and verify passes share the same frame number and loop count, so
                     // both hash with the same constants.
-                    var (badCount, nowrongCount) = VerifyFrame(frame, loops, cnt, cntUav, cntStage);
+                    var (badCount, firstBad) = VerifyFrame(frame, loops, cnt, cntUav, cntStage);
                     totalFrames++;
                     frame++;
 
@@ -220,7 +220,7 @@ void VerifyCS(uint3 id : SV_DispatchThreadID)
                     if (badCount > 0)
                     {
                         sw.Stop();
-                        return new GpuTestResult(false, badCount, nowrongCount, Megapixels(), totalFrames, sw.Elapsed,
+                        return new GpuTestResult(false, badCount, firstBad, Megapixels(), totalFrames, sw.Elapsed,
                             $"렌더링 결과 불일치 — 화면을 틀리게 그립니다");
                     }
 
