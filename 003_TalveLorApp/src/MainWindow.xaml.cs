@@ -206,8 +206,8 @@ public partial class MainWindow : Window
         };
         // The console close button, session logoff, shutdown and another user's logon arrive as
         // WM_QUERYENDSESSION (Microsoft.Win32.SessionEnding) — none is Window.Closing. Record it instead.
-        if (Application.Current is { } merApp)
-            merApp.SessionEnding += (_, _) =>
+        if (Application.Current is { } hostApp)
+            hostApp.SessionEnding += (_, _) =>
             {
                 // A run is recorded as session-ended only while one is active and not planned to
                 // exit, so a planned restart is never logged as an interruption.
