@@ -411,8 +411,8 @@ public partial class RunView : UserControl
         if (folded) RowCharts.Height = GridLength.Auto;
         else ApplyRowSplit(force: true);
 
-        var out_ = _chartWin is not null;
-        BtnChartFold.IsEnabled = !out_;
+        var poppedOut = _chartWin is not null;
+        BtnChartFold.IsEnabled = !poppedOut;
         BtnChartFold.Content = folded ? "펼치기" : "접기";
     }
 
