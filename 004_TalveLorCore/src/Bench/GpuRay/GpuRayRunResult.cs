@@ -57,10 +57,10 @@ public sealed record GpuRayRunResult(
                     "재는 도중 성능이 깎였습니다 — 온도를 맞추려고 스스로 속도를 낮춘 것입니다.",
                 (SoakEnd.Blind, _) =>
                     "카드 온도를 읽지 못해 온도가 멈추는 자리는 판단하지 않았습니다."
-                    + (retain is { } bu ? $" 속도는 첫 판의 {bu:0}% 였습니다." : ""),
+                    + (retain is { } pct ? $" 속도는 첫 판의 {pct:0}% 였습니다." : ""),
                 (SoakEnd.CapReached, _) =>
                     $"{Mins()} 안에는 온도가 멈추는 자리를 확인하지 못했습니다 — 검사 시간의 한계이며 냉각 이상이라는 뜻이 아닙니다."
-                    + (retain is { } cc ? $" 그동안 속도는 첫 판의 {cc:0}% 를 지켰습니다." : ""),
+                    + (retain is { } pct ? $" 그동안 속도는 첫 판의 {pct:0}% 를 지켰습니다." : ""),
                 (SoakEnd.Equilibrium, ScoreRest.Rested) when retain is { } ok =>
                     $"{Mins()}에 온도가 멈췄고, 속도는 첫 판의 {ok:0}% 를 지켰습니다.",
                 (SoakEnd.Equilibrium, ScoreRest.Falling) when retain is { } slow =>
