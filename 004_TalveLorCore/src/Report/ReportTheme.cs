@@ -41,17 +41,17 @@ public static class ReportTheme
 
             // The accent rule is added after recolouring so that the shop's chosen colour is not
             // itself remapped.
-            var outcome3 = $"<style>:root{{--ac:{accent};";
-            if (ink != null) outcome3 += $"--ac-ink:{ink};";
-            if (soft != null) outcome3 += $"--acs:{soft};";
-            outcome3 += "}</style>";
+            var accentStyle = $"<style>:root{{--ac:{accent};";
+            if (ink != null) accentStyle += $"--ac-ink:{ink};";
+            if (soft != null) accentStyle += $"--acs:{soft};";
+            accentStyle += "}</style>";
 
             // </head> 앞에, 없으면 첫 </style> 뒤에 넣는다.
             const string StyleEnd = "</style>";
             var head = outcome.IndexOf("</head>", StringComparison.OrdinalIgnoreCase);
-            if (head != -1) outcome = outcome.Insert(head, outcome3);
+            if (head != -1) outcome = outcome.Insert(head, accentStyle);
             else if (outcome.IndexOf(StyleEnd, StringComparison.OrdinalIgnoreCase) is var styleEnd && styleEnd != -1)
-                outcome = outcome.Insert(styleEnd + StyleEnd.Length, outcome3);
+                outcome = outcome.Insert(styleEnd + StyleEnd.Length, accentStyle);
         }
 
         return outcome;
