@@ -254,9 +254,9 @@ public static class VideoDecodeCheck
             Check(MFCreateAttributes(out var attr, 2));
             try
             {
-                var manager2 = D3dManager;
+                var managerKey = D3dManager;
                 var hw = EnableHardware;
-                Check(attr.SetUnknown(ref manager2, manager));
+                Check(attr.SetUnknown(ref managerKey, manager));
                 Check(attr.SetUINT32(ref hw, 1u));
                 var opened = MFCreateSourceReaderFromURL(path, attr, out reader);
                 if (opened != 0) { why = $"0x{opened:X8}"; return null; }
