@@ -452,12 +452,12 @@ public static partial class HtmlReport
     /// <summary>
     /// Every cell is escaped here, so callers pass plain text and never markup.
     /// </summary>
-    private static void Row5(StringBuilder sb, string a, string b, string c, string e, string f)
+    private static void SpecRow(StringBuilder sb, string part, string model, string spec, string serial, string how)
     {
-        sb.Append("<tr><td class=\"part\">").Append(SvgPlot.Esc(a)).Append("</td>")
-          .Append($"<td>{SvgPlot.Esc(b)}</td>")
-          .Append($"<td class=\"dim\">{SvgPlot.Esc(c)}</td>")
-          .Append($"<td class=\"mono\">{SvgPlot.Esc(e)}</td>")
-          .Append($"<td>{SvgPlot.Esc(f)}</td></tr>");
+        sb.Append("<tr><td class=\"part\">").Append(SvgPlot.Esc(part)).Append("</td>")
+          .Append($"<td>{SvgPlot.Esc(model)}</td>")
+          .Append($"<td class=\"dim\">{SvgPlot.Esc(spec)}</td>")
+          .Append($"<td class=\"mono\">{SvgPlot.Esc(serial)}</td>")
+          .Append($"<td>{SvgPlot.Esc(how)}</td></tr>");
     }
 }

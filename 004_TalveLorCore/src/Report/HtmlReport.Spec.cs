@@ -36,23 +36,23 @@ public static partial class HtmlReport
         else
         {
             // 체크시트가 완성되기 전에 보는 보고서는 자동 인식 결과로 채운다.
-            Row5(sb, "CPU", s.Cpu.Name, $"{s.Cpu.PhysicalCores}코어 {s.Cpu.LogicalCores}스레드 · {s.Cpu.Socket}", "-", "-");
-            Row5(sb, "메인보드", s.Board.Manufacturer + " " + s.Board.Product, "BIOS " + s.Board.BiosText, "-", "-");
+            SpecRow(sb, "CPU", s.Cpu.Name, $"{s.Cpu.PhysicalCores}코어 {s.Cpu.LogicalCores}스레드 · {s.Cpu.Socket}", "-", "-");
+            SpecRow(sb, "메인보드", s.Board.Manufacturer + " " + s.Board.Product, "BIOS " + s.Board.BiosText, "-", "-");
             // The labels are indexed with the memory index i, so For is expected to return at
             // least one label per module in s.Memory.
             var memSlots = SlotLabels.For(s.Memory);
             for (int i = 0; i < s.Memory.Count; i++)
             {
                 var m = s.Memory[i];
-                Row5(sb, SlotLabels.PartLabel(memSlots[i]), (m.Manufacturer + " " + m.PartNumber).Trim(),
+                SpecRow(sb, SlotLabels.PartLabel(memSlots[i]), (m.Manufacturer + " " + m.PartNumber).Trim(),
                      $"{SvgPlot.F(m.CapacityGb, "0.#")}GB · {m.ConfiguredClockMhz}MHz" + (m.RunningBelowRated ? $" (표기 {m.MaxClockMhz}MHz)" : ""),
                      m.HasRealSerial ? m.Serial ?? "-" : "-", "-");
             }
             foreach (var st in s.Storage)
-                Row5(sb, "저장장치", st.Model, $"{SvgPlot.F(st.SizeGb, "0")}GB · {st.BusType} {st.MediaType}", "-", "-");
+                SpecRow(sb, "저장장치", st.Model, $"{SvgPlot.F(st.SizeGb, "0")}GB · {st.BusType} {st.MediaType}", "-", "-");
             // 읽지 못했을 때 지우면 "디스크가 없다"가 된다 — 손님용 문서에서는 치명적이다.
             if (s.Storage.Count == 0)
-                Row5(sb, "저장장치", "<b>목록을 읽지 못했습니다</b>",
+                SpecRow(sb, "저장장치", "<b>목록을 읽지 못했습니다</b>",
                      "Windows 장치 정보 조회 실패 — <b>이상이 없다는 뜻이 아닙니다</b>", "-", "-");
         }
         sb.Append("</tbody></table></div>");
