@@ -208,14 +208,14 @@ public partial class StabilityView : UserControl
     {
         // gpucap is clamped to 40–100 and turned into a fraction, so 30 becomes 0.4 and 150
         // becomes 1.0. A blank or non-positive entry leaves it null, which means the default cap.
-        var max = Lt("gpucap"); double? maxLevel = max.HasValue ? Math.Clamp(max.Value, 40, 100) / 100.0 : null;
+        var max = PositiveNumber("gpucap"); double? maxLevel = max.HasValue ? Math.Clamp(max.Value, 40, 100) / 100.0 : null;
         // An empty pick is sent as null, which the disk hint describes as "check all disks".
         var disks = _disks.Where(d => d.Picked).Select(d => d.Index).ToList();
 
         // 폭을 적으면 계단을, 아니면 상한·검사량만 적용한다 — 안 건드린 곳은 기본이다.
         IReadOnlyList<double>? gpuLevels = null;
-        var gFrom = Lt("gpufrom");
-        var gStep = Lt("gpustep");
+        var gFrom = PositiveNumber("gpufrom");
+        var gStep = PositiveNumber("gpustep");
         // Steps are built only when a start or a step is typed. A cap typed on its own still
         // reaches the run through maxLevel but does not produce steps.
         if (gFrom.HasValue || gStep.HasValue)
@@ -223,7 +223,7 @@ public partial class StabilityView : UserControl
             var from = Math.Clamp(gFrom ?? 40, 10, 100);
             // Here the cap is clamped to at least the start, not to 40 as in maxLevel. With
             // from=60 and cap=50 the cap becomes 60, giving a single step of 0.6.
-            var cap = Math.Clamp(Lt("gpucap") ?? 100, from, 100);
+            var cap = Math.Clamp(PositiveNumber("gpucap") ?? 100, from, 100);
             var step = Math.Clamp(gStep ?? 20, 5, 100);
             var list = new List<double>();
             // 12단계를 넘지 않는다.
@@ -239,22 +239,22 @@ public partial class StabilityView : UserControl
         // The record is filled by position, so the arguments must stay in the declared order. Deep
         // write is the only plain bool, and it is false when the storage test is not selected.
         return new RunTweaks(
-            Ls("swing"), Ls("jitter"), Ls("seq"), Ls("walk"), Lt("memmb"),
-            Ls("combo"), Ls("soak"), Ls("deep") ?? false,
-            maxLevel, Lt("vram"), disks.Count > 0 ? disks : null, gpuLevels);
+            OptionOn("swing"), OptionOn("jitter"), OptionOn("seq"), OptionOn("walk"), PositiveNumber("memmb"),
+            OptionOn("combo"), OptionOn("soak"), OptionOn("deep") ?? false,
+            maxLevel, PositiveNumber("vram"), disks.Count > 0 ? disks : null, gpuLevels);
     }
 
     /// <summary>
     /// Returns null when the current test has no option with this key. That lets the receiver tell
     /// "not offered" apart from "turned off".
     /// </summary>
-    private bool? Ls(string key) => _options.FirstOrDefault(o => o.Key == key)?.On;
+    private bool? OptionOn(string key) => _options.FirstOrDefault(o => o.Key == key)?.On;
 
     /// <summary>
     /// Returns null for a missing field, blank text, non-integer text, zero or a negative number.
     /// Typing 0 is therefore the same as leaving the field blank.
     /// </summary>
-    private int? Lt(string key)
+    private int? PositiveNumber(string key)
     {
         var n = _nums.FirstOrDefault(x => x.Key == key);
         return n is not null && int.TryParse(n.Value?.Trim(), out var v) && v > 0 ? v : null;
