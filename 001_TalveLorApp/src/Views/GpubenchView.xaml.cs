@@ -214,7 +214,7 @@ public partial class GpuBenchView : UserControl
                 if (r.GpuTemp is { } t && t > _peakGpuC) _peakGpuC = t;
                 if (r.GpuPower is { } w && w > _peakGpuW) _peakGpuW = w;
                 TxtTemp.Text = r.GpuTemp is { } gt ? $"{gt:0}°C" : "—";
-                TxtClock.Text = r.GpuHotspot is { } hs ? $"{hs:0}°C" : "—";
+                TxtHotspot.Text = r.GpuHotspot is { } hs ? $"{hs:0}°C" : "—";
                 TxtWatt.Text = r.GpuPower is { } gw ? $"{gw:0}W" : "—";
             });
         });
@@ -335,7 +335,7 @@ public partial class GpuBenchView : UserControl
         ChartRounds.Clear();
         TxtRest.Text = TxtCurveRight.Text = "";
         TxtBurst.Text = TxtRetain.Text = "—";
-        TxtTemp.Text = TxtClock.Text = TxtWatt.Text = "—";
+        TxtTemp.Text = TxtHotspot.Text = TxtWatt.Text = "—";
         _peakGpuC = 0;
         _peakGpuW = 0;
         RowVsCpu.Visibility = Visibility.Collapsed;
