@@ -140,7 +140,7 @@ public static partial class HtmlReport
         // curve point.
         float start = temps[0].TemperatureC!.Value, rise = max - start;
 
-        bool? heatish = w.HeatVerdict.Item1;
+        bool? slowedByHeat = w.HeatVerdict.SlowedByHeat;
         // Speed counts as declined only when retention is known and below 80%. An unknown
         // retention takes the "stable" path.
         bool declined = w.RetentionPercent is { } r && r < 80d;
@@ -155,13 +155,13 @@ public static partial class HtmlReport
                 ? "<b>속도는 유지됐지만 온도가 많이 올랐습니다</b> — 지금은 문제가 없으나 여름철이나 더 긴 작업에서는 느려질 수 있습니다."
                 : "속도와 온도 모두 안정적입니다.");
         }
-        else if (heatish == true)
+        else if (slowedByHeat == true)
         {
             sb.Append("<b>속도가 떨어질 때 온도도 함께 올랐습니다</b> — "
                     + "열 때문에 느려졌을 가능성이 있습니다. M.2 방열판이 붙어 있는지, "
                     + "붙어 있다면 케이스 통풍이 되는지 확인해 보시기 바랍니다.");
         }
-        else if (heatish == false)
+        else if (slowedByHeat == false)
         {
             sb.Append("<b>온도는 크게 안 올랐는데 속도가 떨어졌습니다</b> — "
                     + "열이 아니라 <b>캐시(SLC 버퍼) 고갈</b>로 보입니다. "
