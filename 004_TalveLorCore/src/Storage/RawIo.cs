@@ -62,7 +62,7 @@ internal static class RawIo
             var offsets = SurfaceScan.OrderForBudget(SurfaceScan.PlanOffsets(totalBytes, pointCount));
             var bad = new List<long>();
             var samples = new List<(long offset, double ms)>();
-            long totalBytes_ = 0;
+            long bytesRead = 0;
             // The first planned offset is marked, and reaching it in the loop is recorded and
             // passed on in the result.
             long firstStall = offsets.Count > 0 ? offsets[0] : -1;
@@ -87,7 +87,7 @@ internal static class RawIo
                     // A zero or negative byte count is treated as an unreadable region, like an
                     // IOException.
                     if (read <= 0) { bad.Add(offsets[i]); continue; }
-                    totalBytes_ += read;
+                    bytesRead += read;
                     samples.Add((offsets[i], sw.Elapsed.TotalMilliseconds));
                 }
                 catch (IOException) { sw.Stop(); bad.Add(offsets[i]); }
@@ -103,7 +103,7 @@ internal static class RawIo
             // Probed counts every planned offset, while sampled counts only those actually tried,
             // so the gap shows how much the budget left out.
             var sampled = samples.Count + bad.Count;
-            return new SurfaceScanResult(model, totalBytes_ / 1e9, gb, bad,
+            return new SurfaceScanResult(model, bytesRead / 1e9, gb, bad,
                 SurfaceScan.PickSlow(samples), null, probed, sampled, sawFirstStall, media);
         }
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException
