@@ -282,11 +282,11 @@ public static class RoundCurve
         if (!mode.Repeats) return SoakEnd.Equilibrium;
         // Both the minimum hold time and MinRounds must be met before any reading may stop the
         // run, so an early rest cannot end it.
-        bool held_ok = held >= mode.MinHold && rounds >= MinRounds;
+        bool heldLongEnough = held >= mode.MinHold && rounds >= MinRounds;
         // The cap is checked before the hold, so it ends the run even when the hold is not yet
         // met.
         if (held >= mode.Cap) return SoakEnd.CapReached;
-        if (!held_ok) return SoakEnd.KeepGoing;
+        if (!heldLongEnough) return SoakEnd.KeepGoing;
         // Once held, throttling stops the run whatever the score says.
         if (temp == SoakEnd.Throttled) return SoakEnd.Throttled;
         // A steady temperature alone does not stop the run; the score must also be Rested.
