@@ -13,24 +13,24 @@ public static partial class HtmlReport
     internal static void PartsSpec(StringBuilder sb, ReportData d)
     {
         var s = d.System;
-        var S = d.Serials;
+        var sheet = d.Serials;
 
         // Both counts are 0 when Serials is null, so the header falls back to the auto-detected
         // caption. With 3 of 5 parts filled, it reads "시리얼 확보 3 / 5".
-        int sfilled = S?.Parts.Count(p => p.Filled) ?? 0;
-        int stotal = S?.Parts.Count ?? 0;
+        int filled = sheet?.Parts.Count(p => p.Filled) ?? 0;
+        int total = sheet?.Parts.Count ?? 0;
         Section(sb, "02", "부품 명세",
-            stotal > 0 ? $"시리얼 확보 {sfilled} / {stotal}" : "자동 인식 결과");
+            total > 0 ? $"시리얼 확보 {filled} / {total}" : "자동 인식 결과");
 
         sb.Append("<div class=\"tw\"><table><thead><tr><th>부품</th><th>모델</th>")
           .Append("<th>사양</th><th>시리얼</th><th>확인 방법</th></tr></thead><tbody>");
 
         // Only a non-empty checksheet replaces the auto-detected rows. An empty Parts list is
         // treated like having no checksheet at all.
-        if (S != null && S.Parts.Count > 0)
+        if (sheet != null && sheet.Parts.Count > 0)
         {
             // 체크시트와 같은 행이다 — 사양은 여기서 채운다.
-            foreach (var p in S.Parts)
+            foreach (var p in sheet.Parts)
                 PartRow(sb, p.Label, p.Model, SpecOf(p, s), p, d);
         }
         else
