@@ -114,18 +114,18 @@ public static class PartVerdicts
         if (smartOk && WriteBudget.BudgetMbFor(d.Grade.Grade) > 0) stoItems.Add("쓰기 속도·곡선");
         if (d.Grade.Grade is CheckGrade.Verify or CheckGrade.Nas) stoItems.Add("전 영역 읽기");
         // SMART를 하나도 못 읽었으면 '이상 없음'으로 기울지 않게 한다.
-        var sto = disks.Count == 0 ? PartState.Unmeasured : Worst(Find("storage", "저장장치"), HasFinding("저장장치", "섹터", "SMART", "드라이브"));
+        var storageState = disks.Count == 0 ? PartState.Unmeasured : Worst(Find("storage", "저장장치"), HasFinding("저장장치", "섹터", "SMART", "드라이브"));
         // This runs before the observation check, so a disk whose SMART could not be read stays
         // PassedWithGaps even if an unrecoverable read error was observed.
-        if (sto == PartState.Passed && !smartOk) sto = PartState.PassedWithGaps;
-        if (sto == PartState.Passed && d.Observations is { } _sObs
-            && _sObs.Any(o => o.Contains("복구 불가 오류", StringComparison.Ordinal)))
-            sto = PartState.Noted; // 읽기 중 복구 불가 오류가 나면 이상 없음으로 판정하지 않음
+        if (storageState == PartState.Passed && !smartOk) storageState = PartState.PassedWithGaps;
+        if (storageState == PartState.Passed && d.Observations is { } observations
+            && observations.Any(o => o.Contains("복구 불가 오류", StringComparison.Ordinal)))
+            storageState = PartState.Noted; // 읽기 중 복구 불가 오류가 나면 이상 없음으로 판정하지 않음
         rows.Add(new PartRow("저장장치",
             disks.Count == 0 ? "확인하지 못했습니다"
             : disks.Count == 1 ? $"{disks[0].Model} · {disks[0].SizeGb:0}GB"
             : $"{disks[0].Model} 외 {disks.Count - 1}개",
-            stoItems, sto, smartOk ? "" : "이 컨트롤러가 사용 이력을 내주지 않아 신품 여부는 확인하지 못했습니다"));
+            stoItems, storageState, smartOk ? "" : "이 컨트롤러가 사용 이력을 내주지 않아 신품 여부는 확인하지 못했습니다"));
 
         var linkItems = new[] { "부품 인식·연결 속도(레인)", "전압 감시", "주변장치 연결" };
         rows.Add(new PartRow("메인보드", $"{s.Board.Manufacturer} {s.Board.Product}".Trim(), linkItems,
@@ -140,8 +140,8 @@ public static class PartVerdicts
         if (d.LoadWasRun) railItems.Add("부하 중 피크 전력");
         // Power is never Passed. At best it is Partial, because only board-read voltages and load
         // peaks are seen.
-        var pwr = railItems.Count == 0 ? PartState.Unmeasured : PartState.Partial;
-        rows.Add(new PartRow("전원", "직접 검사할 수 없습니다", railItems.Count > 0 ? railItems.ToArray() : ["이 보드에서는 확인하지 못했습니다"], pwr,
+        var powerState = railItems.Count == 0 ? PartState.Unmeasured : PartState.Partial;
+        rows.Add(new PartRow("전원", "직접 검사할 수 없습니다", railItems.Count > 0 ? railItems.ToArray() : ["이 보드에서는 확인하지 못했습니다"], powerState,
             d.RailsRead > 0
                 ? "파워 자체를 검사하는 것이 아니라, 부하를 걸었을 때 보드가 읽은 전압이 흔들리는지를 봅니다"
                 : "어느 센서가 어느 레일인지 특정하지 못해 전압은 보지 못했습니다"));
