@@ -116,7 +116,7 @@ public static class HardwareIdentity
             // Name, serial and UUID are needed; a missing bus ID does not matter on this path.
             if (c.Length >= 3 && SameCard(c[0], named[0].g.Name))
             {
-                var id = GvidOf(c[1], c[2]);
+                var id = GpuIdOf(c[1], c[2]);
                 if (id is not null) list[named[0].i] = id;
             }
             return list;
@@ -139,7 +139,7 @@ public static class HardwareIdentity
                 // cards reporting the same bus would both take it.
                 if (b == bus)
                 {
-                    var id = GvidOf(f[1], f[2]);
+                    var id = GpuIdOf(f[1], f[2]);
                     if (id is not null) list[i] = id;
                     break;
                 }
@@ -323,7 +323,7 @@ public static class HardwareIdentity
     }
 
     /// <returns>시리얼이 있으면 시리얼, 없으면 UUID. 둘 다 없으면 null.</returns>
-    internal static HardwareId GvidOf(string serial, string uuid)
+    internal static HardwareId GpuIdOf(string serial, string uuid)
     {
         // The printed serial is preferred; the UUID is used only when the serial is junk.
         if (IsMeaningful(serial)) return new HardwareId(serial, IdKind.PrintedSerial);
