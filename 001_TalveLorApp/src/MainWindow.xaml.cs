@@ -454,11 +454,11 @@ public partial class MainWindow : Window
             using (var fs = File.Create(Path.Combine(dir, name)))
                 png.Save(fs);
 
-            _bar.SaidShot($"저장했습니다 — {name}");
+            _bar.ShowShotMessage($"저장했습니다 — {name}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            _bar.SaidShot("저장하지 못했습니다 — 설정에서 폴더를 확인하십시오");
+            _bar.ShowShotMessage("저장하지 못했습니다 — 설정에서 폴더를 확인하십시오");
         }
     }
 

@@ -530,11 +530,11 @@ public partial class MainWindow : Window
             var name = $"{EditionBrand.Name}-{DateTime.Now:yyyyMMdd-HHmmss}.png";
             using var fs = File.Create(Path.Combine(dir, name));
             enc.Save(fs);
-            _bar.SaidShot($"저장했습니다 — {name}");
+            _bar.ShowShotMessage($"저장했습니다 — {name}");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            _bar.SaidShot("저장하지 못했습니다 — 설정에서 폴더를 확인하십시오");
+            _bar.ShowShotMessage("저장하지 못했습니다 — 설정에서 폴더를 확인하십시오");
         }
     }
 

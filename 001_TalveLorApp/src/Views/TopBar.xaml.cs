@@ -41,7 +41,7 @@ public partial class TopBar : UserControl
         };
     }
 
-    public void SaidShot(string message)
+    public void ShowShotMessage(string message)
     {
         TxtShot.Text = message;
         TxtShot.Visibility = Visibility.Visible;
