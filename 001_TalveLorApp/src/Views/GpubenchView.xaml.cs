@@ -418,10 +418,10 @@ public partial class GpuBenchView : UserControl
             try
             {
                 // Repeating modes measure each round for RoundSeconds.
-                static GpuRayPlan costPlan(GpuRayPlan p) => p with { MeasureSeconds = RoundSeconds };
+                static GpuRayPlan oneRoundPlan(GpuRayPlan p) => p with { MeasureSeconds = RoundSeconds };
                 // Only repeating modes shorten the measure time to one round. Single-shot modes
                 // keep the plan as it is.
-                var p = mode.Repeats ? costPlan(_plan) : _plan;
+                var p = mode.Repeats ? oneRoundPlan(_plan) : _plan;
                 return session.RunRounds(runner, p, mode,
                     Paint, progress,
                     r => Dispatcher.BeginInvoke(() => AddRound(r)),
