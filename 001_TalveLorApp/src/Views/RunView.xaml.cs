@@ -273,11 +273,11 @@ public partial class RunView : UserControl
         /// Null loads are treated as an empty list, so the average, max and min are all null rather
         /// than throwing.
         /// </summary>
-        private IReadOnlyList<double> L => CoreLoads ?? Array.Empty<double>();
+        private IReadOnlyList<double> Loads => CoreLoads ?? Array.Empty<double>();
 
-        public float? LoadAvg => L.Count > 0 ? (float?)L.Average() : null;
-        public float? LoadMax => L.Count > 0 ? (float?)L.Max() : null;
-        public float? LoadMin => L.Count > 0 ? (float?)L.Min() : null;
+        public float? LoadAvg => Loads.Count > 0 ? (float?)Loads.Average() : null;
+        public float? LoadMax => Loads.Count > 0 ? (float?)Loads.Max() : null;
+        public float? LoadMin => Loads.Count > 0 ? (float?)Loads.Min() : null;
     }
 
     private readonly ObservableCollection<Gauge> _gauges = new();

@@ -165,10 +165,10 @@ public partial class RunView : UserControl
         /// A missing core list becomes empty, so the average, max and min are null, not an
         /// exception.
         /// </summary>
-        private IReadOnlyList<double> L => CoreLoads ?? [];
-        public float? LoadAvg => L.Count > 0 ? (float)L.Average() : null;
-        public float? LoadMax => L.Count > 0 ? (float)L.Max() : null;
-        public float? LoadMin => L.Count > 0 ? (float)L.Min() : null;
+        private IReadOnlyList<double> Loads => CoreLoads ?? [];
+        public float? LoadAvg => Loads.Count > 0 ? (float)Loads.Average() : null;
+        public float? LoadMax => Loads.Count > 0 ? (float)Loads.Max() : null;
+        public float? LoadMin => Loads.Count > 0 ? (float)Loads.Min() : null;
     }
 
     // ---- 세부 센서 ----

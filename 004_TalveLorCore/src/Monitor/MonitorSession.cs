@@ -122,11 +122,11 @@ public sealed record MonitorSample(
     /// This guards against a null CoreLoads, so with no cores the average, max and min are all null
     /// instead of throwing.
     /// </summary>
-    private IReadOnlyList<double> L => CoreLoads ?? [];
+    private IReadOnlyList<double> Loads => CoreLoads ?? [];
 
-    public float? LoadAvg => L.Count > 0 ? (float)L.Average() : null;
-    public float? LoadMax => L.Count > 0 ? (float)L.Max() : null;
-    public float? LoadMin => L.Count > 0 ? (float)L.Min() : null;
+    public float? LoadAvg => Loads.Count > 0 ? (float)Loads.Average() : null;
+    public float? LoadMax => Loads.Count > 0 ? (float)Loads.Max() : null;
+    public float? LoadMin => Loads.Count > 0 ? (float)Loads.Min() : null;
 }
 
 /// <summary>WHEA 이벤트 하나의 알림.</summary>
