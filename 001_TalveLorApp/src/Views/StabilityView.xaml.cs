@@ -322,13 +322,13 @@ public partial class StabilityView : UserControl
 
             // The estimate adds only the phases owned by this test plus the stages that always
             // run. Other phases in the plan are ignored.
-            var mine = new HashSet<string>(_test.StageIds.Concat(Always), StringComparer.Ordinal);
-            var my = TimeSpan.Zero;
+            var ownStages = new HashSet<string>(_test.StageIds.Concat(Always), StringComparer.Ordinal);
+            var ownTime = TimeSpan.Zero;
             foreach (var p in plan.Phases)
-                if (mine.Contains(p.Id)) my += p.Span;
+                if (ownStages.Contains(p.Id)) ownTime += p.Span;
 
             // "약 " marks an estimate when none of the plan was measured.
-            d.Minutes = (plan.AnyMeasured ? "" : "약 ") + RunTimePlan.Human(my);
+            d.Minutes = (plan.AnyMeasured ? "" : "약 ") + RunTimePlan.Human(ownTime);
         }
 
         var depth = _depths.First(d => d.Grade == _grade);
