@@ -324,7 +324,7 @@ public partial class GpuBenchView : UserControl
         // the same 3 bytes per pixel, so the two must change together.
         _canvas = new WriteableBitmap(_plan.Width, _plan.Height, 96, 96, PixelFormats.Rgb24, null);
         ImgRender.Source = null;
-        TxtRays2.Text = TxtFrames.Text = "—";
+        TxtChipRays.Text = TxtFrames.Text = "—";
         TxtNote.Visibility = Visibility.Collapsed;
         PanelStanding.Visibility = Visibility.Collapsed;
         PanelRank.Visibility = Visibility.Collapsed;
@@ -544,7 +544,7 @@ public partial class GpuBenchView : UserControl
         ShowRetain();
         if (!s.Usable)
         {
-            TxtRays2.Text = TxtFrames.Text = "—";
+            TxtChipRays.Text = TxtFrames.Text = "—";
             RowVsCpu.Visibility = Visibility.Collapsed;
             TxtPhase.Text = "점수를 내지 못했습니다";
             TxtWhy.Text = "잰 값이 이 카드의 속도가 아니라서 숫자를 내지 않았습니다.";
@@ -553,7 +553,7 @@ public partial class GpuBenchView : UserControl
             return;
         }
 
-        TxtRays2.Text = GpuRayBench.Human(s.RaysPerSec);
+        TxtChipRays.Text = GpuRayBench.Human(s.RaysPerSec);
         TxtFrames.Text = s.Frames > 0 ? $"{s.Frames}장" : "—";
 
         if (GpuRayBench.TimesFasterThanCpu(s.RaysPerSec, CpuRaysPerSec) is { } times)
