@@ -16,12 +16,12 @@ namespace TalveLor.App.Views;
 public sealed class SerialRow : INotifyPropertyChanged
 {
     private readonly SerialEntry _entry;
-    private readonly Func<string, Brush> _res;
+    private readonly Func<string, Brush> _brush;
 
     public SerialRow(SerialEntry entry, Func<string, Brush> res)
     {
         _entry = entry;
-        _res = res;
+        _brush = res;
     }
 
     public string Label => _entry.Label;
@@ -37,7 +37,7 @@ public sealed class SerialRow : INotifyPropertyChanged
     /// <summary>
     /// Empty model warns; a model changed from the detected one shows the accent border.
     /// </summary>
-    public Brush ModelBorder => _res(string.IsNullOrWhiteSpace(_entry.Model) ? "Warn"
+    public Brush ModelBorder => _brush(string.IsNullOrWhiteSpace(_entry.Model) ? "Warn"
         : _entry.ModelCorrected ? "Accent" : "Line2");
 
     public string Model
@@ -81,7 +81,7 @@ public sealed class SerialRow : INotifyPropertyChanged
     public string How => _entry.SourceLabel;
 
     /// <summary>How 칸의 배경.</summary>
-    public Brush HowBg => _res(_entry.Source switch
+    public Brush HowBg => _brush(_entry.Source switch
     {
         SerialSource.Auto         => "OkSoft",     // 장비가 말함
         SerialSource.Manual       => "AccentSoft", // 사람이 넣음
@@ -89,17 +89,17 @@ public sealed class SerialRow : INotifyPropertyChanged
     });
 
     /// <summary>How 칸의 글자색.</summary>
-    public Brush HowFg => _res(_entry.Source switch
+    public Brush HowFg => _brush(_entry.Source switch
     {
         SerialSource.Auto         => "Ok",
         SerialSource.Manual       => "Accent",
         _                         => "Ink2",
     });
     /// <summary>자동으로 읽힌 칸은 사실의 무게로.</summary>
-    public Brush ModelBg => _res(_entry.DetectedModel.Trim().Length > 0 && !_entry.ModelCorrected ? "Surface2" : "Surface");
-    public Brush SerialBg => _res(SerialLocked ? "Surface2" : "Surface");
+    public Brush ModelBg => _brush(_entry.DetectedModel.Trim().Length > 0 && !_entry.ModelCorrected ? "Surface2" : "Surface");
+    public Brush SerialBg => _brush(SerialLocked ? "Surface2" : "Surface");
     /// <summary>필요 표지 — 직접 넣어야 하는데 비어 있으면 테두리로 표시.</summary>
-    public Brush SerialBorder => _res(!SerialLocked && !_entry.Filled ? "Warn" : "Line2");
+    public Brush SerialBorder => _brush(!SerialLocked && !_entry.Filled ? "Warn" : "Line2");
 
     /// <summary>진행도는 직접 넣을 행만 센다.</summary>
     public bool NeedsInput => !SerialLocked;
