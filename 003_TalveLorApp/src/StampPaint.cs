@@ -109,11 +109,11 @@ internal static class StampPaint
     private static void Icon(DrawingContext dc, System.Windows.Media.Brush brush,
                              VerdictStamp.Icon mark, double k, double c)
     {
-        var w = new Pen(brush, 2.2 * k) { LineJoin = PenLineJoin.Round };
+        var outlinePen = new Pen(brush, 2.2 * k) { LineJoin = PenLineJoin.Round };
         // The triangle outline is drawn for every mark; the switch only adds the symbol inside it.
-        dc.DrawGeometry(null, w, Scaled("M50 21L64.5 41H35.5Z", k));
+        dc.DrawGeometry(null, outlinePen, Scaled("M50 21L64.5 41H35.5Z", k));
 
-        var w2 = new Pen(brush, 4.0 * k)
+        var markPen = new Pen(brush, 4.0 * k)
         {
             StartLineCap = PenLineCap.Round,
             EndLineCap = PenLineCap.Round,
@@ -122,10 +122,10 @@ internal static class StampPaint
         switch (mark)
         {
             case VerdictStamp.Icon.Check:
-                dc.DrawGeometry(null, w2, Scaled("M41.4 31.4L47.6 38.2L60.6 18.6", k));
+                dc.DrawGeometry(null, markPen, Scaled("M41.4 31.4L47.6 38.2L60.6 18.6", k));
                 break;
             case VerdictStamp.Icon.Cross:
-                dc.DrawGeometry(null, w2, Scaled("M43.4 27.6L56.6 37.4M56.6 27.6L43.4 37.4", k));
+                dc.DrawGeometry(null, markPen, Scaled("M43.4 27.6L56.6 37.4M56.6 27.6L43.4 37.4", k));
                 break;
             // Any mark other than Check or Cross gets an exclamation stroke and dot.
             default:
