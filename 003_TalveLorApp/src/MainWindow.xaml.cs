@@ -602,8 +602,8 @@ public partial class MainWindow : Window
     {
         if (!FeatureGate.AutoUpdates) return;
         var check = await new UpdateService().CheckAsync();
-        if (check.Available && check.Manifest is { } man)
-            _start.ShowUpdateAvailable(man.Version);
+        if (check.Available && check.Manifest is { } manifest)
+            _start.ShowUpdateAvailable(manifest.Version);
     }
 
     private async Task<bool> AutoLogonOkAsync(GradeProfile profile)
