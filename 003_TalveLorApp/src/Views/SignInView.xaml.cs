@@ -278,12 +278,12 @@ public partial class SignInView : UserControl
         var beta = AccessGate.BetaNotice(a);
         if (beta != null) TxtGateHint.Text = beta;
 
-        var pub = AccessGate.PublishWarning(a);
-        if (pub != null)
+        var warning = AccessGate.PublishWarning(a);
+        if (warning != null)
         {
             // Declining returns without raising Ready; the button was already re-enabled above.
             var answer = MessageBox.Show(Window.GetWindow(this),
-                pub + "\n\n그래도 검사를 시작하시겠습니까?",
+                warning + "\n\n그래도 검사를 시작하시겠습니까?",
                 "성적서 발급 한도", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (answer != MessageBoxResult.Yes) return;
         }
