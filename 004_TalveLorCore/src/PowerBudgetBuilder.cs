@@ -26,9 +26,9 @@ public static class PowerBudgetBuilder
         // Generation names must match exactly. Modules of any other generation are not counted.
         int ddr5 = sys.Memory.Count(m => m.GenerationName == "DDR5");
         int ddr4 = sys.Memory.Count(m => m.GenerationName == "DDR4");
-        if (ddr5 > 0) items.Add(new($"메모리 DDR5 {ddr5}개", PowerBudget.Ddr5.Item1 * ddr5, PowerBudget.Ddr5.Item2 * ddr5,
+        if (ddr5 > 0) items.Add(new($"메모리 DDR5 {ddr5}개", PowerBudget.Ddr5.Low * ddr5, PowerBudget.Ddr5.High * ddr5,
             PowerSource.Rated, "모듈당 6~8W — 전압에 크게 좌우됩니다"));
-        if (ddr4 > 0) items.Add(new($"메모리 DDR4 {ddr4}개", PowerBudget.Ddr4.Item1 * ddr4, PowerBudget.Ddr4.Item2 * ddr4,
+        if (ddr4 > 0) items.Add(new($"메모리 DDR4 {ddr4}개", PowerBudget.Ddr4.Low * ddr4, PowerBudget.Ddr4.High * ddr4,
             PowerSource.Rated, "모듈당 2~3.5W"));
 
         // NVMe·USB 장치는 여기서 세지 않는다
