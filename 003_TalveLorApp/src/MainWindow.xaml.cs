@@ -206,8 +206,8 @@ public partial class MainWindow : Window
         };
         // The console close button, session logoff, shutdown and another user's logon arrive as
         // WM_QUERYENDSESSION (Microsoft.Win32.SessionEnding) — none is Window.Closing. Record it instead.
-        if (Application.Current is { } merApp)
-            merApp.SessionEnding += (_, _) =>
+        if (Application.Current is { } hostApp)
+            hostApp.SessionEnding += (_, _) =>
             {
                 // A run is recorded as session-ended only while one is active and not planned to
                 // exit, so a planned restart is never logged as an interruption.
@@ -475,7 +475,7 @@ public partial class MainWindow : Window
             // none is given. Any failure yields an empty list so that crash reporting still
             // continues.
             return runDir is { Length: > 0 }
-                ? CheckJournal.TailLogIn2(runDir, 5000)
+                ? CheckJournal.TailRunLog(runDir, 5000)
                 : CheckJournal.TailLogIn(Paths.Runs, 5000);
         }
         catch (Exception e) when (e is not OutOfMemoryException) { return Array.Empty<string>(); }
@@ -530,11 +530,11 @@ public partial class MainWindow : Window
             var name = $"{EditionBrand.Name}-{DateTime.Now:yyyyMMdd-HHmmss}.png";
             using var fs = File.Create(Path.Combine(dir, name));
             enc.Save(fs);
-            _bar.SaidShot($"저장했습니다 — {name}");
+            _bar.ShowShotMessage($"저장했습니다 — {name}");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            _bar.SaidShot("저장하지 못했습니다 — 설정에서 폴더를 확인하십시오");
+            _bar.ShowShotMessage("저장하지 못했습니다 — 설정에서 폴더를 확인하십시오");
         }
     }
 
@@ -602,8 +602,8 @@ public partial class MainWindow : Window
     {
         if (!FeatureGate.AutoUpdates) return;
         var check = await new UpdateService().CheckAsync();
-        if (check.Available && check.Manifest is { } man)
-            _start.ShowUpdateAvailable(man.Version);
+        if (check.Available && check.Manifest is { } manifest)
+            _start.ShowUpdateAvailable(manifest.Version);
     }
 
     private async Task<bool> AutoLogonOkAsync(GradeProfile profile)

@@ -214,7 +214,7 @@ public partial class GpuBenchView : UserControl
                 if (r.GpuTemp is { } t && t > _peakGpuC) _peakGpuC = t;
                 if (r.GpuPower is { } w && w > _peakGpuW) _peakGpuW = w;
                 TxtTemp.Text = r.GpuTemp is { } gt ? $"{gt:0}°C" : "—";
-                TxtClock.Text = r.GpuHotspot is { } hs ? $"{hs:0}°C" : "—";
+                TxtHotspot.Text = r.GpuHotspot is { } hs ? $"{hs:0}°C" : "—";
                 TxtWatt.Text = r.GpuPower is { } gw ? $"{gw:0}W" : "—";
             });
         });
@@ -324,7 +324,7 @@ public partial class GpuBenchView : UserControl
         // the same 3 bytes per pixel, so the two must change together.
         _canvas = new WriteableBitmap(_plan.Width, _plan.Height, 96, 96, PixelFormats.Rgb24, null);
         ImgRender.Source = null;
-        TxtRays2.Text = TxtFrames.Text = "—";
+        TxtChipRays.Text = TxtFrames.Text = "—";
         TxtNote.Visibility = Visibility.Collapsed;
         PanelStanding.Visibility = Visibility.Collapsed;
         PanelRank.Visibility = Visibility.Collapsed;
@@ -335,7 +335,7 @@ public partial class GpuBenchView : UserControl
         ChartRounds.Clear();
         TxtRest.Text = TxtCurveRight.Text = "";
         TxtBurst.Text = TxtRetain.Text = "—";
-        TxtTemp.Text = TxtClock.Text = TxtWatt.Text = "—";
+        TxtTemp.Text = TxtHotspot.Text = TxtWatt.Text = "—";
         _peakGpuC = 0;
         _peakGpuW = 0;
         RowVsCpu.Visibility = Visibility.Collapsed;
@@ -418,10 +418,10 @@ public partial class GpuBenchView : UserControl
             try
             {
                 // Repeating modes measure each round for RoundSeconds.
-                static GpuRayPlan costPlan(GpuRayPlan p) => p with { MeasureSeconds = RoundSeconds };
+                static GpuRayPlan oneRoundPlan(GpuRayPlan p) => p with { MeasureSeconds = RoundSeconds };
                 // Only repeating modes shorten the measure time to one round. Single-shot modes
                 // keep the plan as it is.
-                var p = mode.Repeats ? costPlan(_plan) : _plan;
+                var p = mode.Repeats ? oneRoundPlan(_plan) : _plan;
                 return session.RunRounds(runner, p, mode,
                     Paint, progress,
                     r => Dispatcher.BeginInvoke(() => AddRound(r)),
@@ -544,7 +544,7 @@ public partial class GpuBenchView : UserControl
         ShowRetain();
         if (!s.Usable)
         {
-            TxtRays2.Text = TxtFrames.Text = "—";
+            TxtChipRays.Text = TxtFrames.Text = "—";
             RowVsCpu.Visibility = Visibility.Collapsed;
             TxtPhase.Text = "점수를 내지 못했습니다";
             TxtWhy.Text = "잰 값이 이 카드의 속도가 아니라서 숫자를 내지 않았습니다.";
@@ -553,7 +553,7 @@ public partial class GpuBenchView : UserControl
             return;
         }
 
-        TxtRays2.Text = GpuRayBench.Human(s.RaysPerSec);
+        TxtChipRays.Text = GpuRayBench.Human(s.RaysPerSec);
         TxtFrames.Text = s.Frames > 0 ? $"{s.Frames}장" : "—";
 
         if (GpuRayBench.TimesFasterThanCpu(s.RaysPerSec, CpuRaysPerSec) is { } times)

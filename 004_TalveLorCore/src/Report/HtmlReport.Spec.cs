@@ -13,46 +13,46 @@ public static partial class HtmlReport
     internal static void PartsSpec(StringBuilder sb, ReportData d)
     {
         var s = d.System;
-        var S = d.Serials;
+        var sheet = d.Serials;
 
         // Both counts are 0 when Serials is null, so the header falls back to the auto-detected
         // caption. With 3 of 5 parts filled, it reads "시리얼 확보 3 / 5".
-        int sfilled = S?.Parts.Count(p => p.Filled) ?? 0;
-        int stotal = S?.Parts.Count ?? 0;
+        int filled = sheet?.Parts.Count(p => p.Filled) ?? 0;
+        int total = sheet?.Parts.Count ?? 0;
         Section(sb, "02", "부품 명세",
-            stotal > 0 ? $"시리얼 확보 {sfilled} / {stotal}" : "자동 인식 결과");
+            total > 0 ? $"시리얼 확보 {filled} / {total}" : "자동 인식 결과");
 
         sb.Append("<div class=\"tw\"><table><thead><tr><th>부품</th><th>모델</th>")
           .Append("<th>사양</th><th>시리얼</th><th>확인 방법</th></tr></thead><tbody>");
 
         // Only a non-empty checksheet replaces the auto-detected rows. An empty Parts list is
         // treated like having no checksheet at all.
-        if (S != null && S.Parts.Count > 0)
+        if (sheet != null && sheet.Parts.Count > 0)
         {
             // 체크시트와 같은 행이다 — 사양은 여기서 채운다.
-            foreach (var p in S.Parts)
+            foreach (var p in sheet.Parts)
                 PartRow(sb, p.Label, p.Model, SpecOf(p, s), p, d);
         }
         else
         {
             // 체크시트가 완성되기 전에 보는 보고서는 자동 인식 결과로 채운다.
-            Row5(sb, "CPU", s.Cpu.Name, $"{s.Cpu.PhysicalCores}코어 {s.Cpu.LogicalCores}스레드 · {s.Cpu.Socket}", "-", "-");
-            Row5(sb, "메인보드", s.Board.Manufacturer + " " + s.Board.Product, "BIOS " + s.Board.BiosText, "-", "-");
+            SpecRow(sb, "CPU", s.Cpu.Name, $"{s.Cpu.PhysicalCores}코어 {s.Cpu.LogicalCores}스레드 · {s.Cpu.Socket}", "-", "-");
+            SpecRow(sb, "메인보드", s.Board.Manufacturer + " " + s.Board.Product, "BIOS " + s.Board.BiosText, "-", "-");
             // The labels are indexed with the memory index i, so For is expected to return at
             // least one label per module in s.Memory.
             var memSlots = SlotLabels.For(s.Memory);
             for (int i = 0; i < s.Memory.Count; i++)
             {
                 var m = s.Memory[i];
-                Row5(sb, SlotLabels.PartLabel(memSlots[i]), (m.Manufacturer + " " + m.PartNumber).Trim(),
+                SpecRow(sb, SlotLabels.PartLabel(memSlots[i]), (m.Manufacturer + " " + m.PartNumber).Trim(),
                      $"{SvgPlot.F(m.CapacityGb, "0.#")}GB · {m.ConfiguredClockMhz}MHz" + (m.RunningBelowRated ? $" (표기 {m.MaxClockMhz}MHz)" : ""),
                      m.HasRealSerial ? m.Serial ?? "-" : "-", "-");
             }
             foreach (var st in s.Storage)
-                Row5(sb, "저장장치", st.Model, $"{SvgPlot.F(st.SizeGb, "0")}GB · {st.BusType} {st.MediaType}", "-", "-");
+                SpecRow(sb, "저장장치", st.Model, $"{SvgPlot.F(st.SizeGb, "0")}GB · {st.BusType} {st.MediaType}", "-", "-");
             // 읽지 못했을 때 지우면 "디스크가 없다"가 된다 — 손님용 문서에서는 치명적이다.
             if (s.Storage.Count == 0)
-                Row5(sb, "저장장치", "<b>목록을 읽지 못했습니다</b>",
+                SpecRow(sb, "저장장치", "<b>목록을 읽지 못했습니다</b>",
                      "Windows 장치 정보 조회 실패 — <b>이상이 없다는 뜻이 아닙니다</b>", "-", "-");
         }
         sb.Append("</tbody></table></div>");
