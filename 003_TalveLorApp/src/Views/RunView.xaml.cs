@@ -279,8 +279,11 @@ public partial class RunView : UserControl
             var weight = Math.Max(3, p.Span.TotalSeconds);
             TickBar.ColumnDefinitions.Add(new() { Width = new(weight, GridUnitType.Star) });
 
-            // 구간 사이는 3px 틈으로 띄운다.
-            var fillBar = new Border { CornerRadius = new(4), Background = fill, HorizontalAlignment = HorizontalAlignment.Left, Width = 0 };
+            // 구간 사이는 3px 틈으로 띄운다. A tick rebuilt by Refine keeps the colour of a stage
+            // that already failed or was skipped.
+            var state = Stages.FirstOrDefault(s => s.Id == p.Id)?.State;
+            var stageFill = state is "Failed" ? (Brush)FindResource("Err") : state is "Skipped" ? (Brush)FindResource("Warn") : fill;
+            var fillBar = new Border { CornerRadius = new(4), Background = stageFill, HorizontalAlignment = HorizontalAlignment.Left, Width = 0 };
             var bar = new Border
             {
                 CornerRadius = new(4), Background = track, Margin = new(0, 0, i == plan.Phases.Count - 1 ? 0 : 3, 0),
@@ -300,12 +303,6 @@ public partial class RunView : UserControl
         TxtBudget.Text = Mmss(plan.Total);
         TxtEstimateLabel.Text = plan.AnyMeasured ? "전체 예상 (이 PC 실측)" : "전체 예상";
         BuildTicks(plan);
-        foreach (var tick in _ticks)
-        {
-            var st = Stages.FirstOrDefault(s => s.Id == tick.Id)?.State;
-            if (st is "Failed") tick.Fill.Background = (Brush)FindResource("Err");
-            else if (st is "Skipped") tick.Fill.Background = (Brush)FindResource("Warn");
-        }
 
         if (cpuName is null) return;
         // When no Tjmax can be estimated for this CPU, the fixed 95 °C limit set in Begin stays in
