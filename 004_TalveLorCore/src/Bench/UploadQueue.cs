@@ -85,8 +85,7 @@ public static class UploadQueue
     public static void MarkSent(string dir, int count)
     {
         if (count <= 0) return;
-        int total = File.Exists(Outbox(dir))
-            ? File.ReadLines(Outbox(dir)).Count(l => !string.IsNullOrWhiteSpace(l)) : 0;
+        int total = LineCount(dir);
         // The cursor is capped at the number of real lines, so over-acknowledging cannot skip
         // records appended later.
         int acked = Math.Min(ReadCursor(dir) + count, total);
@@ -99,8 +98,7 @@ public static class UploadQueue
         // Deleting while anything is still pending would lose unsent records.
         try
         {
-            if (File.Exists(Outbox(dir))
-                && File.ReadLines(Outbox(dir)).Count(l => !string.IsNullOrWhiteSpace(l)) > ReadCursor(dir)) return false;
+            if (LineCount(dir) > ReadCursor(dir)) return false;
             if (File.Exists(Outbox(dir))) File.Delete(Outbox(dir));
             if (File.Exists(Cursor(dir))) File.Delete(Cursor(dir));
             return true;
@@ -112,6 +110,8 @@ public static class UploadQueue
     }
 
     private static string Outbox(string dir) => Path.Combine(dir, OutboxName);
+    private static int LineCount(string dir)
+        => File.Exists(Outbox(dir)) ? File.ReadLines(Outbox(dir)).Count(l => !string.IsNullOrWhiteSpace(l)) : 0;
     private static string Cursor(string dir) => Path.Combine(dir, CursorName);
     private static int ReadCursor(string dir)
     {

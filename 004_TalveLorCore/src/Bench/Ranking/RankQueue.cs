@@ -61,9 +61,7 @@ public static class RankQueue
     public static void MarkSent(string dir, int count)
     {
         if (count <= 0) return;
-        int lines = File.Exists(Outbox(dir))
-            ? File.ReadLines(Outbox(dir)).Count(l => !string.IsNullOrWhiteSpace(l))
-            : 0;
+        int lines = LineCount(dir);
         // The cursor is capped at the current line count, so a count larger than the pending lines
         // cannot push it past the end.
         int next = Math.Min(ReadCursor(dir) + count, lines);
@@ -78,8 +76,7 @@ public static class RankQueue
         // The outbox is counted inside the try, so a read failure keeps both files.
         try
         {
-            if (File.Exists(Outbox(dir))
-                && File.ReadLines(Outbox(dir)).Count(l => !string.IsNullOrWhiteSpace(l)) > ReadCursor(dir)) return false;
+            if (LineCount(dir) > ReadCursor(dir)) return false;
             if (File.Exists(Outbox(dir))) File.Delete(Outbox(dir));
             if (File.Exists(Cursor(dir))) File.Delete(Cursor(dir));
             return true;
@@ -113,6 +110,8 @@ public static class RankQueue
     }
 
     private static string Outbox(string dir) => Path.Combine(dir, OutboxName);
+    private static int LineCount(string dir)
+        => File.Exists(Outbox(dir)) ? File.ReadLines(Outbox(dir)).Count(l => !string.IsNullOrWhiteSpace(l)) : 0;
     private static string Cursor(string dir) => Path.Combine(dir, CursorName);
 
     private static int ReadCursor(string dir)
