@@ -430,14 +430,12 @@ public sealed class FieldReport
         if (json.Contains("LUX-", StringComparison.OrdinalIgnoreCase)) hits.Add("검사 시리얼/조회번호가 포함되어 있습니다");
         if (System.Text.RegularExpressions.Regex.IsMatch(json, @"[A-Z]{2,5}-\d{6}-\d{4}"))
             hits.Add("문서번호로 보이는 값이 포함되어 있습니다");
-        string user = Environment.UserName;
-        if (!string.IsNullOrWhiteSpace(user) && user.Length > 2 && (json.Contains(user, StringComparison.OrdinalIgnoreCase)
-            || json.Contains(JsonSerializer.Serialize(user, Json)[1..^1], StringComparison.OrdinalIgnoreCase)))
-            hits.Add("사용자 계정명이 포함되어 있습니다");
-        string pc = Environment.MachineName;
-        if (!string.IsNullOrWhiteSpace(pc) && pc.Length > 2 && (json.Contains(pc, StringComparison.OrdinalIgnoreCase)
-            || json.Contains(JsonSerializer.Serialize(pc, Json)[1..^1], StringComparison.OrdinalIgnoreCase)))
-            hits.Add("컴퓨터 이름이 포함되어 있습니다");
+        // A name is looked for as written and as the JSON writer escapes it (non-ASCII letters).
+        bool Holds(string name) => !string.IsNullOrWhiteSpace(name) && name.Length > 2
+            && (json.Contains(name, StringComparison.OrdinalIgnoreCase)
+                || json.Contains(JsonSerializer.Serialize(name, Json)[1..^1], StringComparison.OrdinalIgnoreCase));
+        if (Holds(Environment.UserName)) hits.Add("사용자 계정명이 포함되어 있습니다");
+        if (Holds(Environment.MachineName)) hits.Add("컴퓨터 이름이 포함되어 있습니다");
         if (System.Text.RegularExpressions.Regex.IsMatch(json, @"01[016-9]-?\d{3,4}-?\d{4}"))
             hits.Add("전화번호로 보이는 값이 포함되어 있습니다");
         return hits;
