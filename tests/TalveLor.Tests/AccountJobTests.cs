@@ -223,10 +223,10 @@ public sealed class AccountJobTests : IDisposable
         Assert.Equal((0, 2, "portal.example 에 연결하지 못했습니다"), await UploadSender.FlushAsync(dir));
     }
 
-    /// <summary>A server that answers every request with one status.</summary>
-    sealed class Answer(HttpStatusCode status) : HttpMessageHandler
+    /// <summary>A server that answers every request with one status and body.</summary>
+    internal sealed class Answer(HttpStatusCode status, string body = "") : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-            => Task.FromResult(new HttpResponseMessage(status));
+            => Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
     }
 }

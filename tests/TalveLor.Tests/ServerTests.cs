@@ -20,6 +20,11 @@ public class ServerTests
         var taken = await RankUploader.SendAsync(dir, StandIn.Url + "/api/rank");
         Assert.Equal((false, false, true, 1), (refused.Ok, unreachable.Ok, taken.Ok, taken.Accepted));
         Assert.Equal(0, RankQueue.PendingCount(dir));
+
+        // A success whose count cannot be read still takes the batch, with the count unknown.
+        RankQueue.Enqueue(dir, new RankSubmission { Kind = "cpu", Part = "cpu:amd/r5", Scores = { ["multi"] = 10 } });
+        var unread = await RankUploader.SendAsync(dir, StandIn.Url + "/api/rank", new AccountJobTests.Answer(System.Net.HttpStatusCode.OK, "[1]"));
+        Assert.Equal((true, -1, 0), (unread.Ok, unread.Accepted, RankQueue.PendingCount(dir)));
     }
 
     [Fact]

@@ -96,12 +96,12 @@ public static class RankUploader
         try
         {
             using var doc = JsonDocument.Parse(body);
-            // A missing, non-integer or negative "accepted" all give -1, so an unknown count is
-            // never shown as a match.
+            // A missing, non-integer or negative "accepted", or a root that is not an object, all
+            // give -1, so an unknown count is never shown as a match.
             return doc.RootElement.TryGetProperty("accepted", out var a) && a.TryGetInt32(out int n) && n >= 0
                 ? n : -1;
         }
-        catch (JsonException) { return -1; }
+        catch (Exception e) when (e is JsonException or InvalidOperationException) { return -1; }
     }
 
     /// 그 점수가 서버의 어디쯤인지 *서버가* 답한다 — 분포를 내려받지 않는다.
