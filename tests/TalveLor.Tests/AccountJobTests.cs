@@ -60,6 +60,12 @@ public sealed class AccountJobTests : IDisposable
             Assert.Equal(0, code);
             Assert.Contains("kim 계정으로 로그인했습니다", output);
             Assert.Equal("kim", Elvilin.SavedUsername);
+            // An error page that is not JSON is a failed sign-in, not a crash.
+            Point(StandIn.Url + "/none");
+            Console.SetIn(new StringReader("kim\npw\n"));
+            var (failed, said) = ConsoleRun.Main("--login");
+            Assert.Equal(1, failed);
+            Assert.Contains("로그인에 실패했습니다 (404)", said);
         }
         finally
         {

@@ -126,10 +126,11 @@ public sealed class Elvilin
         {
             using var res = await _http.PostAsJsonAsync($"{BaseUrl}/api/login",
                 new { username = username.Trim(), password }, Json, ct);
-            var body = await res.Content.ReadFromJsonAsync<LoginBody>(Json, ct);
+            LoginBody? body = null;
+            try { body = await res.Content.ReadFromJsonAsync<LoginBody>(Json, ct); } catch (JsonException) { }
             // The success status is checked after the body is read, so a failure that still sends
-            // a JSON body can show the server's own message. A failure with a non-JSON body throws
-            // JsonException, which this method does not catch.
+            // a JSON body can show the server's own message. A body that is not JSON reads as none,
+            // and the status explains the failure.
             if (!res.IsSuccessStatusCode || body is null || !body.Ok || string.IsNullOrEmpty(body.Session))
                 return LoginResult.Fail(body?.Message ?? Explain(res.StatusCode));
 
