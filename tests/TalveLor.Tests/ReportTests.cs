@@ -152,6 +152,14 @@ public class ReportRuleTests
     }
 
     [Fact]
+    public void Sata_link_table_shows_on_a_pc_without_nvme_controllers()
+    {
+        var d = TalveLor.Cli.Program.SyntheticReport(DateTime.Now) with
+        { Controllers = null, SataLinks = [(0, "WDC WD10EZEX", new TalveLor.Core.Storage.SataLink(3, 6))] };
+        Assert.Contains("SATA 케이블 또는 보드 포트를 확인하세요", HtmlReport.Render(d));
+    }
+
+    [Fact]
     public void Graphics_outputs_of_two_cards_with_the_same_target_ids_stay_apart()
     {
         var outs = GpuOutputs.Collapse([(4u, "DisplayPort", true, "1:0:DisplayPort:0"), (5u, "DVI", false, "1:0:DVI:1"),

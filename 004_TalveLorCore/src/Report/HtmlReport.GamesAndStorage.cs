@@ -224,10 +224,6 @@ public static partial class HtmlReport
     internal static void ControllerTable(StringBuilder sb, ReportData d)
     {
         var nvmes = d.Controllers;
-        // Nothing in this method is rendered, SATA links included, unless at least one controller
-        // entry exists.
-        if (nvmes == null || nvmes.Count == 0)
-            return;
         var links = d.SataLinks ?? [];
 
         if (links.Count > 0)
@@ -251,6 +247,10 @@ public static partial class HtmlReport
             }
             sb.Append("</tbody></table></div>");
         }
+        // The SATA links above are shown on their own; the controller table needs at least one
+        // controller entry.
+        if (nvmes == null || nvmes.Count == 0)
+            return;
 
         sb.Append("<div class=\"subh\">저장장치 컨트롤러</div>")
           .Append("<div class=\"tw\"><table><thead><tr><th>저장장치</th><th>컨트롤러</th>")
