@@ -162,9 +162,9 @@ public static class DiskHealthProbe
         // "WD_SN850X 2TB" only if the separators agree. It does not normalise them.
         var forDisk = ofKind.Where(r => Matches(r.Hardware, model)).ToList();
         // A reading matched to this disk wins. If none matches but exactly one storage device
-        // is present, the readings of this kind are taken as that disk's.
+        // is present, its readings of this kind are taken as that disk's.
         var candidates = forDisk.Count > 0 ? forDisk
-                       : ofKind.Count > 0 && OnlyOneDisk(sensors) ? ofKind
+                       : ofKind.Count > 0 && OnlyOneDisk(sensors) ? ofKind.Where(r => r.HardwareKind == HardwareKind.Storage).ToList()
                        : forDisk;
         if (candidates.Count == 0) return null;
 

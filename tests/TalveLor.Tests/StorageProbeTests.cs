@@ -1,3 +1,4 @@
+using TalveLor.Core;
 using TalveLor.Core.Storage;
 
 namespace TalveLor.Tests;
@@ -62,6 +63,17 @@ public class StorageProbeTests
         var changes = StorageDelta.Compare([], [], [Drive(0), Drive(7)], [Drive(0), Drive(9)]);
         var crc = Assert.Single(changes);
         Assert.Equal((7L, 9L), (crc.Before, crc.After));
+    }
+
+    [Fact]
+    public void A_lone_disk_named_apart_from_its_model_takes_its_own_temperature_not_the_boards()
+    {
+        var at = DateTime.Now;
+        var disk = Assert.Single(DiskHealthProbe.Read(
+            [new("Nuvoton NCT6798D", HardwareKind.Motherboard, "Temperature #1", SensorKind.Temperature, 41, at),
+             new("Generic NVMe Drive", HardwareKind.Storage, "Temperature", SensorKind.Temperature, 33, at)],
+            ["Samsung SSD 990 PRO 2TB"]));
+        Assert.Equal(33f, disk.TemperatureC);
     }
 
     [Fact]
