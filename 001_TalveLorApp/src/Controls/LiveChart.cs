@@ -240,8 +240,8 @@ public sealed class LiveChart : FrameworkElement
     }
 
     /// <summary>
-    /// Collapse many samples to <paramref name="cols"/>. Even columns keep the
-    /// min and odd columns the max of their samples, alternating.
+    /// Collapse many samples to <paramref name="cols"/>. Each column keeps whichever of
+    /// its min and max lies farther from the point before, so a narrow spike either way survives.
     /// </summary>
     internal static List<float?> Reduce(List<float?> src, int cols)
     {
@@ -269,7 +269,7 @@ public sealed class LiveChart : FrameworkElement
             }
             // A column holding only nulls stays null, so a gap survives the reduction.
             if (lo is null) outp.Add(null);
-            else outp.Add(c % 2 == 0 ? lo : hi);
+            else outp.Add(outp.Count > 0 && outp[^1] is { } prev && prev - lo > hi - prev ? lo : hi);
         }
         return outp;
     }

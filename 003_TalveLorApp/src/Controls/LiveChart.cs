@@ -204,9 +204,9 @@ public sealed class LiveChart : FrameworkElement
                 if (lo is null || v < lo) lo = v;
                 if (hi is null || v > hi) hi = v;
             }
-            // a column with no signal stays a gap; otherwise alternate between the
-            // column's low and high.
-            outPts.Add(lo is null ? null : (i % 2 == 0 ? lo : hi));
+            // a column with no signal stays a gap; otherwise it keeps whichever of its low and
+            // high lies farther from the point before, so a narrow spike either way survives.
+            outPts.Add(lo is null ? null : (outPts.Count > 0 && outPts[^1] is { } prev && prev - lo > hi - prev ? lo : hi));
         }
         return outPts;
     }
