@@ -280,7 +280,7 @@ public partial class SsdBenchView : UserControl
     internal static bool WasCapped(int mib, double capSeconds, IReadOnlyList<DiskMarkRow> rows)
     {
         if (capSeconds <= 0) return false;
-        var slowest = rows.Select(r => r.ReadMbps).Where(v => v is > 0).DefaultIfEmpty(null).Max();
+        var slowest = rows.Select(r => r.ReadMbps).Where(v => v is > 0).DefaultIfEmpty(null).Min();
         if (slowest is not > 0) return false;
         var need = mib * 1.048576 / slowest.Value;
         return need > capSeconds * 1.05;   // 5% 만큼만 잘려도 의도한 크기가 아니다
