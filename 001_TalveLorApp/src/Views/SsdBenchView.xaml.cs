@@ -348,7 +348,7 @@ public partial class SsdBenchView : UserControl
         {
             var all = SystemScanner.Scan().Storage;
             info = all?.FirstOrDefault(d =>
-                string.Equals(d.Model, disk.Model, StringComparison.OrdinalIgnoreCase));
+                TalveLor.Core.Storage.SmartLifeProbe.DriveIndexOf(d) == disk.Index);
             if (info is not null && all is not null)
             {
                 var reads = TalveLor.Core.Storage.SmartLifeProbe.Read(all);
