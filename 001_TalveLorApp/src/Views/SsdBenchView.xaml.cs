@@ -316,13 +316,16 @@ public partial class SsdBenchView : UserControl
         var ct = _cts.Token;
         var progress = new Progress<(double Fraction, string What)>(p =>
         { BarProgress.Value = p.Fraction; TxtPhase.Text = p.What; });
-        var result = await Task.Run(() => RunCache(disk, progress, ct), ct).ConfigureAwait(true);
+        CacheProbeResult? result = null;
+        // A stop during the rest throws; the screen is still handed back below.
+        try { result = await Task.Run(() => RunCache(disk, progress, ct), ct).ConfigureAwait(true); }
+        catch (OperationCanceledException) { }
         if (!ReferenceEquals(cts, _cts)) return;
         _running = false;
         BtnCache.Content = "빠른 구간 찾기";
         BtnStart.IsEnabled = true;
         BarProgress.Value = 1;
-        ShowCurve(result);
+        if (result is not null) ShowCurve(result);
     }
     /// <summary>
     /// 표준속도 탭과 같은 문턱으로 재도 되는지 정하고 잰다.
