@@ -230,7 +230,10 @@ public partial class MainWindow : Window
             _ctx = new InspectionContext(pending.State.Operator ?? "(미입력)", pending.State.Shop ?? ShopInfo.None);
             // A resumed run skips sign-in, so the operator and shop come from the journal. A
             // missing operator falls back to a placeholder, and a missing shop to ShopInfo.None.
-            Loaded += (_, _) => RunCheckAsync(GradeOf(pending.State), pending);
+            // A certificate run goes on with its tier's plan, as it began.
+            _certTier = CertTiers.Parse(pending.State.Grade);
+            Loaded += (_, _) => RunCheckAsync(GradeOf(pending.State), pending,
+                certPlan: _certTier is { } tier ? CertPlan.ToProfile(tier) : null);
         }
         else
         {

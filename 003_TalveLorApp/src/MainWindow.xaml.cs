@@ -246,7 +246,10 @@ public partial class MainWindow : Window
                                    pending.State.Shop ?? ShopInfo.None);
             // The run starts on Loaded so that Swap and the dialogs have a live window to work
             // with.
-            Loaded += (_, _) => _ = RunCheckAsync(GradeOf(pending.State), pending);
+            // A certificate run goes on with its tier's plan, as it began.
+            _certTier = CertTiers.Parse(pending.State.Grade);
+            Loaded += (_, _) => _ = RunCheckAsync(GradeOf(pending.State), pending,
+                certPlan: _certTier is { } tier ? CertPlan.ToProfile(tier) : null);
         }
         else
         {
